@@ -8,7 +8,6 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Forms;
-using SifuOrga.Services;
 using SifuOrga.BlazorUI;
 
 namespace SifuOrga;
@@ -104,7 +103,7 @@ public partial class App : System.Windows.Application
     /// profile is still missing, runs the birthday check and opens a new MainWindow. A cancelled
     /// login opens nothing, and every tray call creates another main window.
     /// </summary>
-    private void ZeigeLoginUndHauptfenster()
+    internal void ZeigeLoginUndHauptfenster()
     {
         var login = new LoginWindow();
         if (login.ShowDialog() == true)
@@ -195,7 +194,7 @@ public partial class App : System.Windows.Application
         {
             var ordner = System.IO.Path.GetDirectoryName(CrashLogPfad)!;
             System.IO.Directory.CreateDirectory(ordner);
-            var eintrag = $"[{System.DateTime.Now:yyyy-MM-dd HH:mm:ss}] ({quelle}) v{SifuOrga.Services.DatenbankService.AppVersionLaden()}\r\n{ex}\r\n\r\n";
+            var eintrag = $"[{System.DateTime.Now:yyyy-MM-dd HH:mm:ss}] ({quelle}) v{DatenbankService.AppVersionLaden()}\r\n{ex}\r\n\r\n";
             System.IO.File.AppendAllText(CrashLogPfad, eintrag);
         }
         catch { }

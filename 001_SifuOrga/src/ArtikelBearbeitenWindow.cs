@@ -8,7 +8,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using SifuOrga.Services;
 
 namespace SifuOrga;
 

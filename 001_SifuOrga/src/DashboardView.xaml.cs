@@ -35,12 +35,15 @@ namespace SifuOrga
             Loaded += DashboardView_Loaded;
             // The handler may run on any thread, so Dispatcher.Invoke moves the reload and the
             // message box onto the UI thread that owns the controls.
-            ImapService.NeueAnfrageEingegangen += (name) => Dispatcher.Invoke(() =>
+            Action<string> neueAnfrage = (name) => Dispatcher.Invoke(() =>
             {
                 DatenLaden();
                 MessageBox.Show($"Neue Probetraining-Anfrage von:\n{name}", "Neue Online-Anfrage 🥋",
                     MessageBoxButton.OK, MessageBoxImage.Information);
             });
+            // Unsubscribed when the view leaves the window, so each new request shows one box.
+            ImapService.NeueAnfrageEingegangen += neueAnfrage;
+            Unloaded += (_, _) => ImapService.NeueAnfrageEingegangen -= neueAnfrage;
         }
 
         private void DashboardView_Loaded(object sender, RoutedEventArgs e) => DatenLaden();

@@ -355,7 +355,7 @@ public static partial class DatenbankService
     }
 
     /// <summary>Alle Trainer, die an einem Datum bei einem Kurs eingetragen sind ({TrainerId, TrainerName, Uhrzeit}).</summary>
-    public static List<(int TrainerId, string TrainerName, string Uhrzeit)> TrainerEinsatzFuerKursLaden(int kursId, string datumIso)
+    public static List<(int trainerId, string trainerName, string uhrzeit)> TrainerEinsatzFuerKursLaden(int kursId, string datumIso)
     {
         // Returns all trainers for one course and date, sorted by name; datumIso must match the
         // stored date text exactly.

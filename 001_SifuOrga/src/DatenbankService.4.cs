@@ -58,8 +58,8 @@ namespace SifuOrga
 
         // ── Schulprofil ───────────────────────────────────────────
 
-        public static (string name, string inhaber, string strasse, string plz, string ort, string telefon, string email,
-            string website, string logo, string steuernr, string ustId, string bank, string iban, string bic) SchulprofilLaden()
+        public static (string Schulname, string Inhaber, string Strasse, string PLZ, string Ort, string Telefon, string Email,
+            string Website, string Logo, string Steuernr, string UstId, string Bank, string IBAN, string BIC) SchulprofilLaden()
         {
             // Any failure, such as a missing table or file, is caught below, and the caller then
             // gets the all-empty tuple instead of an exception.

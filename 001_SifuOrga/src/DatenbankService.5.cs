@@ -17,7 +17,7 @@ public static partial class DatenbankService
 // ── Anwesenheit: Trainer-Eingabe ─────────────────────────────────────────
 
 /// <summary>Lädt alle Anwesenden für einen Kurs und ein Datum inkl. Bewertung.</summary>
-public static List<(int AnwId, string Name, string Grad, string Ankunft, int MitgliedOrGast, int? Form, int? Tech, int? Anw)>
+public static List<(int mitgliedId, string name, string grad, string uhrzeit, int id, int? bewertungForm, int? bewertungTechniken, int? bewertungAnwendung)>
     AnwesenheitLaden(int kursId, string datum)
 {
     // Filled in the order of the SELECT columns; the three rating values stay null until a trainer

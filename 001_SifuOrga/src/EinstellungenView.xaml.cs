@@ -228,7 +228,7 @@ namespace SifuOrga
                     cmd.Parameters.AddWithValue("$id", _aktuellerBenutzer.Id);
                 }
 
-                cmd.Parameters.AddWithValue("$u", TxtUsername.Text.Trim());
+                cmd.Parameters.AddWithValue("$u", TxtUsername.Text.Trim().ToLower());
                 cmd.Parameters.AddWithValue("$an", TxtAnzeigename.Text.Trim());
                 cmd.Parameters.AddWithValue("$r", rolle);
                 cmd.Parameters.AddWithValue("$a", ChkAktiv.IsChecked == true ? 1 : 0);

@@ -169,7 +169,7 @@ public static class GeburtstagService
             var vorlagen = DatenbankService.GeburtstagVorlagenLaden().Where(v => !string.IsNullOrWhiteSpace(v)).ToList();
             if (vorlagen.Count == 0) return;
 
-            var schulname  = DatenbankService.SchulprofilLaden().name;
+            var schulname  = DatenbankService.SchulprofilLaden().Schulname;
             string heute   = DateTime.Today.ToString("yyyy-MM-dd");
             int tagHeute   = DateTime.Today.Day;
             int monatHeute = DateTime.Today.Month;

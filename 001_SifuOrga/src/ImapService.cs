@@ -12,6 +12,7 @@ using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Search;
 using MimeKit;
+using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;
 

@@ -97,9 +97,6 @@ namespace SifuOrga
         public ImportV2Window()
         {
             InitializeComponent();
-            // EPPlus requires a license context before an ExcelPackage is opened; setting it in
-            // the constructor covers every workbook this window opens later.
-            OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
         }
 
         private void BtnDurchsuchen_Click(object sender, RoutedEventArgs e)

@@ -90,7 +90,7 @@ public partial class LizenzWindow : Window
         string schule = "";
         // The school name is optional. Trim removes the trailing space from the subject when the
         // name is empty.
-        try { schule = DatenbankService.SchulprofilLaden().Name; } catch { }
+        try { schule = DatenbankService.SchulprofilLaden().Schulname; } catch { }
         string betreff = $"Sifu-Orga Aktivierung {schule}".Trim();
         string body =
             $"Bitte um Aktivierungscode.\n\nSchule: {schule}\nLizenznummer: {TxtLizenznummer.Text.Trim()}\n" +

@@ -289,9 +289,9 @@ namespace SifuOrga
                 "Geburtstage"      => new GeburtstageView(),
                 "Werbebereich"     => new WerbebereichView(),
                 "Listen"           => new ListenView(),
-                "Briefe"           => new OfficeView(initialTab: 2),
-                "Kalender"         => new OfficeView(initialTab: 1),
-                "Aufgaben"         => new OfficeView(initialTab: 0),
+                "Briefe"           => new OfficeView(tabIndex: 2),
+                "Kalender"         => new OfficeView(tabIndex: 1),
+                "Aufgaben"         => new OfficeView(tabIndex: 0),
                 _                  => new DashboardView()
             };
         }
@@ -559,9 +559,9 @@ namespace SifuOrga
         // ═══ Navigation ═══
         private void BtnAbmelden_Click(object s, RoutedEventArgs e)
         {
-            // The login window is shown before this one closes, so another window is already open
-            // when this one goes.
-            new LoginWindow().Show(); Close();
+            // Closes this window, then the login opens a new main window for the next user, as the
+            // tray's "Anmelden..." does.
+            Close(); ((App)Application.Current).ZeigeLoginUndHauptfenster();
         }
         /// <summary>
         /// Like the row buttons, these handlers go through NavigiereZu and so through its licence

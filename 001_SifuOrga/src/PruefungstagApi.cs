@@ -130,7 +130,7 @@ public static class PruefungstagApi
                 return Microsoft.AspNetCore.Http.Results.Json(new { ok = false });
 
             // The second tuple element is discarded and never sent to the browser.
-            var (name, _, strasse, plz, ort, tel, email, website) =
+            var (name, _, strasse, plz, ort, tel, email, website, _, _, _, _, _, _) =
                 DatenbankService.SchulprofilLaden();
 
             return Microsoft.AspNetCore.Http.Results.Json(new

@@ -77,10 +77,10 @@ public class PruefungstagDienst : IPruefungstagDienst
     {
         var p = DatenbankService.SchulprofilLaden();
         return new SchulprofilInfo(
-            p.Schulname, p.Strasse, p.PLZ, p.Ort, p.Telefon, p.Email, p.Inhaber);
+            p.Schulname, p.Strasse, p.PLZ, p.Ort, p.Telefon, p.Email, p.Website);
     }
 
-    public string UrkundenHtml(List<(string vorname, string nachname, string datum)> items, bool istKind, string pruefer)
+    public string UrkundenHtml(List<(string vorname, string nachname, string graduierung)> items, bool istKind, string pruefer)
     {
         // Prüfer-Eingabe "tablet" gilt als leerer Prüfer
         if (string.Equals(pruefer?.Trim(), "tablet", StringComparison.OrdinalIgnoreCase))

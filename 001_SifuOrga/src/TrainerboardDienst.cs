@@ -34,11 +34,11 @@ public class TrainerboardDienst : ITrainerboardDienst
     /// step throws, the method still returns the week number with whatever rows were read before
     /// the error.
     /// </summary>
-    public (int Kw, List<VorgabeUebung> Vorgabe) VorgabeLaden(int kursId)
+    public (int voegeId, List<BlazorUI.VorgabeUebung> items) VorgabeLaden(int kursId)
     {
         int kw = System.Globalization.ISOWeek.GetWeekOfYear(DateTime.Today);
         int jahr = DateTime.Today.Year;
-        var result = new List<VorgabeUebung>();
+        var result = new List<BlazorUI.VorgabeUebung>();
         try
         {
             using var con = new Microsoft.Data.Sqlite.SqliteConnection(
@@ -61,7 +61,7 @@ public class TrainerboardDienst : ITrainerboardDienst
             cmd.Parameters.AddWithValue("$kid", kursId);
             using var r = cmd.ExecuteReader();
             while (r.Read())
-                result.Add(new VorgabeUebung(
+                result.Add(new BlazorUI.VorgabeUebung(
                     r.GetInt32(0),
                     r.IsDBNull(1) ? "" : r.GetString(1),
                     r.IsDBNull(2) ? "" : r.GetString(2),
@@ -198,7 +198,7 @@ public class TrainerboardDienst : ITrainerboardDienst
     /// </summary>
     public List<int> AnwesendeIdsFuerDatum(int kursId, string datum)
     {
-        return DatenbankService.AnwesenheitLaden(kursId, datum).Select(x => x.MitgliedId).ToList();
+        return DatenbankService.AnwesenheitLaden(kursId, datum).Select(x => x.mitgliedId).ToList();
     }
 
     /// <summary>
@@ -209,7 +209,7 @@ public class TrainerboardDienst : ITrainerboardDienst
     {
         // Bestehende Leistungsbeurteilungen des Kurstermins vorbelegen.
         return DatenbankService.AnwesenheitLaden(kursId, datum)
-            .Select(x => new BewertungKurz(x.MitgliedId, x.Form, x.Techniken, x.Anwendung))
+            .Select(x => new BewertungKurz(x.mitgliedId, x.bewertungForm, x.bewertungTechniken, x.bewertungAnwendung))
             .ToList();
     }
 
@@ -270,7 +270,7 @@ public class TrainerboardDienst : ITrainerboardDienst
         // format.
         string heute = DateTime.Today.ToString("dd.MM.yyyy");
         return DatenbankService.AnwesenheitLaden(kursId, heute)
-            .Select(x => x.MitgliedId)
+            .Select(x => x.mitgliedId)
             .ToList();
     }
 
