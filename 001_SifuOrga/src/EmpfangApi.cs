@@ -328,7 +328,7 @@ namespace SifuOrga
                 ErzVorname  = d.ErzVorname, ErzNachname = d.ErzNachname,
                 ErzTelefon  = d.ErzTelefon, ErzEmail    = d.ErzEmail,
                 FotoEinwilligung = d.FotoEinwilligung,
-                FotoPfad = fotoPfad
+                FotoPfad = System.IO.Path.GetFileName(fotoPfad)
             };
             int newId;
             try { newId = DatenbankService.MitgliedSpeichern(m); }
@@ -345,7 +345,7 @@ namespace SifuOrga
                     string zielpfad = System.IO.Path.Combine(dir,
                         $"{newId}_{DateinamenTeil(d.Nachname)}_{DateinamenTeil(d.Vorname)}.jpg");
                     System.IO.File.Move(fotoPfad, zielpfad, true);
-                    m.Id = newId; m.FotoPfad = zielpfad;
+                    m.Id = newId; m.FotoPfad = System.IO.Path.GetFileName(zielpfad);
                     DatenbankService.MitgliedSpeichern(m); // aktualisiert FotoPfad
                 }
                 catch { /* umbenennen optional – Foto bleibt unter dem temporären Namen */ }

@@ -249,9 +249,8 @@ public class TrainerboardDienst : ITrainerboardDienst
         string fullPath = System.IO.Path.Combine(dir, filename);
         System.IO.File.WriteAllBytes(fullPath, fotoBytes);
 
-        // The full path is stored on the member, while only the file name is returned to the
-        // caller.
-        m.FotoPfad = fullPath;
+        // Only the file name is stored, as the desktop does.
+        m.FotoPfad = filename;
         DatenbankService.MitgliedSpeichern(m);
 
         return filename;

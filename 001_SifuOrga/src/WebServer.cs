@@ -101,6 +101,8 @@ namespace SifuOrga
                 // auf /api/empfang/... nicht zuerst auf einen Fallback (z.B. /empfang)
                 // gematcht wird.
                 EmpfangApi.MapRoutes(_app);
+                TrainerboardApi.MapRoutes(_app);
+                PruefungstagApi.Registrieren(_app);
 
                 _app.UseStaticFiles();
                 _app.MapRazorComponents<BlazorUI.BlazorRoot>()
