@@ -233,9 +233,9 @@ $"Liebe Grüße\r\n{schulname}";
 
                 // Token für den Bestätigungslink erstellen
                 int frischeId = SifuOrga.DatenbankService.ProbetrainingLaden(_interessent.Id)
-                                                         .LastOrDefault()?.Id ?? 0;
-                // Takes the last record returned for this prospective member as the new one. If
-                // none is found, the Id passed is 0.
+                                                         .MaxBy(p => p.Id)?.Id ?? 0;
+                // The list is sorted by Nummer, so the new record is the one with the highest Id.
+                // If none is found, the Id passed is 0.
                 _alternativToken = SifuOrga.DatenbankService.ProbetrainingTokenErstellen(
                                         _interessent.Id, frischeId);
 

@@ -436,7 +436,7 @@ namespace SifuOrga
                 // Unlike attendance, the trainer assignment falls back to today's date when no
                 // date is picked.
                 string datum = DpDatum.SelectedDate?.ToString("yyyy-MM-dd") ?? DateTime.Today.ToString("yyyy-MM-dd");
-                DatenbankService.TrainerEinsatzSpeichern(_kursAusgewaehlt.Id, datum, trainerTreffer[0].Id, trainerTreffer[0].NameAnzeige, null);
+                DatenbankService.TrainerEinsatzSpeichern(_kursAusgewaehlt.Id, datum, -trainerTreffer[0].Id, trainerTreffer[0].Vorname + " " + trainerTreffer[0].Nachname, null);
                 TxtInfo.Text = $"🥋 Trainer {trainerTreffer[0].NameAnzeige} für {_kursAusgewaehlt.Name} eingetragen";
                 TxtInfo.Foreground = new SolidColorBrush(Color.FromRgb(25, 118, 210));
                 AnwesenheitLaden();

@@ -20,6 +20,6 @@ namespace SifuOrga
         /// appends the euro sign. So 12.5 shows as "12,50 €" whether the culture writes a decimal
         /// dot or a comma.
         /// </summary>
-        public string PreisAnzeige => Preis.ToString("N2").Replace(".", ",") + " €";
+        public string PreisAnzeige => Preis.ToString("F2").Replace(".", ",") + " €";
     }
 }

@@ -158,7 +158,7 @@ public static partial class DatenbankService
 
         var cmd = c.CreateCommand();
         // Barcode: wenn leer, gleich Id nutzen (nach dem Insert)
-        string bcode = string.IsNullOrEmpty(m.Barcode) ? m.Id.ToString() : m.Barcode;
+        string bcode = string.IsNullOrEmpty(m.Barcode) && m.Id != 0 ? m.Id.ToString() : m.Barcode;
 
         // Insert and update share one parameter list; only the update adds $id.
         if (m.Id == 0)

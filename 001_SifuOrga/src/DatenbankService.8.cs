@@ -639,7 +639,7 @@ namespace SifuOrga
         /// Formats with two decimals in the current culture, then turns every dot into a comma, so
         /// 12.5 under a dot-decimal culture shows as "12,50 EUR".
         /// </summary>
-        public string BetragAnzeige => $"{Betrag:N2} EUR".Replace(".", ",");
+        public string BetragAnzeige => $"{Betrag:F2} EUR".Replace(".", ",");
     }
 
     public class KombinationsEintrag

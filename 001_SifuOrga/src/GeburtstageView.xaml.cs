@@ -202,7 +202,7 @@ public static class GeburtstagService
                 string betreff = "🎂 Herzlichen Glückwunsch zum Geburtstag!";
                 string html    = $"""
                     <html><body style='font-family:Arial,sans-serif;font-size:14px;'>
-                    <p>{personalisiert.Replace(Environment.NewLine, "<br/>")}</p>
+                    <p>{personalisiert.Replace("\n", "<br/>")}</p>
                     <br/>
                     <p style='color:#9E9E9E;font-size:12px;'>-- {schulname}</p>
                     </body></html>

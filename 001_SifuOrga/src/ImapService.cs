@@ -279,7 +279,7 @@ public static class ImapService
 
             // Robustheit auch im Klartext: steht ein Feld nicht am Zeilenanfang,
             // wird vor jedem bekannten Feldnamen ein Umbruch erzwungen.
-            foreach (var fld in new[] { "Typ", "Vorname", "Nachname", "Kind", "E-Mail", "Telefon",
+            foreach (var fld in new[] { "Typ", "Vorname", "Nachname", "Name Kind", "E-Mail", "Telefon",
                                          "Termin", "Herkunft", "UTM Quelle", "UTM Medium",
                                          "UTM Kampagne", "Nachricht", "Name" })
             {

@@ -43,7 +43,7 @@ namespace SifuOrga
         /// a member leaves.
         /// </summary>
         public string KuendigungsDatum { get; set; } = "";
-        public string FotoEinwilligung { get; set; } = ""; // "ja" oder "nein"
+        public string FotoEinwilligung { get; set; } = ""; // "erteilt" oder "verweigert"
         public string FotoPfad { get; set; } = "";       // relativer Pfad zum Foto, z.B. "photos/123.jpg"
         public string Barcode { get; set; } = "";        // fortlaufende interne Nummer (6-stellig)
         public string Zahlungsweise { get; set; } = "monatlich"; // "monatlich" oder "einmalig"

@@ -85,7 +85,7 @@ namespace SifuOrga
             if (PnlTrainerVerguetung == null) return;
             string funktion = GetComboBox(CmbFunktion);
             // The empty first item of CmbFunktion yields an empty string through GetComboBox, so
-            // only "Trainer" or "Co-Trainer" reveal the pay fields.
+            // only "Instruktor" or "Sifu" reveal the pay fields.
             PnlTrainerVerguetung.Visibility = string.IsNullOrEmpty(funktion)
                 ? Visibility.Collapsed : Visibility.Visible;
         }
@@ -376,7 +376,7 @@ namespace SifuOrga
                 FotoPfad = _fotoPfad,
                 Barcode = TxtBarcode.Text.Trim()
             };
-            new MitgliedVertragDruckWindow(m).ShowDialog();
+            new MitgliedVertragDruckWindow(m);
         }
 
         /// <summary>

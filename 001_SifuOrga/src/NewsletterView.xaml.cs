@@ -35,9 +35,6 @@ namespace SifuOrga
         {
             string status = (CmbFilterStatus?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "aktiv";
             string typ = (CmbFilterTyp?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Alle";
-            // "Alle" is passed on as an empty status, while the type filter is passed through
-            // unchanged, including "Alle".
-            if (status == "Alle") status = "";
 
             _empfaenger = DatenbankService.MitgliederLaden("", status, typ)
                 .Where(m => !string.IsNullOrEmpty(m.Email))

@@ -70,8 +70,8 @@ namespace SifuOrga
         public int Id { get; set; }
         public string RechnungsNr { get; set; } = "";
         public string Typ { get; set; } = "Rechnung";
-        public string Datum { get; set; } = "";             // Formatiert dd.MM.yyyy
-        public string FaelligAm { get; set; } = "";         // Formatiert dd.MM.yyyy
+        public string Datum { get; set; } = "";             // yyyy-MM-dd
+        public string FaelligAm { get; set; } = "";         // yyyy-MM-dd
         public string EmpfaengerName { get; set; } = "";
         public string MitgliedName { get; set; } = "";
         public double Brutto { get; set; }
@@ -121,6 +121,6 @@ namespace SifuOrga
         /// <summary>
         /// Uses the same two-decimal, comma, euro formatting as the item price label.
         /// </summary>
-        public string BruttoAnzeige => Brutto.ToString("N2").Replace(".", ",") + " €";
+        public string BruttoAnzeige => Brutto.ToString("F2").Replace(".", ",") + " €";
     }
 }

@@ -77,16 +77,16 @@ namespace SifuOrga
             TxtRechnungsNr.Text = _rechnung.RechnungsNr;
 
             // Datum parsen
-            if (DateTime.TryParseExact(_rechnung.Datum, "dd.MM.yyyy",
+            if (DateTime.TryParseExact(_rechnung.Datum, "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var datum))
                 DpDatum.SelectedDate = datum;
             else
                 DpDatum.SelectedDate = DateTime.Today;
 
-            // Both dates are stored as text in day.month.year form. Text that doesn't match
+            // Both dates are stored as text in year-month-day form. Text that doesn't match
             // exactly falls back: the date becomes today and the due date two weeks from today.
-            if (DateTime.TryParseExact(_rechnung.FaelligAm, "dd.MM.yyyy",
+            if (DateTime.TryParseExact(_rechnung.FaelligAm, "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var faellig))
                 DpFaellig.SelectedDate = faellig;
@@ -319,7 +319,7 @@ namespace SifuOrga
 
                 var txtEp = new WpfTextBox
                 {
-                    Text = pos.Einzelpreis.ToString("N2").Replace(".", ","),
+                    Text = pos.Einzelpreis.ToString("F2").Replace(".", ","),
                     FontSize = 12,
                     Padding = new Thickness(4, 3, 4, 3),
                     BorderBrush = new SolidColorBrush(Color.FromRgb(189, 189, 189)),
@@ -365,7 +365,7 @@ namespace SifuOrga
                 // each row's gross cell as the last TextBlock in its grid.
                 var txtGes = new TextBlock
                 {
-                    Text = pos.BruttoGesamt.ToString("N2").Replace(".", ",") + " €",
+                    Text = pos.BruttoGesamt.ToString("F2").Replace(".", ",") + " €",
                     FontSize = 12, HorizontalAlignment = WpfHorizontalAlign.Right, VerticalAlignment = WpfVerticalAlign.Center,
                     Foreground = new SolidColorBrush(Color.FromRgb(33, 33, 33))
                 };
@@ -402,9 +402,9 @@ namespace SifuOrga
             double netto = _positionen.Sum(p => p.Gesamtpreis);
             double mwst  = _positionen.Sum(p => p.MwstBetrag);
             double brutto= _positionen.Sum(p => p.BruttoGesamt);
-            TxtNetto.Text  = netto.ToString("N2").Replace(".", ",") + " €";
-            TxtMwst.Text   = mwst.ToString("N2").Replace(".", ",") + " €";
-            TxtBrutto.Text = brutto.ToString("N2").Replace(".", ",") + " €";
+            TxtNetto.Text  = netto.ToString("F2").Replace(".", ",") + " €";
+            TxtMwst.Text   = mwst.ToString("F2").Replace(".", ",") + " €";
+            TxtBrutto.Text = brutto.ToString("F2").Replace(".", ",") + " €";
 
             // Berechnete Brutto-Textblocks in den Zeilen aktualisieren
             var brutto_tbs = PnlPositionen.Children.OfType<WpfGrid>()
@@ -413,7 +413,7 @@ namespace SifuOrga
             // the two counts ever differ.
             for (int i = 0; i < brutto_tbs.Count && i < _positionen.Count; i++)
                 if (brutto_tbs[i] != null)
-                    brutto_tbs[i].Text = _positionen[i].BruttoGesamt.ToString("N2").Replace(".", ",") + " €";
+                    brutto_tbs[i].Text = _positionen[i].BruttoGesamt.ToString("F2").Replace(".", ",") + " €";
         }
 
         // ── Events ────────────────────────────────────────────────────────
@@ -430,8 +430,8 @@ namespace SifuOrga
 
             _rechnung.RechnungsNr = TxtRechnungsNr.Text.Trim();
             // A cleared picker saves today as the date but an empty due date.
-            _rechnung.Datum       = DpDatum.SelectedDate?.ToString("dd.MM.yyyy") ?? DateTime.Today.ToString("dd.MM.yyyy");
-            _rechnung.FaelligAm   = DpFaellig.SelectedDate?.ToString("dd.MM.yyyy") ?? "";
+            _rechnung.Datum       = DpDatum.SelectedDate?.ToString("yyyy-MM-dd") ?? DateTime.Today.ToString("yyyy-MM-dd");
+            _rechnung.FaelligAm   = DpFaellig.SelectedDate?.ToString("yyyy-MM-dd") ?? "";
             _rechnung.Zahlungsstatus = CmbZahlungsstatus.SelectedItem?.ToString() ?? "Entwurf";
 
             // Empfänger
@@ -487,8 +487,8 @@ namespace SifuOrga
             {
                 Id          = _rechnung.Id,
                 RechnungsNr = TxtRechnungsNr.Text,
-                Datum       = DpDatum.SelectedDate?.ToString("dd.MM.yyyy") ?? "",
-                FaelligAm   = DpFaellig.SelectedDate?.ToString("dd.MM.yyyy") ?? "",
+                Datum       = DpDatum.SelectedDate?.ToString("yyyy-MM-dd") ?? "",
+                FaelligAm   = DpFaellig.SelectedDate?.ToString("yyyy-MM-dd") ?? "",
                 Typ         = _rechnung.Typ,
                 EmpfaengerName    = TxtEmpfaengerName.Text,
                 EmpfaengerAdresse = TxtEmpfaengerAdresse.Text,

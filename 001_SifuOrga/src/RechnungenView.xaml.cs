@@ -193,14 +193,14 @@ namespace SifuOrga
         private void BtnNeu_Click(object sender, RoutedEventArgs e)
         {
             // The new record is not stored here; it gets the next number for the active type,
-            // dates as "dd.MM.yyyy" strings with the due date 14 days after today, and a starting
+            // dates as "yyyy-MM-dd" strings with the due date 14 days after today, and a starting
             // status of "Offen" for quotes or "Entwurf" for invoices.
             var r = new Rechnung
             {
                 Typ = _aktiverTyp,
                 RechnungsNr = DatenbankService.NaechsteRechnungsNr(_aktiverTyp),
-                Datum = DateTime.Today.ToString("dd.MM.yyyy"),
-                FaelligAm = DateTime.Today.AddDays(14).ToString("dd.MM.yyyy"),
+                Datum = DateTime.Today.ToString("yyyy-MM-dd"),
+                FaelligAm = DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"),
                 Zahlungsstatus = _aktiverTyp == "Angebot" ? "Offen" : "Entwurf"
             };
             var dlg = new RechnungBearbeitenWindow(r) { Owner = Window.GetWindow(this) };

@@ -76,16 +76,16 @@ public partial class TrainerAbrechnungView : UserControl
 
         var cmd = conn.CreateCommand();
         // Counts sessions per trainer id and name and picks a rate. A non-empty rate of a member
-        // with function Instruktor or Sifu wins, then a non-empty Trainer rate, else '0'. Rows
-        // with TrainerId 0 or less are left out, and one id stored under two different names
-        // yields two rows.
+        // with function Instruktor or Sifu (stored as -Id) wins, then a non-empty Trainer rate,
+        // else '0'. Rows with TrainerId 0 are left out, and one id stored under two different
+        // names yields two rows.
         cmd.CommandText = @"
                 SELECT te.TrainerId, te.TrainerName, COUNT(*) as Anzahl,
                        COALESCE(NULLIF(m.Stundensatz,''), NULLIF(t.Stundensatz,''), '0') as Satz
                 FROM TrainerEinsatz te
-                LEFT JOIN Mitglieder m ON m.Id = te.TrainerId AND m.Funktion IN ('Instruktor','Sifu')
+                LEFT JOIN Mitglieder m ON m.Id = -te.TrainerId AND m.Funktion IN ('Instruktor','Sifu')
                 LEFT JOIN Trainer t ON t.Id = te.TrainerId
-                WHERE te.Datum >= $von AND te.Datum <= $bis AND te.TrainerId > 0
+                WHERE te.Datum >= $von AND te.Datum <= $bis AND te.TrainerId <> 0
                 GROUP BY te.TrainerId, te.TrainerName
                 ORDER BY te.TrainerName";
         cmd.Parameters.AddWithValue("$von", von);

@@ -146,7 +146,7 @@ public partial class TrainerView : UserControl
                        COALESCE(m.Funktion,''), m.Notizen,
                        GROUP_CONCAT(k.Name, ', ') as Kurse
                 FROM Mitglieder m
-                LEFT JOIN TrainerEinsatz te ON te.TrainerId = m.Id AND te.Datum = date('now','localtime')
+                LEFT JOIN TrainerEinsatz te ON te.TrainerId = -m.Id AND te.Datum = date('now','localtime')
                 LEFT JOIN Kurse k ON k.Id = te.KursId
                 WHERE m.Status = 'aktiv'
                   AND m.Funktion IN ('Instruktor','Sifu')
@@ -345,7 +345,7 @@ public class ZuordnungsEintrag
     /// Formats with the current culture, then swaps points for commas. For example, 12.5 under a
     /// culture with a decimal point gives '12.50 EUR' and then '12,50 EUR'.
     /// </summary>
-    public string BetragAnzeige => $"{Betrag:N2} EUR".Replace(".", ",");
+    public string BetragAnzeige => $"{Betrag:F2} EUR".Replace(".", ",");
 }
 
 // Mitglied-Erweiterung für Grid-Anzeige

@@ -321,27 +321,22 @@ namespace SifuOrga
         }
 
         /// <summary>
-        /// Tries an INSERT first and runs an UPDATE for the same week and year when the INSERT
-        /// throws. Both paths write the trimmed note text.
+        /// Updates every row of the week and year and inserts one only when none exists. Both
+        /// paths write the trimmed note text.
         /// </summary>
         private void BtnNotizSpeichern_Click(object sender, RoutedEventArgs e)
         {
             using var con = new SqliteConnection("Data Source=" + DatenbankService.DbPfad);
             con.Open();
             var cmd = con.CreateCommand();
-            cmd.CommandText = @"INSERT INTO VtWochenvorgabe(Kw,Jahr,Notizen)VALUES($kw,$j,$n)";
+            cmd.CommandText = "UPDATE VtWochenvorgabe SET Notizen=$n WHERE Kw=$kw AND Jahr=$j";
             cmd.Parameters.AddWithValue("$kw", _aktuelleKW);
             cmd.Parameters.AddWithValue("$j", _aktuellesJahr);
             cmd.Parameters.AddWithValue("$n", TxtWocheNotiz.Text.Trim());
-            try { cmd.ExecuteNonQuery(); }
-            catch
+            if (cmd.ExecuteNonQuery() == 0)
             {
-                var up = con.CreateCommand();
-                up.CommandText = "UPDATE VtWochenvorgabe SET Notizen=$n WHERE Kw=$kw AND Jahr=$j";
-                up.Parameters.AddWithValue("$n", TxtWocheNotiz.Text.Trim());
-                up.Parameters.AddWithValue("$kw", _aktuelleKW);
-                up.Parameters.AddWithValue("$j", _aktuellesJahr);
-                up.ExecuteNonQuery();
+                cmd.CommandText = @"INSERT INTO VtWochenvorgabe(Kw,Jahr,Notizen)VALUES($kw,$j,$n)";
+                cmd.ExecuteNonQuery();
             }
             MessageBox.Show("Notiz gespeichert.", "OK", MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -394,13 +389,13 @@ namespace SifuOrga
             con.Open();
             var cmd = con.CreateCommand();
             // Exercises removed in the library have Aktiv=0 and are left out here.
-            cmd.CommandText = "SELECT Id,BlockId,Titel,Beschreibung FROM VtUebungen WHERE BlockId=$bid AND Aktiv=1 ORDER BY Sortierung,Titel";
+            cmd.CommandText = "SELECT Id,BlockId,Titel,Beschreibung,Sortierung FROM VtUebungen WHERE BlockId=$bid AND Aktiv=1 ORDER BY Sortierung,Titel";
             cmd.Parameters.AddWithValue("$bid", blockId);
             _alleUebungen = new List<VtUebung>();
             using var r = cmd.ExecuteReader();
             while (r.Read()) _alleUebungen.Add(new VtUebung
             {
-                Id = r.GetInt32(0), BlockId = r.GetInt32(1),
+                Id = r.GetInt32(0), BlockId = r.GetInt32(1), Sortierung = r.IsDBNull(4) ? 0 : r.GetInt32(4),
                 Titel = r.IsDBNull(2) ? "" : r.GetString(2),
                 Beschreibung = r.IsDBNull(3) ? "" : r.GetString(3)
             });
@@ -796,7 +791,7 @@ namespace SifuOrga
             var stack = new System.Windows.Controls.StackPanel();
             var header = new System.Windows.Controls.Border
             {
-                Background = (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(farbe + "22"),
+                Background = (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(farbe.Insert(1, "22")),
                 BorderBrush = (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(farbe),
                 BorderThickness = new System.Windows.Thickness(0,0,0,1),
                 Padding = new System.Windows.Thickness(12,8,12,8)
@@ -821,7 +816,7 @@ namespace SifuOrga
                 {
                     Padding = new System.Windows.Thickness(12,8,12,8),
                     Background = vorgewaehlt
-                        ? (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(farbe + "15")
+                        ? (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(farbe.Insert(1, "15"))
                         : System.Windows.Media.Brushes.White,
                     BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xF0,0xF0,0xF0)),
                     BorderThickness = new System.Windows.Thickness(0,0,0,1),
@@ -873,7 +868,7 @@ namespace SifuOrga
                     chkRef.IsChecked = vuRef.Gewaehlt;
                     chkRef.Checked += toggle; chkRef.Unchecked += toggle;
                     rowRef.Background = vuRef.Gewaehlt
-                        ? (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(farbe + "15")
+                        ? (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(farbe.Insert(1, "15"))
                         : System.Windows.Media.Brushes.White;
                     txtRef.FontWeight = vuRef.Gewaehlt ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
                     AktualisiereVorgabeAnzahl();

@@ -168,7 +168,7 @@ public partial class TransaktionZuordnenWindow : Window
             // 40,00.
             double betrag = _ausgewaehlt.TarifDouble > 0 ? _ausgewaehlt.TarifDouble : rest;
             TxtMitgliedInfo.Text = $"{_ausgewaehlt.Vorname} {_ausgewaehlt.Nachname} | Tarif: {betrag:N2} €".Replace(".", ",");
-            TxtBeitragBetrag.Text = betrag.ToString("N2").Replace(".", ",");
+            TxtBeitragBetrag.Text = betrag.ToString("F2").Replace(".", ",");
         }
     }
 

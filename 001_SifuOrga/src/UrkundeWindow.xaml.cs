@@ -61,9 +61,9 @@ namespace SifuOrga
                 string plz = r.IsDBNull(1) ? "" : r.GetString(1);
                 string ort = r.IsDBNull(2) ? "" : r.GetString(2);
                 _schulOrt = ort;
-                // With street S, postcode P and town O this yields "S – P O"; without a profile
-                // row with Id 1 both fields stay empty.
-                _schulAdresse = $"{str} – {plz} {ort}".Trim();
+                // With street S, postcode P and town O this yields "S – P O", trimmed of spaces and
+                // dashes; without a profile row with Id 1 both fields stay empty.
+                _schulAdresse = $"{str} – {plz} {ort}".Trim(' ', '–');
             }
         }
 

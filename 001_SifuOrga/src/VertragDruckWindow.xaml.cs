@@ -20,6 +20,9 @@ namespace SifuOrga
 
         private void DatenAnzeigen()
         {
+            var p = DatenbankService.SchulprofilLaden();
+            TxtSchulname.Text = p.Schulname;
+            TxtAdresse.Text = $"{p.Strasse} – {p.PLZ} {p.Ort}".Trim(' ', '–').Trim();
             TxtMitglied.Text = _vertrag.MitgliedName;
             // An empty tariff or term shows a dash so the printed row is not blank.
             TxtTarif.Text = string.IsNullOrEmpty(_vertrag.TarifBezeichnung)

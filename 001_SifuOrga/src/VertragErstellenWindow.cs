@@ -121,9 +121,8 @@ namespace SifuOrga
                 return;
             }
             mitglied.VBeginn     = DpBeginn.SelectedDate.Value.ToString("yyyy-MM-dd");
-            mitglied.VLaufzeit   = TxtLaufzeit.Text.Trim();
-            mitglied.VPreis      = preis.ToString(
-                System.Globalization.CultureInfo.InvariantCulture);
+            mitglied.VLaufzeit   = new string(TxtLaufzeit.Text.Where(char.IsDigit).ToArray());
+            mitglied.VPreis      = preis.ToString("F2").Replace(".", ",");
             mitglied.Status      = (CmbStatus.SelectedItem 
                   as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "aktiv";
             mitglied.Notizen     = TxtNotizen.Text.Trim();

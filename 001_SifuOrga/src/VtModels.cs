@@ -21,6 +21,7 @@ public class VtUebung
     public int BlockId { get; set; }
     public string Titel { get; set; } = "";
     public string Beschreibung { get; set; } = "";
+    public int Sortierung { get; set; }
 }
 
 public class VorgabeUebung

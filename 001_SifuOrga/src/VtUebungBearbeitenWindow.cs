@@ -23,6 +23,7 @@ namespace SifuOrga
                 TxtTitel.Text = "Übung bearbeiten";
                 TxtUebungTitel.Text = uebung.Titel;
                 TxtBeschreibung.Text = uebung.Beschreibung;
+                TxtSortierung.Text = uebung.Sortierung.ToString();
                 for (int i = 0; i < _bloecke.Count; i++)
                     if (_bloecke[i].Id == uebung.BlockId) { CmbBlock.SelectedIndex = i; break; }
             }

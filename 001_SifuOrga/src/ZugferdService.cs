@@ -82,10 +82,12 @@ namespace SifuOrga
             if (!string.IsNullOrEmpty(steuernummer))
                 desc.AddSellerTaxRegistration(steuernummer, TaxRegistrationSchemeID.FC);
 
-            // Käufer
-            desc.SetBuyer(rechnung.EmpfaengerName, "",
-                rechnung.EmpfaengerAdresse,
-                "",
+            // Käufer (Adresse als "Straße, PLZ Ort")
+            var adr = rechnung.EmpfaengerAdresse.Split(',', 2);
+            var plzOrt = (adr.Length > 1 ? adr[1] : "").Trim().Split(' ', 2);
+            desc.SetBuyer(rechnung.EmpfaengerName, plzOrt[0],
+                plzOrt.Length > 1 ? plzOrt[1] : "",
+                adr[0].Trim(),
                 CountryCodes.DE);
 
             // Zahlungsinfo
@@ -239,7 +241,7 @@ namespace SifuOrga
             doc.Add(new Paragraph(" "));
 
             // Zierlinie
-            doc.Add(new iTextSharp.text.pdf.draw.LineSeparator(1f, 100f, BaseColor.LIGHT_GRAY, Element.ALIGN_LEFT, -2));
+            doc.Add(new iTextSharp.text.pdf.draw.LineSeparator(1f, 100f, BaseColor.LightGray, Element.ALIGN_LEFT, -2));
             doc.Add(new Paragraph(" "));
 
             // === Empfänger ===
@@ -278,7 +280,7 @@ namespace SifuOrga
             // Kopfzeile
             var hdrColor = new BaseColor(25, 118, 210);
             // The header row is white bold text on the blue background, with no cell borders.
-            var hdrFont = FontFactory.GetFont("Helvetica-Bold", 9, BaseColor.WHITE);
+            var hdrFont = FontFactory.GetFont("Helvetica-Bold", 9, BaseColor.White);
             foreach (var h in new[] { "Pos", "Bezeichnung", "Menge", "Einzelpreis", "Gesamt" })
             {
                 var cell = new PdfPCell(new Phrase(h, hdrFont))
@@ -296,7 +298,7 @@ namespace SifuOrga
             // white.
             foreach (var pos in re.Positionen)
             {
-                var bg = alt ? new BaseColor(245, 245, 245) : BaseColor.WHITE;
+                var bg = alt ? new BaseColor(245, 245, 245) : BaseColor.White;
 
                 var c1 = new PdfPCell(new Phrase(pos.Pos.ToString(), fNormal)) { BackgroundColor = bg, Padding = 4, Border = Rectangle.NO_BORDER };
                 var c2 = new PdfPCell(new Phrase(pos.Bezeichnung, fNormal)) { BackgroundColor = bg, Padding = 4, Border = Rectangle.NO_BORDER };
@@ -366,7 +368,7 @@ namespace SifuOrga
             doc.Add(new Paragraph(" "));
 
             // === Footer ===
-            doc.Add(new iTextSharp.text.pdf.draw.LineSeparator(1f, 100f, BaseColor.LIGHT_GRAY, Element.ALIGN_LEFT, -2));
+            doc.Add(new iTextSharp.text.pdf.draw.LineSeparator(1f, 100f, BaseColor.LightGray, Element.ALIGN_LEFT, -2));
             // The footer repeats the school's contact data in one line. The tax number follows
             // only when it is present.
             doc.Add(new Paragraph($"{schulname} • {strasse} • {plz} {ort} • Tel: {telefon} • {email}", fKlein));
@@ -375,7 +377,7 @@ namespace SifuOrga
             doc.Add(new Paragraph("ZUGFeRD 2.3 EN16931 | Elektronische Rechnung gemäß EU-Richtlinie 2014/55/EU", fKlein));
 
             // ===== ZUGFeRD XML als Anhang einbetten =====
-            var embeddedFile = PdfFileSpecification.FileEmbedded(writer, null, "factur-x.xml", xmlBytes);
+            var embeddedFile = PdfFileSpecification.FileEmbedded(writer, "factur-x.xml", "factur-x.xml", xmlBytes);
             // The attachment has to be added while the document is still open, before Close writes
             // the final PDF structure.
             writer.AddFileAttachment("ZUGFeRD Invoice", embeddedFile);

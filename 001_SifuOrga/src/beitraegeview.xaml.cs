@@ -488,7 +488,7 @@ bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
             sb.AppendLine($"      <MsgId>{msgId}</MsgId>");
             sb.AppendLine($"      <CreDtTm>{execDate}</CreDtTm>");
             sb.AppendLine($"      <NbOfTxs>{anzahl}</NbOfTxs>");
-            sb.AppendLine($"      <CtrlSum>{gesamt:F2}</CtrlSum>");
+            sb.AppendLine($"      <CtrlSum>{gesamt.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)}</CtrlSum>");
             sb.AppendLine("      <InitgPty>");
             // Free text is run through SecurityElement.Escape so characters such as & and < do not
             // break the XML.
@@ -499,7 +499,7 @@ bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
             sb.AppendLine($"      <PmtInfId>PMT{msgId}</PmtInfId>");
             sb.AppendLine("      <PmtMtd>DD</PmtMtd>");
             sb.AppendLine($"      <NbOfTxs>{anzahl}</NbOfTxs>");
-            sb.AppendLine($"      <CtrlSum>{gesamt:F2}</CtrlSum>");
+            sb.AppendLine($"      <CtrlSum>{gesamt.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)}</CtrlSum>");
             sb.AppendLine("      <PmtTpInf>");
             sb.AppendLine("        <SvcLvl><Cd>SEPA</Cd></SvcLvl>");
             sb.AppendLine("        <LclInstrm><Cd>CORE</Cd></LclInstrm>");
@@ -540,7 +540,7 @@ bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
 
                 sb.AppendLine("      <DrctDbtTxInf>");
                 sb.AppendLine($"        <PmtId><EndToEndId>{endToEnd}</EndToEndId></PmtId>");
-                sb.AppendLine($"        <InstdAmt Ccy=\"EUR\">{pos.mandat.betrag:F2}</InstdAmt>");
+                sb.AppendLine($"        <InstdAmt Ccy=\"EUR\">{pos.mandat.betrag.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)}</InstdAmt>");
                 sb.AppendLine("        <DrctDbtTx>");
                 sb.AppendLine("          <MndtRltdInf>");
                 sb.AppendLine($"            <MndtId>{System.Security.SecurityElement.Escape(pos.mandatsRef)}</MndtId>");

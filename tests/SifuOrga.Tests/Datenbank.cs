@@ -17,7 +17,9 @@ public static class Datenbank
     {
         if (_bereit) return;
         var ordner = Path.GetDirectoryName(AppConfig.StandardDbPfad)!;
-        if (Directory.Exists(ordner)) Directory.Delete(ordner, true);
+        // The folder's content is emptied, not the folder, which may be a mount point.
+        foreach (var eintrag in Directory.CreateDirectory(ordner).EnumerateFileSystemInfos())
+            if (eintrag is DirectoryInfo d) d.Delete(true); else eintrag.Delete();
         Initialisieren();
         _bereit = true;
     }
