@@ -37,6 +37,9 @@ public class AppConfig
     public string ServerIp { get; set; } = "";
     public int ApiPort { get; set; } = 5100;
     public string Version { get; set; } = "1.0.0";
+    // Basisadressen der Webdienste von Lernplattform und Marketing-Seite
+    public string LernplattformUrl { get; set; } = "https://lernplattform.example";
+    public string MarketingUrl { get; set; } = "https://sync.example";
 
     public List<string> Favoriten { get; set; } = new();
     public void FavoritenSpeichern(IEnumerable<string> favoriten) { Favoriten = favoriten.ToList(); Speichern(); }

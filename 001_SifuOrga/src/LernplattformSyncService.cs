@@ -24,16 +24,16 @@ namespace SifuOrga
         /// <summary>
         /// Sent as the X-Api-Key header on every request in this class, pushes and fetches alike.
         /// </summary>
-        private const string PushUrl = "https://lernplattform.example/Mitglieder/api.php?action=push_member";
+        private static string PushUrl => AppConfig.Instanz.LernplattformUrl + "/Mitglieder/api.php?action=push_member";
         private const string PushApiKey = "YOUR_API_KEY";
 
         /// <summary>
         /// Fetch endpoint for one day's cancellations; TrainingsabsagenFuerDatumAbrufenAsync
         /// appends the date as a datum query parameter.
         /// </summary>
-        private const string KrankmeldungenAbrufUrl = "https://lernplattform.example/Mitglieder/api.php?action=krankmeldungen_abrufen";
-        private const string AppStatusAbrufUrl = "https://lernplattform.example/Mitglieder/api.php?action=mitglieder_app_status_abrufen";
-        private const string PushAbgleichUrl = "https://lernplattform.example/Mitglieder/api.php?action=push_beitragsabgleich";
+        private static string KrankmeldungenAbrufUrl => AppConfig.Instanz.LernplattformUrl + "/Mitglieder/api.php?action=krankmeldungen_abrufen";
+        private static string AppStatusAbrufUrl => AppConfig.Instanz.LernplattformUrl + "/Mitglieder/api.php?action=mitglieder_app_status_abrufen";
+        private static string PushAbgleichUrl => AppConfig.Instanz.LernplattformUrl + "/Mitglieder/api.php?action=push_beitragsabgleich";
 
         /// <summary>
         /// Fetches all members' app status and never throws: a non-success status, a timeout or a

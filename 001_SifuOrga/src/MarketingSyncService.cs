@@ -9,7 +9,7 @@ namespace SifuOrga;
 
 public static class MarketingSyncService
 {
-    const string SyncUrl = "https://sync.example/Mitglieder/api.php?action=sync_konversion";
+    static string SyncUrl => AppConfig.Instanz.MarketingUrl + "/Mitglieder/api.php?action=sync_konversion";
     const string SyncKey = "SYNC_KEY_PLACEHOLDER";
 
     public static void KonversionMelden(Interessent i, int mitgliedId)

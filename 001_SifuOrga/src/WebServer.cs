@@ -24,7 +24,9 @@ namespace SifuOrga
                 _cts = new CancellationTokenSource();
 
                 var builder = WebApplication.CreateBuilder(
-                    new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
+                    new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory,
+                        // findet SifuOrga.staticwebassets.runtime.json auch unter anderem Host (Tests, examples)
+                        ApplicationName = typeof(WebServer).Assembly.GetName().Name });
 
                 builder.WebHost.UseUrls($"http://0.0.0.0:{port}");
 
