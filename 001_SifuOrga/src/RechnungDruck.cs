@@ -78,7 +78,7 @@ public static class RechnungDruck
     private static string Enc(string? text) => WebUtility.HtmlEncode(text ?? "");
     private static string Eur(double v) => v.ToString("N2", De) + " €";
 
-    /// <summary>Stored dates are yyyy-MM-dd; the edit window already passes dd.MM.yyyy.</summary>
+    /// <summary>Stored dates are yyyy-MM-dd; other text is shown as it is.</summary>
     private static string Dat(string s) =>
         DateTime.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("dd.MM.yyyy") : s;
 }

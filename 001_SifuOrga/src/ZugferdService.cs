@@ -65,7 +65,7 @@ namespace SifuOrga
             // ===== ZUGFeRD XML generieren =====
             var desc = InvoiceDescriptor.CreateInvoice(
                 rechnung.RechnungsNr,
-                DateTime.TryParseExact(rechnung.Datum, "dd.MM.yyyy",
+                DateTime.TryParseExact(rechnung.Datum, "yyyy-MM-dd",
                     System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.None, out var dt) ? dt : DateTime.Today,
                 CurrencyCodes.EUR,
@@ -101,14 +101,14 @@ namespace SifuOrga
             }
 
             // Fälligkeitsdatum
-            if (DateTime.TryParseExact(rechnung.FaelligAm, "dd.MM.yyyy",
+            if (DateTime.TryParseExact(rechnung.FaelligAm, "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var fdt))
             {
-                // The due date must match dd.MM.yyyy exactly. A value without leading zeros fails
-                // to parse, and then no payment terms are written at all. An unparseable invoice
-                // date, by contrast, falls back to today.
-                desc.AddTradePaymentTerms("Zahlbar bis " + rechnung.FaelligAm, fdt);
+                // The due date must match the stored yyyy-MM-dd exactly; otherwise no payment
+                // terms are written at all. An unparseable invoice date, by contrast, falls back
+                // to today.
+                desc.AddTradePaymentTerms("Zahlbar bis " + fdt.ToString("dd.MM.yyyy"), fdt);
             }
 
             // Positionen
