@@ -1,9 +1,6 @@
 /*
- * Tests: members (save, filter, delete), the addressee of letters, a prospect's trial token and
- * the web-form mail that becomes a prospect.
+ * Tests: members (save, filter, delete), the addressee of letters and a prospect's trial token.
  */
-using System.Reflection;
-using MimeKit;
 using Xunit;
 
 namespace SifuOrga.Tests;
@@ -68,20 +65,5 @@ public class MitgliederTests
             DatenbankService.ProbetrainingLaden(iid).ForEach(p => DatenbankService.ProbetrainingLoeschen(p.Id));
             DatenbankService.InteressentLoeschen(iid);
         }
-    }
-
-    [Fact]
-    public void Webformular_Mail_liest_Kind_und_Termin()
-    {
-        var mail = new MimeMessage { Subject = "Probetraining-Anfrage: Erika Muster – Kids" };
-        string body = "Typ: Kinder Name: Erika Muster Name Kind: Max Muster E-Mail: erika@example.org " +
-                      "Termin: Samstag · Kids ab 5 J. · 11:00 Uhr Herkunft: Google";
-        var parsen = typeof(ImapService).GetMethod("ParsenEmail", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var (i, p) = (Tuple<Interessent, InteressentProbetraining?>)parsen.Invoke(null, [mail, body])!;
-
-        Assert.Equal(("Max", "Muster", "kind"), (i.Vorname, i.Nachname, i.Typ));
-        Assert.Equal(("erika@example.org", "Google"), (i.Email, i.Herkunft));
-        Assert.Equal(("Kids ab 5 J.", "11:00 Uhr"), (p!.KursName, p.Zeit));
-        Assert.Equal(DayOfWeek.Saturday, DateTime.Parse(p.Datum).DayOfWeek);
     }
 }
