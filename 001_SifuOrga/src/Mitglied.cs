@@ -44,7 +44,7 @@ namespace SifuOrga
         /// </summary>
         public string KuendigungsDatum { get; set; } = "";
         public string FotoEinwilligung { get; set; } = ""; // "erteilt" oder "verweigert"
-        public string FotoPfad { get; set; } = "";       // relativer Pfad zum Foto, z.B. "photos/123.jpg"
+        public string FotoPfad { get; set; } = "";       // Dateiname des Fotos im Foto-Ordner, z.B. "123_Muster_Max.jpg"
         public string Barcode { get; set; } = "";        // fortlaufende interne Nummer (6-stellig)
         public string Zahlungsweise { get; set; } = "monatlich"; // "monatlich" oder "einmalig"
 
@@ -70,7 +70,7 @@ namespace SifuOrga
         public double ReserveZahl2 { get; set; } = 0;
         public int ReserveInt1 { get; set; } = 0;
         public int ReserveInt2 { get; set; } = 0;
-        public string Funktion { get; set; } = ""; // "" | "Trainer" | "Fachassistent" – Lizenztyp fuer Seats
+        public string Funktion { get; set; } = ""; // "" | "Instruktor" | "Sifu" – Lizenztyp fuer Seats
         public string TrainerBarcode { get; set; } = ""; // Erfassungs-Barcode des Trainers (QR SIFU:MITGLIED:<n>) – nur im Trainerplan-Server genutzt
         public string Stundensatz { get; set; } = ""; // Verguetung fuer Trainer/Fachassistent je unterrichteter Trainingsstunde (Freitext wie "30 EUR")
     }

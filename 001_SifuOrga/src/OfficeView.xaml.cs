@@ -836,7 +836,7 @@ namespace SifuOrga
             }
 
             var anrede = (CmbAnrede.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
-            var empAnsprache = $"{anrede} {TxtEmpVorname.Text} {TxtEmpNachname.Text}".Trim();
+            var empAnsprache = $"{(anrede is "Herr" or "Frau" ? anrede : "")} {TxtEmpVorname.Text} {TxtEmpNachname.Text}".Trim();
 
             // PDF erstellen
             var pdfPfad = Path.Combine(Path.GetTempPath(), $"brief_{DateTime.Now.Ticks}.pdf");

@@ -79,6 +79,6 @@ public static class RechnungDruck
     private static string Eur(double v) => v.ToString("N2", De) + " €";
 
     /// <summary>Stored dates are yyyy-MM-dd; other text is shown as it is.</summary>
-    private static string Dat(string s) =>
+    internal static string Dat(string s) =>
         DateTime.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("dd.MM.yyyy") : s;
 }

@@ -118,7 +118,7 @@ public partial class TrainerAbrechnungView : UserControl
         TxtGesamtEinsaetze.Text = _zeilen.Sum(z => z.AnzahlEinsaetze).ToString();
         // Formats the sum with two decimals and swaps dots for commas to show a German-style
         // amount.
-        TxtGesamtbetrag.Text    = (_zeilen.Sum(z => z.Gesamtbetrag).ToString("N2") + " €").Replace(".", ",");
+        TxtGesamtbetrag.Text    = (_zeilen.Sum(z => z.Gesamtbetrag).ToString("F2") + " €").Replace(".", ",");
 
         PnlDetail.Visibility = Visibility.Collapsed;
     }

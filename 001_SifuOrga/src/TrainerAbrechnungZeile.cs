@@ -8,6 +8,6 @@ public class TrainerAbrechnungZeile
     public decimal Stundensatz     { get; set; }
     public decimal Gesamtbetrag    => AnzahlEinsaetze * Stundensatz;
 
-    public string StundensatzAnzeige  => $"{Stundensatz:N2} €".Replace(".", ",");
-    public string GesamtbetragAnzeige => $"{Gesamtbetrag:N2} €".Replace(".", ",");
+    public string StundensatzAnzeige  => $"{Stundensatz:F2} €".Replace(".", ",");
+    public string GesamtbetragAnzeige => $"{Gesamtbetrag:F2} €".Replace(".", ",");
 }

@@ -359,7 +359,7 @@ public class MitgliedMitTarif : Mitglied
     public string TarifAnzeige => string.IsNullOrEmpty(VPreis) ? "—"
         : double.TryParse(VPreis.Replace(",","."), System.Globalization.NumberStyles.Any,
             System.Globalization.CultureInfo.InvariantCulture, out double d)
-          ? $"{d:N2} €".Replace(".", ",") : VPreis;
+          ? $"{d:F2} €".Replace(".", ",") : VPreis;
     /// <summary>
     /// Numeric form of the same value, 0 when VPreis is empty or does not parse.
     /// </summary>

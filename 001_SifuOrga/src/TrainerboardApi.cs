@@ -36,7 +36,7 @@ namespace SifuOrga
                     con.Open();
                     var cmd = con.CreateCommand();
                     cmd.CommandText = "SELECT COUNT(*) FROM Benutzer WHERE Username=$u AND PasswordHash=$h AND Aktiv=1";
-                    cmd.Parameters.AddWithValue("$u", u);
+                    cmd.Parameters.AddWithValue("$u", u.ToLower());
                     cmd.Parameters.AddWithValue("$h", hash);
                     gueltig = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
                 }
@@ -216,7 +216,7 @@ namespace SifuOrga
                 con.Open();
                 var cmd = con.CreateCommand();
                 cmd.CommandText = "SELECT COUNT(*) FROM Benutzer WHERE Username=$u AND PasswordHash=$h AND Aktiv=1";
-                cmd.Parameters.AddWithValue("$u", benutzername);
+                cmd.Parameters.AddWithValue("$u", benutzername.ToLower());
                 cmd.Parameters.AddWithValue("$h", hash);
                 gueltig = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
             }

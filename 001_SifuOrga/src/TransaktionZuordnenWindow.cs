@@ -149,7 +149,7 @@ public partial class TransaktionZuordnenWindow : Window
             // Uses the same 0.01 tolerance as the fit test; Replace turns the dot in the formatted
             // amount into a decimal comma.
             HinweisZeigen(rest > 0.01
-                ? $"Vorschlag: {namen} | Noch {rest:N2} EUR offen".Replace(".", ",")
+                ? $"Vorschlag: {namen} | Noch {rest:F2} EUR offen".Replace(".", ",")
                 : $"Vorschlag: {namen} | Betrag vollständig verteilt ✓");
         }
     }
@@ -167,7 +167,7 @@ public partial class TransaktionZuordnenWindow : Window
             // for a 100.00 transfer with 60.00 already assigned, a member without a tariff gets
             // 40,00.
             double betrag = _ausgewaehlt.TarifDouble > 0 ? _ausgewaehlt.TarifDouble : rest;
-            TxtMitgliedInfo.Text = $"{_ausgewaehlt.Vorname} {_ausgewaehlt.Nachname} | Tarif: {betrag:N2} €".Replace(".", ",");
+            TxtMitgliedInfo.Text = $"{_ausgewaehlt.Vorname} {_ausgewaehlt.Nachname} | Tarif: {betrag:F2} €".Replace(".", ",");
             TxtBeitragBetrag.Text = betrag.ToString("F2").Replace(".", ",");
         }
     }
@@ -385,7 +385,7 @@ public partial class TransaktionZuordnenWindow : Window
         double zugeordnet = _zuordnungen.Sum(z => z.Betrag);
         // Rounded to cents, so sums such as 0.1 + 0.2 do not show a stray fraction.
         double rest = Math.Round(_tx.Betrag - zugeordnet, 2);
-        TxtRest.Text = $"{rest:N2} EUR".Replace(".", ",");
+        TxtRest.Text = $"{rest:F2} EUR".Replace(".", ",");
         // Green only within one cent of zero; both open amounts and overpayment (negative rest)
         // show orange.
         TxtRest.Foreground = Math.Abs(rest) < 0.01
@@ -412,7 +412,7 @@ public partial class TransaktionZuordnenWindow : Window
         if (Math.Abs(rest) > 0.01)
         {
             var r = MessageBox.Show(
-                $"Noch {rest:N2} EUR nicht verteilt.\nTrotzdem speichern?".Replace(".", ","),
+                $"Noch {rest:F2} EUR nicht verteilt.\nTrotzdem speichern?".Replace(".", ","),
                 "Offen", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (r != MessageBoxResult.Yes) return;
         }

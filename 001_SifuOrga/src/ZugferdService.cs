@@ -262,12 +262,12 @@ namespace SifuOrga
             datumBox.DefaultCell.Border = Rectangle.NO_BORDER;
 
             datumBox.AddCell(new PdfPCell(new Phrase("Rechnungsdatum:", fKlein)) { Border = Rectangle.NO_BORDER });
-            // The raw stored string is printed. If it failed to parse, the XML carries today's
-            // date while the PDF still shows this text.
-            datumBox.AddCell(new PdfPCell(new Phrase(re.Datum, fBold)) { Border = Rectangle.NO_BORDER });
+            // The stored date is printed as dd.MM.yyyy. If it failed to parse, the XML carries
+            // today's date while the PDF still shows this text.
+            datumBox.AddCell(new PdfPCell(new Phrase(RechnungDruck.Dat(re.Datum), fBold)) { Border = Rectangle.NO_BORDER });
 
             datumBox.AddCell(new PdfPCell(new Phrase("Zahlungsziel:", fKlein)) { Border = Rectangle.NO_BORDER });
-            datumBox.AddCell(new PdfPCell(new Phrase(re.FaelligAm, fBold)) { Border = Rectangle.NO_BORDER });
+            datumBox.AddCell(new PdfPCell(new Phrase(RechnungDruck.Dat(re.FaelligAm), fBold)) { Border = Rectangle.NO_BORDER });
 
             doc.Add(datumBox);
             doc.Add(new Paragraph(" "));
@@ -354,7 +354,7 @@ namespace SifuOrga
                 payDesc.Padding = 8;
                 // Replace runs only on the amount string, before the due date is appended, so the
                 // dots in the dd.MM.yyyy date stay intact. Example: 119 becomes "119,00 €".
-                payDesc.AddElement(new Paragraph($"Bitte überweisen Sie {re.Brutto:F2} €".Replace(".", ",") + $" bis zum {re.FaelligAm}.", fBold));
+                payDesc.AddElement(new Paragraph($"Bitte überweisen Sie {re.Brutto:F2} €".Replace(".", ",") + $" bis zum {RechnungDruck.Dat(re.FaelligAm)}.", fBold));
                 payDesc.AddElement(new Paragraph("Bank: " + bank, fNormal));
                 payDesc.AddElement(new Paragraph("IBAN: " + iban, fNormal));
                 payDesc.AddElement(new Paragraph("BIC: " + bic, fNormal));

@@ -25,6 +25,8 @@ public class StartTests
         Assert.True(dienst.Anmelden("admin", "admin123", out var token));
         Assert.False(string.IsNullOrEmpty(token));
         Assert.False(dienst.Anmelden("admin", "falsch", out _));
+        // User names are stored in lower case, so the typed case does not matter.
+        Assert.True(dienst.Anmelden("Admin", "admin123", out _));
     }
 
     [Fact]
