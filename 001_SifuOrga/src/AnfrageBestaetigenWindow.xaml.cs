@@ -184,6 +184,7 @@ $"Liebe Grüße\r\n{schulname}";
             {
                 // Termin bestätigt → Probetraining aktiv
                 DatenbankService.InteressentStatusSetzen(_interessent.Id, "probetraining", 0);
+                _interessent.Status = "probetraining";
                 // Without a stored record, only the prospective member's status changes.
                 if (_probetraining != null)
                 {
@@ -255,6 +256,7 @@ $"Liebe Grüße\r\n{schulname}";
             {
                 // Abgelehnt
                 DatenbankService.InteressentStatusSetzen(_interessent.Id, "kein_interesse", 0);
+                _interessent.Status = "kein_interesse";
                 if (!string.IsNullOrEmpty(TxtNotiz.Text))
                 {
                     _interessent.Notizen += $"\n{DateTime.Now:dd.MM.yyyy}: Abgelehnt. {TxtNotiz.Text}";

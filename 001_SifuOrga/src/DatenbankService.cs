@@ -6,7 +6,7 @@
  * existing column or an absent table has no effect, and the method can run again on every start.
  * The one structural migration rebuilds TrainerEinsatz inside a transaction when its unique index
  * still lacks TrainerId. Server mode then starts discovery on the API port, and
- * SchemaVervollstaendigen runs last.
+ * SchemaVervollstaendigen runs, followed by the Schulprofil columns on the table it creates.
  */
 using System;
 using System.Data;
@@ -327,15 +327,6 @@ namespace SifuOrga
             // 'monatlich' and 5.
             try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Tarife ADD COLUMN Zahlungsweise TEXT DEFAULT 'monatlich'"; c.ExecuteNonQuery(); } catch { }
             try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Tarife ADD COLUMN Faelligkeitstag INTEGER DEFAULT 5"; c.ExecuteNonQuery(); } catch { }
-            // Schulprofil erweitert
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ErinnerungNachTagen INTEGER DEFAULT 5"; c.ExecuteNonQuery(); } catch { }
-            // If no Schulprofil table exists when this runs, each ALTER on it throws and is
-            // skipped. The columns are then added on a later start once the table exists.
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Verzugskosten REAL DEFAULT 5"; c.ExecuteNonQuery(); } catch { }
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ErinnerungVorlage TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Mahnung1Vorlage TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Mahnung2Vorlage TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
-
             // ── Reserve-Felder (zukünftige Erweiterungen ohne DB-Migration) ──
             // Mitglieder: 3x Text, 2x Zahl, 2x Ganzzahl
             try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Mitglieder ADD COLUMN Reserve1 TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
@@ -383,25 +374,6 @@ namespace SifuOrga
             try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Tarife ADD COLUMN Reserve1 TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
             // Tarife gets only a text reserve and a real reserve.
             try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Tarife ADD COLUMN ReserveZahl1 REAL DEFAULT 0"; c.ExecuteNonQuery(); } catch { }
-            // Schulprofil Reserve (falls Tabelle existiert)
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Reserve1 TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
-
-            // Schulprofil: IMAP-Konfiguration
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapHost TEXT DEFAULT 'imap.ionos.de'"; c.ExecuteNonQuery(); } catch { }
-            // 993 is the standard port for IMAP over TLS. Existing profiles get it together with
-            // empty credentials and ImapAktiv set to 0.
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapPort INTEGER DEFAULT 993"; c.ExecuteNonQuery(); } catch { }
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapUser TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapPasswort TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapAktiv INTEGER DEFAULT 0"; c.ExecuteNonQuery(); } catch { }
-            // Schulprofil: zusätzliche Reserve-Felder
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Reserve2 TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ReserveZahl1 REAL DEFAULT 0"; c.ExecuteNonQuery(); } catch { }
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ReserveInt1 INTEGER DEFAULT 0"; c.ExecuteNonQuery(); } catch { }
-            // LetzterBeitragsAbgleich starts as empty text for existing profiles, like the other
-            // date-like columns stored as TEXT.
-            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN LetzterBeitragsAbgleich TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
-
             // Migration: Lizenz-Tabelle (1 Zeile, id=1)
             try { var c = con.CreateCommand(); c.CommandText = @"CREATE TABLE IF NOT EXISTS Lizenz (
                     Id INTEGER PRIMARY KEY CHECK (Id = 1),
@@ -426,10 +398,38 @@ namespace SifuOrga
             if (AppConfig.Instanz.IstServer)
                 ServerDiscovery.ServerStarten(AppConfig.Instanz.ApiPort);
 
-            // Runs after every migration and after the discovery start. It takes no connection
+            // Runs after the discovery start and every migration but the Schulprofil ones below,
+            // which need the table it creates. It takes no connection
             // argument; con, declared with using var, is still open here and is disposed only when
             // Initialisieren returns.
             SchemaVervollstaendigen();
+
+            // Schulprofil erweitert
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ErinnerungNachTagen INTEGER DEFAULT 5"; c.ExecuteNonQuery(); } catch { }
+            // SchulprofilView.TabelleAnlegen in SchemaVervollstaendigen creates the table, so these
+            // ALTERs run after it and a fresh database has every column on its first start.
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Verzugskosten REAL DEFAULT 5"; c.ExecuteNonQuery(); } catch { }
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ErinnerungVorlage TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Mahnung1Vorlage TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Mahnung2Vorlage TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
+            // Schulprofil Reserve (falls Tabelle existiert)
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Reserve1 TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
+
+            // Schulprofil: IMAP-Konfiguration
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapHost TEXT DEFAULT 'imap.ionos.de'"; c.ExecuteNonQuery(); } catch { }
+            // 993 is the standard port for IMAP over TLS. Existing profiles get it together with
+            // empty credentials and ImapAktiv set to 0.
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapPort INTEGER DEFAULT 993"; c.ExecuteNonQuery(); } catch { }
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapUser TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapPasswort TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ImapAktiv INTEGER DEFAULT 0"; c.ExecuteNonQuery(); } catch { }
+            // Schulprofil: zusätzliche Reserve-Felder
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN Reserve2 TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ReserveZahl1 REAL DEFAULT 0"; c.ExecuteNonQuery(); } catch { }
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN ReserveInt1 INTEGER DEFAULT 0"; c.ExecuteNonQuery(); } catch { }
+            // LetzterBeitragsAbgleich starts as empty text for existing profiles, like the other
+            // date-like columns stored as TEXT.
+            try { var c = con.CreateCommand(); c.CommandText = "ALTER TABLE Schulprofil ADD COLUMN LetzterBeitragsAbgleich TEXT DEFAULT ''"; c.ExecuteNonQuery(); } catch { }
         }
     }
 }

@@ -525,11 +525,11 @@ namespace SifuOrga
                 // V2 speichert Datum+Zeit in ts, Trennung in Ziel
                 string kursname = r.IsDBNull(1) ? "" : r.GetString(1);
                 string ts = r.IsDBNull(2) ? "" : r.GetString(2);
-                // The date is the first ten characters and the time the five after index 10, so
-                // "YYYY-MM-DD HH:MM:SS" gives "YYYY-MM-DD" and "HH:MM". A value of 10 to 15
-                // characters gets a date and an empty time, and a shorter value is used whole as
-                // the date.
-                string datum = ts.Length >= 10 ? ts.Substring(0, 10) : ts;
+                // The date is the first ten characters, stored as DD.MM.YYYY like every other
+                // attendance date, and the time the five after index 10, so "YYYY-MM-DD HH:MM:SS"
+                // gives "DD.MM.YYYY" and "HH:MM". A value of 10 to 15 characters gets a date and an
+                // empty time, and a shorter value is used whole as the date.
+                string datum = ts.Length >= 10 ? $"{ts.Substring(8, 2)}.{ts.Substring(5, 2)}.{ts.Substring(0, 4)}" : ts;
                 string uhrzeit = ts.Length >= 16 ? ts.Substring(11, 5) : "";
 
                 // Kurs-Id finden

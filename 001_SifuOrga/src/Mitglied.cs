@@ -29,8 +29,8 @@ namespace SifuOrga
         public string Status { get; set; } = "aktiv"; // "aktiv" oder "gekuendigt"
         public string Grad { get; set; } = "";        // z.B. "Schwarzgurt 3. Dan"
         public string VBeginn { get; set; } = "";      // Vertragsbeginn (yyyy-MM-dd)
-        public string VLaufzeit { get; set; } = "";    // z.B. "12 Monate"
-        public string VPreis { get; set; } = "";       // z.B. "30 EUR im Monat"
+        public string VLaufzeit { get; set; } = "";    // Monate als Zahl, z.B. "12"
+        public string VPreis { get; set; } = "";       // Monatsbeitrag, z.B. "49,90"
         public string Tshirt { get; set; } = "";       // Bestelltes T-Shirt (Kaeuflich/Kind/Erwachsen)
         public string ErzVorname { get; set; } = "";   // Erziehungsberechtigter (nur bei Kindern)
         public string ErzNachname { get; set; } = "";

@@ -715,6 +715,13 @@ namespace SifuOrga
             cmd.Parameters.AddWithValue("$st", status);
 
             cmd.ExecuteNonQuery();
+            // A new row becomes the current letter, so further saves, mails and prints update it.
+            if (_aktuellerBrief == null)
+            {
+                var idCmd = con.CreateCommand();
+                idCmd.CommandText = "SELECT last_insert_rowid()";
+                _aktuellerBrief = new Brief { Id = Convert.ToInt32(idCmd.ExecuteScalar()), Betreff = TxtBriefBetreff.Text.Trim() };
+            }
             // Reloading makes the saved state, including a newly inserted row, appear in the list.
             BriefeLaden();
             return true;

@@ -19,6 +19,9 @@ public partial class QuittungDruckWindow : Window
 
     private void DatenAnzeigen()
     {
+        var p = DatenbankService.SchulprofilLaden();
+        TxtSchulname.Text = p.Schulname;
+        TxtAdresse.Text = $"{p.Strasse} – {p.PLZ} {p.Ort}".Trim(' ', '–').Trim();
         TxtNummer.Text   = _quittung.Nummer;
         TxtDatum.Text    = _quittung.Datum;
         TxtMitglied.Text = string.IsNullOrEmpty(_quittung.MitgliedName) ? "—" : _quittung.MitgliedName;

@@ -13,7 +13,7 @@ namespace SifuOrga
         /// Has no initializer, so it is 0 until set.
         /// </summary>
         public double Preis { get; set; }                // Beitrag in Euro
-        public string Laufzeit { get; set; } = "";             // z.B. "12 Monate", "lebenslänglich"
+        public string Laufzeit { get; set; } = "";             // Monate als Zahl, z.B. "12"
         public bool Aktiv { get; set; } = true;
         public string Zahlungsweise { get; set; } = "monatlich";
         /// <summary>

@@ -41,7 +41,7 @@ public partial class TarifBearbeitenWindow : Window
             Id          = _tarif?.Id ?? 0,
             Bezeichnung = TxtBezeichnung.Text.Trim(),
             Typ         = (CmbTyp.SelectedItem as ComboBoxItem)?.Content.ToString() ?? "erwachsen",
-            Laufzeit    = TxtLaufzeit.Text.Trim(),
+            Laufzeit    = new string(TxtLaufzeit.Text.Where(char.IsDigit).ToArray()),
             Preis       = preis,
             Aktiv       = ChkAktiv.IsChecked == true
         };
