@@ -100,7 +100,7 @@ namespace SifuOrga;
 
                 return new Adressat
                 {
-                    Anrede    = "Sehr geehrte Damen und Herren",  // Default für Erwachsene ohne Anrede-Feld
+                    Anrede    = "Sehr geehrte/r",  // Default für Erwachsene ohne Anrede-Feld
                     Vorname   = m.ErzVorname,
                     Nachname  = m.ErzNachname,
                     Strasse   = strasse,
