@@ -96,6 +96,8 @@ namespace SifuOrga
                 // Falls back to today when no date is picked, so the fetch always has a date.
                 var datum = DpDatum.SelectedDate?.Date ?? DateTime.Today;
                 var liste = await LernplattformSyncService.TrainingsabsagenFuerDatumAbrufenAsync(datum);
+                // Ergebnis verwerfen, wenn inzwischen ein anderes Datum gewählt wurde.
+                if (datum != (DpDatum.SelectedDate?.Date ?? DateTime.Today)) return;
                 _abgesagtAmGewaehltenTag = liste;
                 AbsageStatusAnwenden();
             }
