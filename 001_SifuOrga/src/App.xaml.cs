@@ -71,7 +71,17 @@ public partial class App : System.Windows.Application
         splash.StatusSetzen("Datenbank wird initialisiert...");
         // Reached only when the update check returned false; a true result ends OnStartup before
         // the database, services, tray icon or login are set up.
-        DatenbankService.Initialisieren();
+        try { DatenbankService.Initialisieren(); }
+        catch (System.Exception ex)
+        {
+            FehlerProtokollieren(ex, "Datenbank");
+            splash.Close();
+            System.Windows.MessageBox.Show(
+                $"Die Datenbank konnte nicht initialisiert werden.\n\nFehler: {ex.Message}\n\nDetails wurden gespeichert in:\n{CrashLogPfad}",
+                "Sifu-Orga – Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown();
+            return;
+        }
         // A licence failure is only logged, so startup continues without it.
         try { LizenzService.Initialisieren(); }
         catch (System.Exception ex) { FehlerProtokollieren(ex, "Lizenz"); }
@@ -81,7 +91,13 @@ public partial class App : System.Windows.Application
         // 4. REST-API + Hintergrunddienste + Tray-Icon starten
         if (AppConfig.Instanz.IstServer)
         {
-            WebServer.StartenAsync(5100);            // Web-Anwendung (Blazor) + REST-API auf Port 5100
+            WebServer.StartenAsync(5100).ContinueWith(t =>   // Web-Anwendung (Blazor) + REST-API auf Port 5100
+            {
+                FehlerProtokollieren(t.Exception, "WebServer");
+                FehlerAnzeigen(t.Exception!);
+            }, System.Threading.CancellationToken.None,
+               System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted,
+               System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
             ServerDiscovery.ServerStarten(5100);      // LAN-Auto-Erkennung
 
             // Server-only Hintergrunddienste
