@@ -118,9 +118,10 @@ public class ArtikelBearbeitenWindow : Window
         { MessageBox.Show("Bezeichnung ist ein Pflichtfeld.", "Pflichtfeld", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
 
         // Commas become dots and the text is parsed invariantly, so "49,50" gives 49.5; text that
-        // does not parse leaves preis at 0, and 0 is then saved.
-        double.TryParse(_txtPreis.Text.Replace(",", "."),
-            System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var preis);
+        // does not parse shows a warning and returns before the article is touched.
+        if (!double.TryParse(_txtPreis.Text.Replace(",", "."),
+            System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var preis))
+        { MessageBox.Show("Preis ist ungültig.", "Eingabe", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         // 19 applies when nothing is selected; the entries are whole numbers, e.g. "7" gives 7.
         double mwst = 19;
         if (_cmbMwst.SelectedItem != null) double.TryParse(_cmbMwst.SelectedItem.ToString(), out mwst);
