@@ -518,8 +518,8 @@ namespace SifuOrga
             void Sicher(System.Action a, string name)
             {
                 try { a(); }
-                catch (System.Exception)
-                { }
+                catch (System.Exception ex)
+                { System.Diagnostics.Trace.TraceError($"Tabelle '{name}' konnte nicht angelegt werden: {ex}"); }
             }
             // The creators run in this order. GraduierungTabellen is not called here and needs its
             // own call.
