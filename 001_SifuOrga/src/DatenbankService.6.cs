@@ -435,8 +435,8 @@ namespace SifuOrga
         /// <summary>Prüft ob die Erinnerung für ein Probetraining schon versendet wurde</summary>
         public static bool ErinnerungBereitsVersendet(int probetrainingId)
         {
-            // Returns false both when no row exists and when anything fails, so a caller sees an
-            // error as "not yet sent".
+            // Returns false only when no row exists; when anything fails it returns true, so a
+            // caller sees an error as "already sent" and does not send again.
             try
             {
                 using var con = new SqliteConnection($"Data Source={DbPfad}");
@@ -456,7 +456,7 @@ namespace SifuOrga
                 // 64-bit value that ExecuteScalar returns.
                 return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
             }
-            catch { return false; }
+            catch { return true; }
         }
         /// <summary>
         /// Records that the reminder for a trial went out; calling it again for the same id changes
