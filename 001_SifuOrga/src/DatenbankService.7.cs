@@ -159,7 +159,7 @@ public static partial class DatenbankService
         int interessentId, int probetrainingId)
     {
         // The token is 32 hex digits without hyphens ("N" format). It is created before the try,
-        // so it is returned whether or not the row below was stored.
+        // and it is returned only if the row below was stored, otherwise null is returned.
         var token = Guid.NewGuid().ToString("N");
         try
         {
@@ -188,7 +188,7 @@ public static partial class DatenbankService
             ins.Parameters.AddWithValue("$pid", probetrainingId);
             ins.ExecuteNonQuery();
         }
-        catch { }
+        catch { return null; }
         return token;
     }
 
@@ -222,7 +222,7 @@ public static partial class DatenbankService
             ins.Parameters.AddWithValue("$pid", probetrainingId);
             ins.ExecuteNonQuery();
         }
-        catch { }
+        catch { return null; }
         return token;
     }
 

@@ -261,8 +261,9 @@ public partial class ProbetrainingBewertenWindow : Window
         // Only the first and sixth elements of the profile tuple are used.
         var (schulname, _, _, _, _, telefon, _, _, _, _, _, _, _, _) = DatenbankService.SchulprofilLaden();
         // A token is requested on every call, before the send, whether or not delivery later
-        // succeeds.
+        // succeeds. Without a stored token no mail is sent.
         var token = DatenbankService.ProbetrainingFeedbackTokenErstellen(_p.InteressentId, _p.Id);
+        if (token == null) return;
         var link = $"https://dojo-beispiel.example/probetraining-feedback.html?token={token}";
 
         // Plain text with CRLF breaks, matching IsBodyHtml = false below.
