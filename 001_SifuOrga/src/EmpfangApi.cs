@@ -71,6 +71,7 @@ namespace SifuOrga
         }
 
         // ── HTML-Generator für Empfangsgerät ──
+        private static string Enc(string? text) => System.Net.WebUtility.HtmlEncode(text ?? "");
         static bool IstKindTarifTyp(string typ) {
             string t = (typ ?? "").ToLowerInvariant().Trim();
             return t == "kind" || t == "kids" || t == "kinder";
@@ -125,7 +126,7 @@ namespace SifuOrga
 
             return $@"<!DOCTYPE html>
 <html lang='de'><head><meta charset='UTF-8'>
-<title>Mitgliedsvertrag – {m.Vorname} {m.Nachname}</title>
+<title>Mitgliedsvertrag – {Enc(m.Vorname)} {Enc(m.Nachname)}</title>
 <style>
   @page{{size:A4 portrait;margin:12mm}}
   *{{box-sizing:border-box;margin:0;padding:0}}
@@ -176,21 +177,21 @@ namespace SifuOrga
 {(istKind ? "<div class='kind-label'>Minderjähriges Mitglied</div>" : "")}
 <table style='margin-bottom:0'>
   <tr>
-    <td style='width:65%'><span class='lbl'>Vorname/Name:</span><span class='val'>{m.Vorname} {m.Nachname}</span></td>
+    <td style='width:65%'><span class='lbl'>Vorname/Name:</span><span class='val'>{Enc(m.Vorname)} {Enc(m.Nachname)}</span></td>
     <td style='width:35%'><span class='lbl'>Geburtsdatum:</span><span class='val'>{geb}</span></td>
   </tr>
 </table>
 <div class='section-label' style='margin-top:8px'>Vertragsnehmer / Gesetzlicher Vertreter</div>
 <div class='section-sub'>(bei Minderjährigen)</div>
 <table style='margin-bottom:0'>
-  <tr><td colspan='2'><span class='lbl'>Vorname/Name:</span><span class='val'>{vertragnehmer}</span></td></tr>
+  <tr><td colspan='2'><span class='lbl'>Vorname/Name:</span><span class='val'>{Enc(vertragnehmer)}</span></td></tr>
   <tr>
-    <td style='width:55%'><span class='lbl'>Straße/Haus-Nr.:</span><span class='val'>{m.Strasse}</span></td>
-    <td><span class='lbl'>PLZ/Ort:</span><span class='val'>{m.Plz} {m.Ort}</span></td>
+    <td style='width:55%'><span class='lbl'>Straße/Haus-Nr.:</span><span class='val'>{Enc(m.Strasse)}</span></td>
+    <td><span class='lbl'>PLZ/Ort:</span><span class='val'>{Enc(m.Plz)} {Enc(m.Ort)}</span></td>
   </tr>
   <tr>
-    <td><span class='lbl'>Telefon-Nr.:</span><span class='val'>{m.Telefon}</span></td>
-    <td><span class='lbl'>E-Mail:</span><span class='val'>{m.Email}</span></td>
+    <td><span class='lbl'>Telefon-Nr.:</span><span class='val'>{Enc(m.Telefon)}</span></td>
+    <td><span class='lbl'>E-Mail:</span><span class='val'>{Enc(m.Email)}</span></td>
   </tr>
 </table>
 <div class='section-label' style='margin-top:8px'>Mitgliedschaft:</div>
@@ -200,11 +201,11 @@ namespace SifuOrga
   <div class='tarif-right'><div class='tarif-head'>Erwachsene</div>{erwT}</div>
 </div>
 <div class='aufnahme-row'>
-  <div class='aufnahme-left'><strong>Aufnahmegebühr (einmalig): {p.Anmeldegebuehr} €</strong><br>inkl. Vereins-T-Shirt<br><br>T-Shirt Größe: <strong>{m.Tshirt}</strong></div>
+  <div class='aufnahme-left'><strong>Aufnahmegebühr (einmalig): {p.Anmeldegebuehr} €</strong><br>inkl. Vereins-T-Shirt<br><br>T-Shirt Größe: <strong>{Enc(m.Tshirt)}</strong></div>
   <div class='aufnahme-right'><strong>Bankverbindung:</strong><br>Kontoinhaber: {p.Inhaber}<br>IBAN: {p.Iban} · BIC: {p.Bic}<br>Bank: {p.Bank}<br>Verwendungszweck: {p.Verwendungszweck}<br><strong style='color:#8b0000'>Erste Überweisung: {umme:F2} €</strong> (1. Monatsbeitrag + Aufnahmegebühr)</div>
 </div>
 <div class='beitrag-box'>
-  <div><strong>MONATLICHER BEITRAG:</strong><br><span style='font-size:7pt;color:#555'>Laufzeit: {m.VLaufzeit} Monate · Ende: {ende} · Danach monatlich kündbar (4 Wochen Frist)</span></div>
+  <div><strong>MONATLICHER BEITRAG:</strong><br><span style='font-size:7pt;color:#555'>Laufzeit: {Enc(m.VLaufzeit)} Monate · Ende: {ende} · Danach monatlich kündbar (4 Wochen Frist)</span></div>
   <div class='beitrag-betrag'>{preis:F2} €</div>
 </div>
 <div class='foto-box'>
