@@ -480,7 +480,7 @@ function startRegistrierung() {
   document.getElementById('rErzNachname').value = '';
   document.getElementById('rErzTelefon').value  = '';
   document.getElementById('rErzEmail').value    = '';
-  document.getElementById('rVBeginn').value     = new Date().toISOString().split('T')[0];
+  document.getElementById('rVBeginn').value     = new Date(Date.now() - new Date().getTimezoneOffset() * 60000).toISOString().split('T')[0];
   document.getElementById('erzCard').style.display = 'none';
   tshirtListeAktualisieren('erwachsen');
   fotoReset();
@@ -584,6 +584,9 @@ function validiereSchritt(n) {
     return true;
   }
   if (n === 3) {
+    if (!schulprofil) {
+      zeigeFehler('step3Fehler', 'AGB konnten nicht geladen werden.'); return false;
+    }
     if (!document.getElementById('cbAgb').classList.contains('checked')) {
       zeigeFehler('step3Fehler', 'Bitte AGB akzeptieren.'); return false;
     }
@@ -660,6 +663,7 @@ function typGeaendert() {
   var istKind = document.getElementById('rTyp').value === 'kind';
   document.getElementById('erzCard').style.display = istKind ? 'block' : 'none';
   tshirtListeAktualisieren(document.getElementById('rTyp').value);
+  if (selectedTarif && istKindTyp(selectedTarif.typ) !== istKindTyp(document.getElementById('rTyp').value)) selectedTarif = null;
   rendereTargetarife();
 }
 
@@ -766,9 +770,17 @@ function schulprofilLaden() {
           agbEl.innerHTML = agbStandardHtml();
         }
       }
+    } else {
+      agbFehlerZeigen();
     }
   })
-  .catch(function() {});
+  .catch(function() { agbFehlerZeigen(); });
+}
+
+function agbFehlerZeigen() {
+  var agbEl = document.getElementById('agbText');
+  if (agbEl) agbEl.innerHTML = '<div style="color:#C62828">AGB konnten nicht geladen werden.' +
+    '<br><button class="btn-sm btn-grey" style="margin-top:10px" onclick="schulprofilLaden()">Erneut versuchen</button></div>';
 }
 
 // ── CHECKBOXEN ────────────────────────────────────────────────────────────
