@@ -21,6 +21,8 @@ public partial class ErstStartWizard : Window {
     /// </summary>
     private int _schritt = 1;
     private const int MaxSchritt = 4;
+    private string? _speicherFehler;
+    private int _kursId;
 
     public ErstStartWizard() {
         InitializeComponent();
@@ -46,7 +48,8 @@ public partial class ErstStartWizard : Window {
     }
 
     /// <summary>
-    /// Fails only when a required field on step 1 or step 3 is empty or whitespace. Step 3 also
+    /// Fails when a required field on step 1 or step 3 is empty or whitespace, or when saving on
+    /// step 3 fails. Step 3 also
     /// saves, so every pass from step 3 to step 4, including after going back, saves again.
     /// </summary>
     private bool ValidierenSchritt() {
@@ -68,10 +71,15 @@ public partial class ErstStartWizard : Window {
                     return false;
                 }
                 // Saving happens here rather than on finishing, so the data is already stored when
-                // step 4 appears. Errors in either save are discarded, and the wizard still
-                // advances.
+                // step 4 appears. If either save fails, the error is shown and the wizard stays on
+                // step 3.
+                _speicherFehler = null;
                 SchulprofilSpeichern();
                 KursSpeichern();
+                if (_speicherFehler != null) {
+                    MessageBox.Show($"Speichern fehlgeschlagen: {_speicherFehler}", "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return false;
+                }
                 FertigSeiteVorbereiten();
                 break;
             case 4:
@@ -97,20 +105,20 @@ public partial class ErstStartWizard : Window {
                 TxtSteuernummer.Text.Trim(),
                 "", "", "", "", ""
             );
-        } catch { }
+        } catch (Exception ex) { _speicherFehler = ex.Message; }
     }
 
     private void KursSpeichern() {
         try {
             var tag = (CmbKurstag.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
             
-            int id = 0;
+            int id = _kursId;
             var kurse = DatenbankService.KurseLaden();
-            // Matching on the trimmed name (ignoring case) and the exact day lets a repeated pass
-            // hand over the existing course's Id instead of 0. For example, "Kids" and then "kids"
-            // on Montag get the same Id.
+            // A repeated pass reuses the Id of the course saved on an earlier pass. Otherwise,
+            // matching on the trimmed name (ignoring case) and the exact day hands over the existing
+            // course's Id instead of 0. For example, "Kids" and then "kids" on Montag get the same Id.
             var existing = kurse.FirstOrDefault(k => string.Equals(k.Name, TxtKursname.Text.Trim(), StringComparison.OrdinalIgnoreCase) && k.Tag == tag);
-            if (existing != null) id = existing.Id;
+            if (existing != null && id == 0) id = existing.Id;
 
             var kurs = new Kurs {
                 Id = id,
@@ -122,7 +130,8 @@ public partial class ErstStartWizard : Window {
                 Aktiv = true
             };
             DatenbankService.KursSpeichern(kurs);
-        } catch { }
+            _kursId = kurs.Id != 0 ? kurs.Id : DatenbankService.KurseLaden().FirstOrDefault(k => k.Name == kurs.Name && k.Tag == kurs.Tag)?.Id ?? 0;
+        } catch (Exception ex) { _speicherFehler = ex.Message; }
     }
 
     private void FertigSeiteVorbereiten() {
