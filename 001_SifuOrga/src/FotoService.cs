@@ -41,7 +41,8 @@ public static class FotoService
             string ziel = Path.Combine(FotoOrdner, dateiname);
             // Overwrite is on, so a picked image whose file name matches an existing photo
             // replaces it for every member that refers to that name.
-            File.Copy(dialog.FileName, ziel, true);
+            if (!string.Equals(Path.GetFullPath(dialog.FileName), Path.GetFullPath(ziel), StringComparison.OrdinalIgnoreCase))
+                File.Copy(dialog.FileName, ziel, true);
             return dateiname;
         }
         // Null means the dialog was cancelled and nothing was copied.
@@ -89,6 +90,7 @@ public static class FotoService
             byte[] neueDaten;
             using (var bmp = new System.Drawing.Bitmap(pfad))
             {
+                var format = bmp.RawFormat;
                 bmp.RotateFlip(rotationTyp);
                 // Alte EXIF-Orientation entfernen, damit die Drehung nicht doppelt angewendet wird
                 foreach (int propId in bmp.PropertyIdList)
@@ -105,7 +107,10 @@ public static class FotoService
 
                 // Erst in den Speicher schreiben und das Bitmap danach schließen, damit die Datei entsperrt ist
                 using var ms = new MemoryStream();
-                bmp.Save(ms, encoder, parameter);
+                if (format.Guid == System.Drawing.Imaging.ImageFormat.Jpeg.Guid)
+                    bmp.Save(ms, encoder, parameter);
+                else
+                    bmp.Save(ms, format);
                 neueDaten = ms.ToArray();
             }
             File.WriteAllBytes(pfad, neueDaten);
