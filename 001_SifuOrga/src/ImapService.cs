@@ -293,10 +293,10 @@ public static class ImapService
 
             // Vorname / Nachname: aus Betreff (ASCII-Bindestrich ODER Gedankenstrich, je nach Textformat).
             var vorname = ""; var nachname = "";
-            // Captures the text between the prefix and the first hyphen or en dash, e.g.
-            // "Probetraining-Anfrage: A B C – X" gives first name "A" and last name "B C".
+            // Captures the text between the prefix and the first en dash or space-separated hyphen,
+            // e.g. "Probetraining-Anfrage: A B C – X" gives first name "A" and last name "B C".
             var betreffMatch = Regex.Match(mail.Subject ?? "",
-                @"Probetraining-Anfrage:\s*(.+?)\s*[–-]");
+                @"Probetraining-Anfrage:\s*(.+?)\s*(?:–|\s-(?=\s|$))");
             if (betreffMatch.Success)
             {
                 var teile = betreffMatch.Groups[1].Value.Trim().Split(' ');
@@ -311,11 +311,16 @@ public static class ImapService
             // Fallback: Name-Feld
             if (string.IsNullOrEmpty(vorname))
             {
-                var nameTeile = Feld("Name").Split(' ');
+                var nameTeile = Feld(@"\bName").Split(' ');
                 if (nameTeile.Length >= 2)
                 {
                     vorname = nameTeile[0];
                     nachname = string.Join(" ", nameTeile.Skip(1));
+                }
+                else
+                {
+                    vorname = Feld("Vorname");
+                    nachname = Feld("Nachname");
                 }
             }
 
