@@ -698,8 +698,8 @@ namespace SifuOrga
                 var ws = ErstesBlattMitInhalt(pkg);
                 // A sheet without a used range has a null Dimension, which gives 0 rows and
                 // columns, so the loops below do nothing.
-                int rows = ws.Dimension?.Rows ?? 0;
-                int cols = ws.Dimension?.Columns ?? 0;
+                int rows = ws.Dimension?.End.Row ?? 0;
+                int cols = ws.Dimension?.End.Column ?? 0;
                 LogMatool("Tabellenblatt: " + ws.Name);
                 // Zuordnungsliste bevorzugt (manuell korrigierbar), sonst Auto-Erkennung
                 if (Zuordnung.Count == 0)
@@ -767,8 +767,8 @@ namespace SifuOrga
         {
             _matoolSpalten = new Dictionary<string, int>();
             _matoolKopfzeile = 1;
-            int cols = ws.Dimension?.Columns ?? 0;
-            int rows = ws.Dimension?.Rows ?? 0;
+            int cols = ws.Dimension?.End.Column ?? 0;
+            int rows = ws.Dimension?.End.Row ?? 0;
 
             // Kopfzeile finden: die Zeile in den ersten 5 Zeilen mit den meisten bekannten Spaltennamen
             int bestRow = 1, bestScore = -1;
@@ -851,8 +851,8 @@ namespace SifuOrga
                 _matoolLog.Clear();
                 MatoolSpaltenErkennen(ws, LogMatool);
 
-                int cols = ws.Dimension?.Columns ?? 0;
-                int rows = ws.Dimension?.Rows ?? 0;
+                int cols = ws.Dimension?.End.Column ?? 0;
+                int rows = ws.Dimension?.End.Row ?? 0;
 
                 SpaltenAuswahl.Add(KeineSpalte);
                 for (int col = 1; col <= cols; col++)
@@ -917,7 +917,7 @@ namespace SifuOrga
                 }
                 using var pkg = new ExcelPackage(new FileInfo(TxtExcelPfad.Text));
                 var ws = ErstesBlattMitInhalt(pkg);
-                int rows = ws.Dimension?.Rows ?? 0;
+                int rows = ws.Dimension?.End.Row ?? 0;
                 var alteSpalten = _matoolSpalten;
                 _matoolSpalten = new Dictionary<string, int> { [zeile.Feld] = _excelSpaltenNachName[zeile.Spalte] };
                 // Same clamp as when building the grid keeps the sample row inside the sheet.
@@ -1033,7 +1033,7 @@ namespace SifuOrga
 
                 using var pkg = new ExcelPackage(new FileInfo(TxtExcelPfad.Text));
                 var ws = ErstesBlattMitInhalt(pkg);
-                int rows = ws.Dimension?.Rows ?? 0;
+                int rows = ws.Dimension?.End.Row ?? 0;
 
                 // Zuordnungsliste bevorzugt (manuell korrigierbar), sonst Auto-Erkennung
                 if (Zuordnung.Count == 0)
