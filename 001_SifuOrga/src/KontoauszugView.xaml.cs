@@ -296,6 +296,11 @@ public partial class KontoauszugView : UserControl
             }
             ImportDurchfuehren(ergebnis);
         }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Fehler beim Importieren: {ex.Message}", "Fehler",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         finally
         {
             // Runs on every exit, including early returns and exceptions from the parsers.
@@ -362,7 +367,7 @@ public partial class KontoauszugView : UserControl
             aCmd.ExecuteNonQuery();
 
             // Transaktionen speichern
-            int neu = 0, ueberspringen = 0;
+            int neu = 0, ueberspringen = 0, neuEingang = 0;
             foreach (var t in trans)
             {
                 // Duplikat-Check: gleiche Buchung schon vorhanden?
@@ -388,11 +393,12 @@ public partial class KontoauszugView : UserControl
                 tCmd.Parameters.AddWithValue("$hash", hash);
                 tCmd.ExecuteNonQuery();
                 neu++;
+                if (t.Betrag > 0) neuEingang++;
             }
 
             // Automatisches Matching — mit Monatsreferenz als Fallback
             var auto = AutoZuordnen(auszugId, buchungsMonat, con);
-            var offen = neu - auto;
+            var offen = neuEingang - auto;
 
             // Rebuilding resets the selection to "all". The loop below then selects the new
             // statement, and that selection change loads its rows.
@@ -585,7 +591,10 @@ public partial class KontoauszugView : UserControl
                 CreateNoWindow = true
             };
 
-            using var proc = System.Diagnostics.Process.Start(psi) ?? System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            System.Diagnostics.Process? gestartet;
+            try { gestartet = System.Diagnostics.Process.Start(psi); }
+            catch (System.ComponentModel.Win32Exception) { gestartet = null; }
+            using var proc = gestartet ?? System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
                 FileName = "python3",
                 Arguments = $"\"{scriptPfad}\" \"{pfad}\"",
@@ -597,6 +606,7 @@ public partial class KontoauszugView : UserControl
 
             // The whole of stdout is read before WaitForExit, so the child never waits on a full
             // output pipe while this side waits for the exit.
+            var fehlerTask = proc.StandardError.ReadToEndAsync();
             var jsonOutput = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
 
@@ -653,10 +663,16 @@ public partial class KontoauszugView : UserControl
 
         var reader = new iTextSharp.text.pdf.PdfReader(pfad);
         var text = "";
-        // iTextSharp numbers pages from 1, so the loop runs up to and including NumberOfPages.
-        for (int seite = 1; seite <= reader.NumberOfPages; seite++)
-            text += iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, seite) + "\n";
-        reader.Close();
+        try
+        {
+            // iTextSharp numbers pages from 1, so the loop runs up to and including NumberOfPages.
+            for (int seite = 1; seite <= reader.NumberOfPages; seite++)
+                text += iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, seite) + "\n";
+        }
+        finally
+        {
+            reader.Close();
+        }
 
         // Lines are trimmed and blank lines dropped, so every index below refers to this compacted
         // array.
@@ -1076,7 +1092,7 @@ public partial class KontoauszugView : UserControl
         // "WHERE 1=1" keeps the concatenation uniform. Only fixed text is spliced in, and the
         // statement id goes in as a parameter.
         var where = string.IsNullOrEmpty(_aktuellerAuszug) ? "WHERE 1=1" : "WHERE AuszugId=$aid";
-        cmd.CommandText = @"SELECT Id, AuszugId, Datum, Typ, Absender, Verwendungszweck, Betrag, MitgliedId, MitgliedName, Monat FROM KontoTransaktionen " + where + " ORDER BY Datum DESC";
+        cmd.CommandText = @"SELECT Id, AuszugId, Datum, Typ, Absender, Verwendungszweck, Betrag, MitgliedId, MitgliedName, Monat FROM KontoTransaktionen " + where + " ORDER BY substr(Datum, 7, 4) || substr(Datum, 4, 2) || substr(Datum, 1, 2) DESC";
         if (!string.IsNullOrEmpty(_aktuellerAuszug))
             cmd.Parameters.AddWithValue("$aid", _aktuellerAuszug);
 
