@@ -176,7 +176,11 @@ namespace SifuOrga
                     });
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Umsatz konnte nicht geladen werden:\n" + ex.Message, "Fehler",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
 
             UmsatzGrid.ItemsSource = monatsliste;
             TxtJahresUmsatz.Text = $"{jahresumsatz:F2} EUR".Replace(".", ",");
@@ -219,7 +223,7 @@ namespace SifuOrga
                 });
             }
 
-            GeburtstageGrid.ItemsSource = gefilterte.OrderBy(g => g.Tag).ToList();
+            GeburtstageGrid.ItemsSource = gefilterte.OrderBy(g => g.Geburt.Substring(3, 2)).ThenBy(g => g.Tag).ToList();
         }
 
         /// <summary>
@@ -304,7 +308,11 @@ namespace SifuOrga
                 // runs from most to fewest assignments.
                 TrainerSummaryGrid.ItemsSource = summaryListe;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Trainerauswertung konnte nicht geladen werden:\n" + ex.Message, "Fehler",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void CmbJahrUmsatz_SelectionChanged(object sender, SelectionChangedEventArgs e)
