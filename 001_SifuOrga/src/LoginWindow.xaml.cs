@@ -86,10 +86,14 @@ namespace SifuOrga
             }
 
             // 1) Zuerst Datenbank prüfen
+            bool dbHatBenutzer = false;
             try
             {
                 using var conn = new SqliteConnection($"Data Source={DatenbankService.DbPfad}");
                 conn.Open();
+                var cnt = conn.CreateCommand();
+                cnt.CommandText = "SELECT COUNT(*) FROM Benutzer WHERE Aktiv=1";
+                dbHatBenutzer = Convert.ToInt64(cnt.ExecuteScalar()) > 0;
                 var cmd = conn.CreateCommand();
                 cmd.CommandText = "SELECT Username, Rolle FROM Benutzer WHERE Username=$u AND PasswordHash=$h AND Aktiv=1";
                 cmd.Parameters.AddWithValue("$u", benutzerInput);
@@ -110,12 +114,12 @@ namespace SifuOrga
             }
             catch { }
 
-            // 2) Fallback: Hardcodierte Standardkonten (immer verfügbar als Notfall-Zugang)
-            if (benutzerInput == "admin" && passwortInput == "admin123")
+            // 2) Fallback: Hardcodierte Standardkonten (nur solange keine aktiven Benutzer in der Datenbank existieren)
+            if (!dbHatBenutzer && benutzerInput == "admin" && passwortInput == "admin123")
             { AktuelleRolle = "Admin"; AktuellerBenutzer = "admin"; DialogResult = true; return; }
-            if (benutzerInput == "trainer" && passwortInput == "trainer123")
+            if (!dbHatBenutzer && benutzerInput == "trainer" && passwortInput == "trainer123")
             { AktuelleRolle = "Trainer"; AktuellerBenutzer = "trainer"; DialogResult = true; return; }
-            if (benutzerInput == "empfang" && passwortInput == "empfang123")
+            if (!dbHatBenutzer && benutzerInput == "empfang" && passwortInput == "empfang123")
             { AktuelleRolle = "Empfang"; AktuellerBenutzer = "empfang"; DialogResult = true; return; }
 
             TxtFehler.Text = "Benutzername oder Passwort falsch.";
