@@ -325,8 +325,8 @@ namespace SifuOrga
                         agCmd.CommandText = "SELECT Anmeldegebuehr FROM Schulprofil WHERE Id=1";
                         var agResult = agCmd.ExecuteScalar();
                         // A NULL column comes back as DBNull, whose text is empty, so the parse
-                        // fails and the fee becomes 0 rather than 25.
-                        if (agResult != null) double.TryParse(agResult.ToString().Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out anmeldegebuehr);
+                        // fails and the fee stays 25.
+                        if (agResult != null && double.TryParse(agResult.ToString().Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double agWert)) anmeldegebuehr = agWert;
                     }
                 }
                 catch { }
