@@ -75,6 +75,7 @@ namespace SifuOrga
             }
             else
             {
+                ImgFoto.Source = null;
                 BtnFotoDrehen.Visibility = System.Windows.Visibility.Collapsed;
             }
 
