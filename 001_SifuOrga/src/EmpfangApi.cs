@@ -111,12 +111,12 @@ namespace SifuOrga
             string kindT = ""; foreach (var t in kindTarife) {
                 bool ex = istKind && t.Laufzeit == m.VLaufzeit &&
                           Math.Abs(t.Preis - preis) < 0.01;
-                kindT += $"<div class='tarif-row'>{(ex?"☑":"☐")} {t.Laufzeit} Monate, {t.Preis:F0} €/mtl.</div>";
+                kindT += $"<div class='tarif-row'>{(ex?"☑":"☐")} {t.Laufzeit} Monate, {t.Preis:F2} €/mtl.</div>";
             }
             string erwT = ""; foreach (var t in erwTarife) {
                 bool ex = !istKind && t.Laufzeit == m.VLaufzeit &&
                           Math.Abs(t.Preis - preis) < 0.01;
-                erwT += $"<div class='tarif-row'>{(ex?"☑":"☐")} {t.Laufzeit} Monate, {t.Preis:F0} €/mtl.</div>";
+                erwT += $"<div class='tarif-row'>{(ex?"☑":"☐")} {t.Laufzeit} Monate, {t.Preis:F2} €/mtl.</div>";
             }
 
             // AGB

@@ -200,9 +200,9 @@ public partial class MitgliedVertragDruckWindow : Window
             // floating-point differences, so 42.00 matches a stored 42 while 41.50 does not.
             bool aktuell = istKind && t.Laufzeit == _mitglied.VLaufzeit &&
                            Math.Abs(t.Preis - preisMonat) < 0.01;
-            // The price is shown without decimals via F0. The term is encoded because it comes
-            // from the database as text.
-            kindTarifHtml += $"<div class='tarif-row'>{(aktuell ? "☑" : "☐")} Grundlaufzeit: {Enc(t.Laufzeit)} Monate, {t.Preis:F0} € / monatl.</div>";
+            // The price is shown with two decimals via F2, like the monthly fee. The term is
+            // encoded because it comes from the database as text.
+            kindTarifHtml += $"<div class='tarif-row'>{(aktuell ? "☑" : "☐")} Grundlaufzeit: {Enc(t.Laufzeit)} Monate, {t.Preis:F2} € / monatl.</div>";
         }
         // Fallback wenn kein Tarif in DB
         if (string.IsNullOrEmpty(kindTarifHtml))
@@ -223,7 +223,7 @@ public partial class MitgliedVertragDruckWindow : Window
             // both match.
             bool aktuell = !istKind && t.Laufzeit == _mitglied.VLaufzeit &&
                            Math.Abs(t.Preis - preisMonat) < 0.01;
-            erwTarifHtml += $"<div class='tarif-row'>{(aktuell ? "☑" : "☐")} Grundlaufzeit: {Enc(t.Laufzeit)} Monate, {t.Preis:F0} € / monatl.</div>";
+            erwTarifHtml += $"<div class='tarif-row'>{(aktuell ? "☑" : "☐")} Grundlaufzeit: {Enc(t.Laufzeit)} Monate, {t.Preis:F2} € / monatl.</div>";
         }
         if (string.IsNullOrEmpty(erwTarifHtml))
         {
