@@ -74,6 +74,8 @@ namespace SifuOrga
             if (bestätigung != MessageBoxResult.Yes) return;
 
             TxtStatus.Text = "Sende...";
+            var btnSenden = sender as UIElement;
+            if (btnSenden != null) btnSenden.IsEnabled = false;
 
             // Empfänger-Liste aufbereiten
             var empfaengerListe = _empfaenger.Select(m => (m.Email, m.Vorname + " " + m.Nachname)).ToList();
@@ -92,17 +94,24 @@ namespace SifuOrga
 
             // Task.Run keeps the window responsive during the send, and the await resumes on the
             // UI thread, so the lines after it may set controls directly.
-            await Task.Run(() =>
+            try
             {
-                SmtpService.MailSendenMehrere(cfg, empfaengerListe, betreff, htmlBody, true,
-                    (n, ges, info) =>
-                    {
-                        gesendet = n;
-                        // The callback runs on the worker thread, so the status update is
-                        // marshalled through Dispatcher.Invoke.
-                        Dispatcher.Invoke(() => TxtStatus.Text = $"Gesendet: {n}/{ges} — {info}");
-                    });
-            });
+                await Task.Run(() =>
+                {
+                    SmtpService.MailSendenMehrere(cfg, empfaengerListe, betreff, htmlBody, true,
+                        (n, ges, info) =>
+                        {
+                            gesendet = n;
+                            // The callback runs on the worker thread, so the status update is
+                            // marshalled through Dispatcher.Invoke.
+                            Dispatcher.Invoke(() => TxtStatus.Text = $"Gesendet: {n}/{ges} — {info}");
+                        });
+                });
+            }
+            finally
+            {
+                if (btnSenden != null) btnSenden.IsEnabled = true;
+            }
 
             TxtStatus.Text = $"✓ {gesendet} von {_empfaenger.Count} E-Mails gesendet.";
             MessageBox.Show($"Newsletter abgeschlossen!\n{gesendet} E-Mails gesendet.", "Fertig",
