@@ -34,6 +34,7 @@ public static class PlzService
     /// </summary>
     private static Dictionary<string, string>? _cache = null;
     private static readonly object _lock = new();
+    private static volatile bool _geladen = false;
 
     /// <summary>
     /// Double-checked: the outer test skips the lock once loaded, and the inner test stops a thread
@@ -41,7 +42,7 @@ public static class PlzService
     /// </summary>
     private static void EnsureLoaded()
     {
-        if (_cache is not null) return;
+        if (_geladen) return;
         lock (_lock)
         {
             if (_cache is not null) return;
@@ -56,6 +57,7 @@ public static class PlzService
             {
                 try { LadeAusCsv(); } catch { /* CSV fehlt - keine PLZ-Vorschlaege */ }
             }
+            _geladen = true;
         }
     }
 
@@ -108,6 +110,10 @@ public static class PlzService
         // start.
         if (daten.Count == 0) return;
 
+        // Cache aktualisieren
+        foreach (var kv in daten)
+            _cache![kv.Key] = kv.Value;
+
         // In SQLite einspielen (Bulk-Insert)
         using var conn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + DatenbankService.DbPfad);
         conn.Open();
@@ -127,9 +133,5 @@ public static class PlzService
             c.ExecuteNonQuery();
         }
         tx.Commit();
-
-        // Cache aktualisieren
-        foreach (var kv in daten)
-            _cache![kv.Key] = kv.Value;
     }
 }
