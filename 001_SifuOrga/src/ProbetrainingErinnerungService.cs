@@ -95,7 +95,7 @@ public static class ProbetrainingErinnerungService
         using var client = new System.Net.Mail.SmtpClient(smtp.Server, smtp.Port);
         client.EnableSsl = true;
         client.Credentials = new System.Net.NetworkCredential(smtp.User, smtp.Passwort);
-        var msg = new System.Net.Mail.MailMessage
+        using var msg = new System.Net.Mail.MailMessage
         {
             From = new System.Net.Mail.MailAddress(smtp.AbsenderMail, smtp.AbsenderName),
             Subject = "Erinnerung an dein Probetraining morgen 🥋",
