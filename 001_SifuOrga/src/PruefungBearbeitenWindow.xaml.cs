@@ -20,6 +20,7 @@ public partial class PruefungBearbeitenWindow : Window
     /// </summary>
     private int _id;
     private int _mitgliedId;
+    private string _gradVorher = "";
 
     /// <summary>
     /// Defaults come first: today's date, the first grade and the first result. Without a grade
@@ -52,6 +53,7 @@ public partial class PruefungBearbeitenWindow : Window
     public PruefungBearbeitenWindow(Mitglied m, Pruefung p) : this(m)
     {
         _id = p.Id;
+        _gradVorher = p.Grad;
         // A text that is not in dd.MM.yyyy, such as an ISO date, fails to parse and leaves the
         // picker on today.
         if (DateTime.TryParseExact(p.Datum, "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
@@ -95,8 +97,8 @@ public partial class PruefungBearbeitenWindow : Window
 
         DatenbankService.PruefungSpeichern(p);
 
-        // Grad im Stammdatensatz aktualisieren wenn bestanden
-        if (p.Ergebnis == "bestanden" || p.Ergebnis == "ausgezeichnet")
+        // Grad im Stammdatensatz aktualisieren wenn neue Prüfung bestanden oder ihr Grad geändert
+        if ((_id == 0 || p.Grad != _gradVorher) && (p.Ergebnis == "bestanden" || p.Ergebnis == "ausgezeichnet"))
         {
             // Runs only after the exam row is stored, so an error from here on leaves the exam
             // saved and the member's grade unchanged. If no member in the unfiltered list has this
