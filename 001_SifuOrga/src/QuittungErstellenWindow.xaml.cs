@@ -71,15 +71,16 @@ public partial class QuittungErstellenWindow : Window
     }
 
     /// <summary>
-    /// The number comes from the row count of the whole table: with 41 rows the result is Q, the
-    /// current year, a dash and 0042, because D4 pads to four digits.
+    /// The number follows the highest number part after the dash in the whole table, or the row
+    /// count if that is larger: with 41 the result is Q, the current year, a dash and 0042,
+    /// because D4 pads to four digits.
     /// </summary>
     private string NaechsteNummer()
     {
         using var c = new SqliteConnection($"Data Source={DatenbankService.DbPfad}");
         c.Open();
         var cmd = c.CreateCommand();
-        cmd.CommandText = "SELECT COUNT(*) FROM Quittungen";
+        cmd.CommandText = "SELECT MAX(COUNT(*), IFNULL(MAX(CAST(substr(Nummer, instr(Nummer, '-') + 1) AS INTEGER)), 0)) FROM Quittungen";
         var count = (long)cmd.ExecuteScalar()!;
         return $"Q{DateTime.Now.Year}-{(count + 1):D4}";
     }
