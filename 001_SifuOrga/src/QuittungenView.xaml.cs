@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -84,8 +85,8 @@ public partial class QuittungenView : UserControl
         using var conn = new SqliteConnection($"Data Source={DatenbankService.DbPfad}");
         conn.Open();
         var cmd = conn.CreateCommand();
-        // Datum is TEXT, so rows are ordered by string comparison, largest first; rows with equal
-        // Datum show the higher Id first.
+        // Datum is TEXT, so rows are reordered after reading by the parsed date, newest first; rows
+        // with equal Datum show the higher Id first.
         cmd.CommandText = @"SELECT Id, Nummer, Datum, MitgliedId, MitgliedName, 
                                 Betrag, Zweck, Zahlungsart, Notizen
                                 FROM Quittungen ORDER BY Datum DESC, Id DESC";
@@ -107,8 +108,13 @@ public partial class QuittungenView : UserControl
                 Notizen = r.IsDBNull(8) ? "" : r.GetString(8)
             });
         }
+        _alleQuittungen = _alleQuittungen.OrderByDescending(q => DatumSortierwert(q.Datum))
+            .ThenByDescending(q => q.Id).ToList();
         Filtern();
     }
+
+    private static DateTime DatumSortierwert(string datum) =>
+        DateTime.TryParse(datum, new CultureInfo("de-DE"), DateTimeStyles.None, out var d) ? d : DateTime.MinValue;
 
     private void Filtern()
     {
