@@ -28,6 +28,11 @@ public static class ServerDiscovery
             {
                 _serverUdp = new UdpClient(DiscoveryPort);
                 _serverUdp.EnableBroadcast = true;
+                if (token.IsCancellationRequested)
+                {
+                    _serverUdp.Close();
+                    return;
+                }
 
                 while (!token.IsCancellationRequested)
                 {
@@ -110,7 +115,16 @@ public static class ServerDiscovery
         }
         catch
         {
-            return "127.0.0.1";
+            try
+            {
+                var lokal = Dns.GetHostAddresses(Dns.GetHostName())
+                    .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+                return lokal?.ToString() ?? "127.0.0.1";
+            }
+            catch
+            {
+                return "127.0.0.1";
+            }
         }
     }
 }
