@@ -62,7 +62,7 @@ public partial class TrainerBearbeitenWindow : Window
         {
             _alleKurse.Add((r.GetInt32(0),
                             r.GetString(1)));
-            LstKurse.Items.Add(r.GetString(1));
+            LstKurse.Items.Add(new ListBoxItem { Content = r.GetString(1) });
         }
 
         // Aktuelle Kurse des Trainers laden
@@ -162,7 +162,7 @@ public partial class TrainerBearbeitenWindow : Window
 
         for (int i = 0; i < LstKurse.SelectedItems.Count; i++)
         {
-            // Maps each selected name back to its list position to look up the course id in
+            // Maps each selected entry back to its list position to look up the course id in
             // _alleKurse.
             int idx = LstKurse.Items.IndexOf(
                 LstKurse.SelectedItems[i]);
