@@ -40,10 +40,13 @@ namespace SifuOrga
                     cmd.Parameters.AddWithValue("$h", hash);
                     gueltig = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    return Results.Json(new { ok = false, fehler = ex.Message });
+                }
                 if (!gueltig) return Results.Json(new { ok = false, fehler = "Ungültige Anmeldedaten" });
                 string tok = Guid.NewGuid().ToString("N");
-                _sessions[tok] = (u, DateTime.Now.AddHours(8));
+                lock (_sessions) _sessions[tok] = (u, DateTime.Now.AddHours(8));
                 return Results.Json(new { ok = true, token = tok, user = u });
             });
 
@@ -75,7 +78,7 @@ namespace SifuOrga
                     return Results.Json(new { ok = false });
 
                 int kw = System.Globalization.ISOWeek.GetWeekOfYear(DateTime.Today);
-                int jahr = DateTime.Today.Year;
+                int jahr = System.Globalization.ISOWeek.GetYear(DateTime.Today);
                 var uebungen = new List<object>();
 
                 try
@@ -105,7 +108,10 @@ namespace SifuOrga
                             gewaehlt = true
                         });
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    return Results.Json(new { ok = false, fehler = ex.Message });
+                }
 
                 return Results.Json(new { ok = true, kw, liste = uebungen });
             });
@@ -139,7 +145,10 @@ namespace SifuOrga
                             farbe = r.IsDBNull(4) ? "#4CAF82" : r.GetString(4)
                         });
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    return Results.Json(new { ok = false, fehler = ex.Message });
+                }
                 return Results.Json(new { ok = true, liste });
             });
 
@@ -153,7 +162,8 @@ namespace SifuOrga
                 var req = System.Text.Json.JsonSerializer.Deserialize<StundeArchivierenRequest>(body);
                 if (req == null) return Results.Json(new { ok = false, fehler = "Ungültige Daten" });
 
-                string trainerName = _sessions[tok].Benutzer;
+                string trainerName;
+                lock (_sessions) trainerName = _sessions[tok].Benutzer;
                 try
                 {
                     using var con = new SqliteConnection($"Data Source={SifuOrga.DatenbankService.DbPfad}");
@@ -197,9 +207,12 @@ namespace SifuOrga
         public static bool SessionGueltig(string token)
         {
             if (string.IsNullOrEmpty(token)) return false;
-            if (!_sessions.TryGetValue(token, out var s)) return false;
-            if (s.Ablauf < DateTime.Now) { _sessions.Remove(token); return false; }
-            return true;
+            lock (_sessions)
+            {
+                if (!_sessions.TryGetValue(token, out var s)) return false;
+                if (s.Ablauf < DateTime.Now) { _sessions.Remove(token); return false; }
+                return true;
+            }
         }
 
         /// <summary>
@@ -222,7 +235,7 @@ namespace SifuOrga
             }
             if (!gueltig) return false;
             token = Guid.NewGuid().ToString("N");
-            _sessions[token] = (benutzername, DateTime.Now.AddHours(8));
+            lock (_sessions) _sessions[token] = (benutzername, DateTime.Now.AddHours(8));
             return true;
         }
 
