@@ -29,7 +29,7 @@ public class TrainerboardDienst : ITrainerboardDienst
     }
 
     /// <summary>
-    /// The week is the ISO week of today and the year is today's calendar year. Rows for the given
+    /// The week is the ISO week of today and the year is the ISO year of that week. Rows for the given
     /// course and rows with a NULL KursId, which apply to every course, are both included. If any
     /// step throws, the method still returns the week number with whatever rows were read before
     /// the error.
@@ -37,7 +37,7 @@ public class TrainerboardDienst : ITrainerboardDienst
     public (int voegeId, List<BlazorUI.VorgabeUebung> items) VorgabeLaden(int kursId)
     {
         int kw = System.Globalization.ISOWeek.GetWeekOfYear(DateTime.Today);
-        int jahr = DateTime.Today.Year;
+        int jahr = System.Globalization.ISOWeek.GetYear(DateTime.Today);
         var result = new List<BlazorUI.VorgabeUebung>();
         try
         {
