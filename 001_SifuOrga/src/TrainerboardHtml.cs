@@ -276,7 +276,7 @@ async function kurseladen() {
   try {
     const r = await fetch('/api/kurse', { headers: { 'X-Token': token } });
     const d = await r.json();
-    if (!d.ok) return;
+    if (!d.ok) { alert('Kurse konnten nicht geladen werden.'); return; }
     const sel = document.getElementById('selKurs');
     sel.innerHTML = '<option value=""0"">— Kurs wählen —</option>';
     (d.kurse || []).forEach(k => {
@@ -285,15 +285,19 @@ async function kurseladen() {
       o.textContent = `${k.name}  (${k.tag} ${k.zeit})`;
       sel.appendChild(o);
     });
-  } catch(e) {}
+  } catch(e) { alert('Kurse konnten nicht geladen werden.'); }
 }
 
 async function kursGewaehlt() {
   const kursId = parseInt(document.getElementById('selKurs').value);
   versteckeKursInhalte();
   vorgabeListe = []; ergListe = [];
+  document.getElementById('vorgabeKwText').textContent = '';
+  rendereVorgabe();
+  rendereErgaenzungen();
   if (kursId === 0) return;
   await vorgabeLaden(kursId);
+  if (parseInt(document.getElementById('selKurs').value) !== kursId) return;
   zeigeKursInhalte();
 }
 
@@ -313,6 +317,7 @@ async function vorgabeLaden(kursId) {
   try {
     const r = await fetch(`/api/vorgabe/${kursId}`, { headers: { 'X-Token': token } });
     const d = await r.json();
+    if (parseInt(document.getElementById('selKurs').value) !== kursId) return;
     if (!d.ok) return;
     document.getElementById('vorgabeKwText').textContent =
       `KW ${d.kw} · ${(d.liste||[]).length} Übungen`;
