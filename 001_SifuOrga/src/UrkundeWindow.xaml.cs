@@ -93,14 +93,18 @@ namespace SifuOrga
             Process.Start(new ProcessStartInfo(datei) { UseShellExecute = true });
 
             // Recording happens after the page is already open, and any exception from it is
-            // discarded so it never blocks the printout.
+            // only reported to the user so it never blocks the printout.
             try
             {
                 string datumNorm = DpUrkundeDatum.SelectedDate?.ToString("yyyy-MM-dd") ?? DateTime.Today.ToString("yyyy-MM-dd");
                 UrkundenService.UrkundeErgaenzen(_mitglied.Id, _mitglied.Vorname, _mitglied.Nachname,
                     istKG, grad, datumNorm, pruefer);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Die Urkunde konnte nicht gespeichert werden:\n" + ex.Message, "Fehler",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void BtnAbbrechen_Click(object sender, RoutedEventArgs e) => Close();
