@@ -29,10 +29,10 @@ namespace SifuOrga
             _mitgliedName         = vertrag.MitgliedName;
             TxtMitglied.Text      = vertrag.MitgliedName;
             DpBeginn.SelectedDate = DateTime.TryParse(vertrag.Beginn, out DateTime d) ? d : DateTime.Today;
+            TarifeLaden();
             TxtLaufzeit.Text      = vertrag.Laufzeit;
             TxtPreis.Text         = vertrag.Preis.ToString("F2").Replace(".", ",");
             TxtNotizen.Text       = vertrag.Notizen;
-            TarifeLaden();
             // Status vorauswählen
             foreach (System.Windows.Controls.ComboBoxItem item in CmbStatus.Items)
                 if (item.Content.ToString() == vertrag.Status)
@@ -103,9 +103,15 @@ namespace SifuOrga
                 return;
             }
 
-            double.TryParse(TxtPreis.Text.Replace(",", "."),
+            if (!double.TryParse(TxtPreis.Text.Replace(",", "."),
                 System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out double preis);
+                System.Globalization.CultureInfo.InvariantCulture, out double preis)
+                && TxtPreis.Text.Trim() != "")
+            {
+                MessageBox.Show("Bitte einen gültigen Preis angeben.", "Hinweis",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             // Tarifbezeichnung aus ComboBox-Tag holen
             string tarifBez = "";
