@@ -79,7 +79,11 @@ namespace SifuOrga
                 // --- Herkunfts-Tabelle ---
                 HerkunftLaden(imZeitraum);
             }
-            catch { /* Ansicht bleibt renderbar auch wenn mal ein Wert fehlt */ }
+            catch (Exception ex)
+            {
+                /* Ansicht bleibt renderbar auch wenn mal ein Wert fehlt */
+                MessageBox.Show($"Daten konnten nicht geladen werden: {ex.Message}", "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void WochentrendZeichnen(List<Interessent> alle)
