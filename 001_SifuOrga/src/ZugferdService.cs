@@ -115,7 +115,7 @@ namespace SifuOrga
             foreach (var pos in rechnung.Positionen)
             {
                 // Each position becomes one line item with unit code C62 (piece). The category
-                // follows the rate: MwstProzent 0 maps to AE, any other rate maps to S. For
+                // follows the rate: MwstProzent 0 maps to E, any other rate maps to S. For
                 // example, 19 gives S with 19.
                 desc.AddTradeLineItem(
                     pos.Bezeichnung,
@@ -127,7 +127,7 @@ namespace SifuOrga
                     (decimal)pos.Menge,
                     null,
                     TaxTypes.VAT,
-                    pos.MwstProzent == 0 ? TaxCategoryCodes.AE : TaxCategoryCodes.S,
+                    pos.MwstProzent == 0 ? TaxCategoryCodes.E : TaxCategoryCodes.S,
                     (decimal)pos.MwstProzent);
             }
 
@@ -137,14 +137,15 @@ namespace SifuOrga
                 // Positions are grouped by rate, so there is one tax entry per distinct rate.
                 // Example: two 19% positions with Gesamtpreis 50 and 30 and MwstBetrag 9.5 and 5.7
                 // yield a single entry with basis 80 and tax 15.2. A 0% position would form a
-                // second entry with AE. The category rule matches the line items so that their
+                // second entry with E. The category rule matches the line items so that their
                 // codes line up.
                 desc.AddApplicableTradeTax(
                     (decimal)grp.Sum(p => p.Gesamtpreis),
                     (decimal)grp.Key,
                     (decimal)grp.Sum(p => p.MwstBetrag),
                     TaxTypes.VAT,
-                    grp.Key == 0 ? TaxCategoryCodes.AE : TaxCategoryCodes.S);
+                    grp.Key == 0 ? TaxCategoryCodes.E : TaxCategoryCodes.S,
+                    exemptionReason: grp.Key == 0 ? "Steuerbefreit" : null);
             }
 
             // Summen

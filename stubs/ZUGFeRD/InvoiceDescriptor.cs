@@ -16,7 +16,7 @@ namespace s2industries.ZUGFeRD
     public enum PaymentMeansTypeCodes { SEPACreditTransfer = 58 }
     public enum QuantityCodes { C62 }
     public enum TaxTypes { VAT }
-    public enum TaxCategoryCodes { AE, S }
+    public enum TaxCategoryCodes { AE, E, S }
     public enum ZUGFeRDVersion { Version23 }
     public enum Profile { EN16931 }
 
@@ -86,8 +86,8 @@ namespace s2industries.ZUGFeRD
                         E("LineTotalAmount", Zahl(lineTotalAmount ?? netUnitPrice * billedQuantity))))));
 
         public void AddApplicableTradeTax(decimal basisAmount, decimal percent, decimal taxAmount, TaxTypes typeCode,
-            TaxCategoryCodes categoryCode)
-            => _steuern.Add(Steuer(taxAmount, basisAmount, typeCode, categoryCode, percent));
+            TaxCategoryCodes categoryCode, string? exemptionReason = null)
+            => _steuern.Add(Steuer(taxAmount, basisAmount, typeCode, categoryCode, percent, exemptionReason));
 
         public void SetTotals(decimal? lineTotalAmount, decimal? chargeTotalAmount, decimal? allowanceTotalAmount,
             decimal? taxBasisAmount, decimal? taxTotalAmount, decimal? grandTotalAmount, decimal? totalPrepaidAmount,
@@ -125,9 +125,10 @@ namespace s2industries.ZUGFeRD
             new[] { new XElement(Ram + "Name", name), new XElement(Ram + "PostalTradeAddress", E("PostcodeCode", postcode),
                 E("LineOne", street), E("CityName", city), E("CountryID", country.ToString())) };
 
-        static XElement Steuer(decimal? betrag, decimal? basis, TaxTypes typ, TaxCategoryCodes kategorie, decimal prozent) =>
+        static XElement Steuer(decimal? betrag, decimal? basis, TaxTypes typ, TaxCategoryCodes kategorie, decimal prozent,
+            string? befreiungsgrund = null) =>
             new(Ram + "ApplicableTradeTax", E("CalculatedAmount", Zahl(betrag)), E("TypeCode", typ.ToString()),
-                E("BasisAmount", Zahl(basis)), E("CategoryCode", kategorie.ToString()),
+                E("ExemptionReason", befreiungsgrund), E("BasisAmount", Zahl(basis)), E("CategoryCode", kategorie.ToString()),
                 E("RateApplicablePercent", Zahl(prozent, "0.####")));
 
         static XElement Datum(DateTime d) =>
