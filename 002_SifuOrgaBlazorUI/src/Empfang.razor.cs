@@ -279,6 +279,7 @@ public class Empfang : ComponentBase
         else if (schritt == 2)
         {
             if (_gewaehlterTarif == null) return "Bitte einen Tarif wählen.";
+            if (IstKindTyp(_gewaehlterTarif.Typ) != (_typ == "kind")) return "Bitte einen Tarif wählen.";
         }
         else if (schritt == 3)
         {
@@ -315,12 +316,12 @@ public class Empfang : ComponentBase
                 _geburt!.Value.ToString("yyyy-MM-dd"), _typ,
                 _strasse!.Trim(), _plz!.Trim(), _ort!.Trim(),
                 _telefon!.Trim(), _email!.Trim(),
-                _erzVorname!.Trim(), _erzNachname!.Trim(),
-                _erzTelefon!.Trim(), _erzEmail!.Trim(),
+                _typ == "kind" ? _erzVorname!.Trim() : "", _typ == "kind" ? _erzNachname!.Trim() : "",
+                _typ == "kind" ? _erzTelefon!.Trim() : "", _typ == "kind" ? _erzEmail!.Trim() : "",
                 _vBeginn.ToString("yyyy-MM-dd"),
                 _gewaehlterTarif!.Laufzeit,
                 _gewaehlterTarif.Preis.ToString(CultureInfo.InvariantCulture),
-                _tshirt!, _fotoEinwilligung ?? "");
+                Array.IndexOf(_typ == "kind" ? TshirtKind : TshirtErwachsen, _tshirt) >= 0 ? _tshirt! : "", _fotoEinwilligung ?? "");
 
             _neuesMitgliedId = Dienst.MitgliedAnlegen(dto, _fotoBytes);
             // Step 4 is reached only when MitgliedAnlegen returns without throwing; the returned
@@ -870,7 +871,7 @@ public class Empfang : ComponentBase
         b.OpenRegion(seq);
         b.OpenElement(0, "button");
         b.AddAttribute(1, "class", "btn btn-grau");
-        b.AddAttribute(2, "onclick", EventCallback.Factory.Create(this, () => { _schritt = ziel; }));
+        b.AddAttribute(2, "onclick", EventCallback.Factory.Create(this, () => { _schritt = ziel; _fehler = null; }));
         b.AddContent(3, "Zurück");
         b.CloseElement();
         b.CloseRegion();

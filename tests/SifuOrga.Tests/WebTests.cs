@@ -63,6 +63,17 @@ public class WebTests : BunitContext
         Feld(4, "10115");
         cut.Find(".btn-blau").Click();
         cut.FindAll(".tarif-karte").First(k => k.TextContent.Contains("Webtest-Tarif")).Click();
+        // Back to step 1 as a child with a guardian: the adult tariff no longer passes step 2, and
+        // once the type is adult again the hidden guardian data is not saved.
+        cut.Find(".nav-zeile .btn-grau").Click();
+        cut.Find("select").Input("kind");
+        Feld(8, "Erz"); Feld(9, "Webtest"); Feld(10, "030 7654321"); Feld(11, "erz@example.org");
+        cut.Find(".btn-blau").Click();
+        cut.Find(".nav-zeile .btn-blau").Click();
+        Assert.Contains("Bitte einen Tarif wählen", cut.Find(".fehler-box").TextContent);
+        cut.Find(".nav-zeile .btn-grau").Click();
+        cut.Find("select").Input("erwachsen");
+        cut.Find(".btn-blau").Click();
         cut.Find(".nav-zeile .btn-blau").Click();
         cut.FindAll(".checkbox-zeile")[0].Click();
         cut.FindAll(".checkbox-zeile")[1].Click();
@@ -70,7 +81,7 @@ public class WebTests : BunitContext
 
         int id = int.Parse(Regex.Match(cut.Markup, @"ID: (\d+)").Groups[1].Value);
         var m = DatenbankService.MitgliederLaden().Single(x => x.Id == id);
-        Assert.Equal("Berlin", m.Ort);
+        Assert.Equal(("Berlin", ""), (m.Ort, m.ErzVorname));
         Assert.Equal($"{id}_Webtest_Neu.jpg", m.FotoPfad);
         Assert.True(File.Exists(Path.Combine(FotoService.FotoOrdner, m.FotoPfad)));
     }
