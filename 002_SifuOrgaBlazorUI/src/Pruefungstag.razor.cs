@@ -1,6 +1,6 @@
 /*
  * Runs a grading day as a three-step flow (selection, exam, done) held in _schritt, once the staff
- * member is signed in. After sign-in, all members and their grades are loaded once, and the next
+ * member is signed in. After sign-in and for each new exam, all members and their grades are loaded, and the next
  * grade for each member is worked out from that snapshot. Tapping members builds _roster; during
  * the exam step a photo is saved to the member at once, while passed grades are saved only when
  * the exam is closed. Closing the exam turns the roster into result rows and certificate items,
@@ -47,8 +47,8 @@ public partial class Pruefungstag : ComponentBase
     // Daten
     private List<MitgliedInfo> _mitglieder = new();
     /// <summary>
-    /// Keyed by member id; a member whose grades fail to load gets an empty list and so counts as
-    /// having no grade yet.
+    /// Keyed by member id; a member whose grades fail to load gets null and cannot be added to the
+    /// roster.
     /// </summary>
     private Dictionary<int, List<GraduierungInfo>> _graduierungenProMitglied = new();
     private string _suche = "";
@@ -104,7 +104,7 @@ public partial class Pruefungstag : ComponentBase
         _graduierungenProMitglied = new();
         foreach (var m in _mitglieder)
             try { _graduierungenProMitglied[m.Id] = Dienst.GraduierungenLaden(m.Id); }
-            catch { _graduierungenProMitglied[m.Id] = new(); }
+            catch { _graduierungenProMitglied[m.Id] = null; }
         // If the school profile fails to load, the location and address keep their previous
         // values.
         try
@@ -139,7 +139,8 @@ public partial class Pruefungstag : ComponentBase
     {
         var existing = _roster.FirstOrDefault(r => r.Id == m.Id);
         if (existing != null) { _roster.Remove(existing); return; }
-        var graduierungen = _graduierungenProMitglied.GetValueOrDefault(m.Id) ?? new();
+        var graduierungen = _graduierungenProMitglied.GetValueOrDefault(m.Id);
+        if (graduierungen == null) { _fehler = "Graduierungen konnten nicht geladen werden."; return; }
         _roster.Add(new RosterEintrag
         {
             Id = m.Id, Name = m.Vorname + " " + m.Nachname, Typ = m.Typ,
@@ -173,10 +174,14 @@ public partial class Pruefungstag : ComponentBase
             using var ms = new MemoryStream();
             await stream.CopyToAsync(ms);
             var base64 = Convert.ToBase64String(ms.ToArray());
-            eintrag.FotoNeu = $"data:{resized.ContentType};base64,{base64}";
-            // The photo is stored immediately; a failed save is ignored, so the preview still
-            // shows the new picture.
-            try { Dienst.MitgliedFotoAktualisieren(eintrag.Id, base64); } catch { }
+            // The photo is stored immediately; the preview shows the new picture only once the
+            // save succeeded.
+            try
+            {
+                Dienst.MitgliedFotoAktualisieren(eintrag.Id, base64);
+                eintrag.FotoNeu = $"data:{resized.ContentType};base64,{base64}";
+            }
+            catch { _fehler = "Foto konnte nicht gespeichert werden."; }
         }
         catch { _fehler = "Foto konnte nicht gelesen werden (Datei evtl. zu groß)."; }
     }
@@ -267,6 +272,7 @@ public partial class Pruefungstag : ComponentBase
     {
         _roster = new(); _results = new(); _sammelItems = new();
         _schritt = "auswahl"; _datum = DateTime.Today;
+        NachLoginLaden();
     }
 
     /// <summary>
