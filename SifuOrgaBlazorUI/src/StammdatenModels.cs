@@ -1,5 +1,5 @@
 /*
- * Declares positional records for demo members, gradings, school profile, classes and exercises,
+ * Declares positional records for members, gradings, school profile, classes and exercises,
  * each with value equality and init-only properties.
  */
 namespace SifuOrga.BlazorUI;
