@@ -80,7 +80,7 @@ public class PruefungstagDienst : IPruefungstagDienst
             p.Schulname, p.Strasse, p.PLZ, p.Ort, p.Telefon, p.Email, p.Website);
     }
 
-    public string UrkundenHtml(List<(string vorname, string nachname, string graduierung)> items, bool istKind, string pruefer)
+    public string UrkundenHtml(List<(string name, string grad, string datum)> items, bool istKind, string pruefer)
     {
         // Prüfer-Eingabe "tablet" gilt als leerer Prüfer
         if (string.Equals(pruefer?.Trim(), "tablet", StringComparison.OrdinalIgnoreCase))
@@ -93,12 +93,12 @@ public class PruefungstagDienst : IPruefungstagDienst
         var schuleAdresse = $"{profil.Strasse} – {profil.PLZ} {profil.Ort}".Trim(' ','–').Trim();
 
         var normalisiert = new List<(string, string, string)>();
-        foreach (var (vorname, nachname, datum) in items)
+        foreach (var (name, grad, datum) in items)
         {
             // Dates the current culture can parse are rewritten as yyyy-MM-dd; anything else
             // passes through unchanged.
             string d = DateTime.TryParse(datum, out var dt) ? dt.ToString("yyyy-MM-dd") : datum;
-            normalisiert.Add((vorname, nachname, d));
+            normalisiert.Add((name, grad, d));
         }
 
         return UrkundenService.MehrereUrkundenHtml(

@@ -34,7 +34,7 @@ public class TrainerboardDienst : ITrainerboardDienst
     /// step throws, the method still returns the week number with whatever rows were read before
     /// the error.
     /// </summary>
-    public (int voegeId, List<BlazorUI.VorgabeUebung> items) VorgabeLaden(int kursId)
+    public (int kw, List<BlazorUI.VorgabeUebung> items) VorgabeLaden(int kursId)
     {
         int kw = System.Globalization.ISOWeek.GetWeekOfYear(DateTime.Today);
         int jahr = System.Globalization.ISOWeek.GetYear(DateTime.Today);

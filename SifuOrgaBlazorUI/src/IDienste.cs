@@ -38,13 +38,13 @@ namespace SifuOrga.BlazorUI
         /// Each tuple names one recipient, but the child flag and examiner apply to the whole
         /// batch, so adult and child groups need separate calls.
         /// </summary>
-        string UrkundenHtml(List<(string vorname, string nachname, string graduierung)> items, bool istKind, string pruefer);
+        string UrkundenHtml(List<(string name, string grad, string datum)> items, bool istKind, string pruefer);
     }
 
     public interface ITrainerboardDienst
     {
         List<KursInfo> KurseLaden();
-        (int voegeId, List<VorgabeUebung> items) VorgabeLaden(int kursId);
+        (int kw, List<VorgabeUebung> items) VorgabeLaden(int kursId);
         List<UebungInfo> UebungenLaden();
         int StundeArchivieren(int kursId, string trainerName, string notiz, List<int> uebungIds);
         List<MitgliedKurz> AlleMitgliederLaden();
