@@ -129,9 +129,9 @@ $"Liebe Grüße\r\n{schulname}";
         }
         else if (RbAlternativ.IsChecked == true)
         {
-            // Despite its name, this holds the whole combo text, for example "Kurs A · Mo ·
-            // 18:00", so the mail shows course, weekday and time.
-            string tag   = (CmbAlternativKurs.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
+            // The whole combo text, for example "Kurs A · Mo · 18:00", so the mail shows course,
+            // weekday and time.
+            string alternativKurs = (CmbAlternativKurs.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
             // Date shown in the mail as dd.MM.yyyy; the stored value is yyyy-MM-dd.
             string datum = DpAlternativDatum.SelectedDate?.ToString("dd.MM.yyyy") ?? "";
             string bestaetigungsLink = string.IsNullOrEmpty(_alternativToken)
@@ -142,7 +142,7 @@ $"Hallo {_interessent.Vorname},\r\n\r\n" +
 "vielen Dank für deine Probetraining-Anfrage!\r\n\r\n" +
 $"Leider ist der von dir gewünschte Termin bereits ausgebucht. " +
 "Wir würden dir gerne folgenden Alternativtermin anbieten:\r\n\r\n" +
-$"Alternativtermin: {tag} am {datum}\r\n" +
+$"Alternativtermin: {alternativKurs} am {datum}\r\n" +
 $"Ort: Musterweg 12, 12345 Musterstadt" +
 bestaetigungsLink +
 $"\r\n\r\nDu erreichst uns auch unter {telefon}.\r\n\r\n" +

@@ -222,11 +222,11 @@ public partial class App : System.Windows.Application
         {
             // Follows the InnerException chain to its end and shows that message; e.g. an
             // exception that wraps one inner error shows the inner error's text.
-            var text = ex;
-            while (text.InnerException != null) text = text.InnerException;
+            var innerste = ex;
+            while (innerste.InnerException != null) innerste = innerste.InnerException;
             System.Windows.MessageBox.Show(
                 "Es ist ein unerwarteter Fehler aufgetreten. Die Aktion wurde abgebrochen, Sifu-Orga läuft weiter.\n\n"
-                + $"Fehler: {text.Message}\n\n"
+                + $"Fehler: {innerste.Message}\n\n"
                 + $"Details wurden gespeichert in:\n{CrashLogPfad}\n\n"
                 + "Bitte senden Sie diese Datei bei Rückfragen an den Support.",
                 "Sifu-Orga – Fehler", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);

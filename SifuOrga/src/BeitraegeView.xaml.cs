@@ -128,7 +128,7 @@ namespace SifuOrga
             foreach (var m in mitglieder)
             {
                 bool hatPreis = false;
-                double betragXlsx = 0;
+                double vertragspreis = 0;
 
                 if (!string.IsNullOrEmpty(m.VPreis))
                 {
@@ -136,10 +136,10 @@ namespace SifuOrga
                     // culture, so "49,90" becomes 49.9. If parsing fails, the value stays 0.
                     double.TryParse(m.VPreis.Replace(",", "."),
                         System.Globalization.NumberStyles.Any,
-                        System.Globalization.CultureInfo.InvariantCulture, out betragXlsx);
+                        System.Globalization.CultureInfo.InvariantCulture, out vertragspreis);
                     // Zero, a negative value or a text that will not parse all count as having no
                     // price.
-                    hatPreis = betragXlsx > 0;
+                    hatPreis = vertragspreis > 0;
                 }
 
                 // Members without a usable price still get a row, so the member count includes
@@ -163,22 +163,22 @@ namespace SifuOrga
                 }
 // A member who has a row that is not marked paid, or who has no row at all, counts as open for
 // this month.
-bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
+bool bezahlt = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
                 string notiz = eintraege.ContainsKey(m.Id) ? eintraege[m.Id].Notiz : "";
 
                 // Only members with a valid price add to the expected total, and the received
                 // total grows only for paid rows. Open is shown as the difference of the two.
-                summeSoll += betragXlsx;
-                if (bezahlt2) summeEingegangen += betragXlsx;
+                summeSoll += vertragspreis;
+                if (bezahlt) summeEingegangen += vertragspreis;
 
                 _alleZeilen.Add(new BeitragZeile
                 {
                     MitgliedId = m.Id,
                     Name = m.Nachname + ", " + m.Vorname,
                     Typ = m.Typ,
-                    Beitrag = betragXlsx,
+                    Beitrag = vertragspreis,
                     Monat = monatKey,
-                    Bezahlt = bezahlt2,
+                    Bezahlt = bezahlt,
                     Notiz = notiz
                 });
             }
@@ -289,11 +289,11 @@ bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
             LernplattformSyncService.LetzterAbgleichMelden();
 
             // Lernplattform-Account freischalten/aktualisieren
-            var beznMitglied = DatenbankService.MitgliederLaden("", "Alle", "Alle")
+            var mitglied = DatenbankService.MitgliederLaden("", "Alle", "Alle")
                 .FirstOrDefault(mg => mg.Id == zeile.MitgliedId);
             // The member is looked up again through MitgliederLaden with "Alle" instead of "aktiv"
             // and matched by Id. If no member matches, nothing is sent to the platform.
-            if (beznMitglied != null) LernplattformSyncService.ZugangUndGradMelden(beznMitglied);
+            if (mitglied != null) LernplattformSyncService.ZugangUndGradMelden(mitglied);
 
             // Rereads everything, so the totals and the filtered list show the new payment.
             Laden(); // Refresh
@@ -316,9 +316,9 @@ bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
             var win = new ZahlungshistorieWindow(zeile.MitgliedId, zeile.Name) { Owner = Window.GetWindow(this) };
             if (win.ShowDialog() == true)
             {
-                var beznMitglied = DatenbankService.MitgliederLaden("", "Alle", "Alle")
+                var mitglied = DatenbankService.MitgliederLaden("", "Alle", "Alle")
                     .FirstOrDefault(mg => mg.Id == zeile.MitgliedId);
-                if (beznMitglied != null) LernplattformSyncService.ZugangUndGradMelden(beznMitglied);
+                if (mitglied != null) LernplattformSyncService.ZugangUndGradMelden(mitglied);
                 Laden();
             }
         }
@@ -360,21 +360,20 @@ bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
             try
             {
                 // Schulprofil lesen
-                string glIban = "", glName = "", glFirma = "", glGlaeubigerID = "";
+                string glIban = "", glName = "", glBic = "", glGlaeubigerID = "";
                 using (var con = new SqliteConnection($"Data Source={DatenbankService.DbPfad}"))
                 {
                     con.Open();
                     var cmd = con.CreateCommand();
-                    // The four columns go by position into glName, glIban, glFirma and
-                    // glGlaeubigerID. glFirma therefore holds the Bic column, and it is later
-                    // passed as the glBic argument.
+                    // The four columns go by position into glName, glIban, glBic and
+                    // glGlaeubigerID.
                     cmd.CommandText = "SELECT Schulname, Iban, Bic, SepaGlaeubigerID FROM Schulprofil WHERE Id=1";
                     using var r = cmd.ExecuteReader();
                     if (r.Read())
                     {
                         glName = r.IsDBNull(0) ? "" : r.GetString(0);
                         glIban = r.IsDBNull(1) ? "" : r.GetString(1);
-                        glFirma = r.IsDBNull(2) ? "" : r.GetString(2);
+                        glBic = r.IsDBNull(2) ? "" : r.GetString(2);
                         glGlaeubigerID = r.IsDBNull(3) ? "" : r.GetString(3);
                     }
                 }
@@ -440,8 +439,7 @@ bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
                     return;
                 }
 
-                // The BIC read into glFirma is passed in the glBic position.
-                var xml = ErzeugeSepaPain008(positionen, glGlaeubigerID, glName, glIban, glFirma, monatKey);
+                var xml = ErzeugeSepaPain008(positionen, glGlaeubigerID, glName, glIban, glBic, monatKey);
                 var dlg = new Microsoft.Win32.SaveFileDialog
                 {
                     Title = "SEPA-XML speichern",
@@ -471,7 +469,7 @@ bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
         {
             // Pain.008.003.02 — minimal
             string msgId = $"SIFU{DateTime.Now:yyyyMMddHHmmss}";
-            string execDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
+            string erstelltAm = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
             // The requested collection date is five calendar days after today, written as
             // year-month-day.
             string coll = DateTime.Today.AddDays(5).ToString("yyyy-MM-dd");
@@ -486,7 +484,7 @@ bool bezahlt2 = eintraege.ContainsKey(m.Id) && eintraege[m.Id].Bezahlt;
             sb.AppendLine("  <CstmrDrctDbtInitn>");
             sb.AppendLine("    <GrpHdr>");
             sb.AppendLine($"      <MsgId>{msgId}</MsgId>");
-            sb.AppendLine($"      <CreDtTm>{execDate}</CreDtTm>");
+            sb.AppendLine($"      <CreDtTm>{erstelltAm}</CreDtTm>");
             sb.AppendLine($"      <NbOfTxs>{anzahl}</NbOfTxs>");
             sb.AppendLine($"      <CtrlSum>{gesamt.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)}</CtrlSum>");
             sb.AppendLine("      <InitgPty>");

@@ -249,7 +249,7 @@ namespace SifuOrga
                 // Builds the key for the current month in the Monat column's yyyy-MM form; month 3
                 // is padded to "03".
                 var aktuellerMonat = $"{DateTime.Now.Year}-{DateTime.Now.Month:D2}";
-                var bezahltMonate = new HashSet<int>();
+                var bezahltMitgliedIds = new HashSet<int>();
                 // If this query fails, the set stays empty, and every active member with a fee is
                 // then listed as unpaid.
                 try
@@ -262,7 +262,7 @@ namespace SifuOrga
                     cmd.CommandText = @"SELECT MitgliedId FROM Beitragszahlungen WHERE Monat=$m AND Bezahlt=1 AND MitgliedId IN (SELECT Id FROM Mitglieder WHERE Status='aktiv')";
                     cmd.Parameters.AddWithValue("$m", aktuellerMonat);
                     using var r = cmd.ExecuteReader();
-                    while (r.Read()) bezahltMonate.Add(r.GetInt32(0));
+                    while (r.Read()) bezahltMitgliedIds.Add(r.GetInt32(0));
                 }
                 catch { }
 
@@ -270,7 +270,7 @@ namespace SifuOrga
                 double offen = 0;
                 foreach (var m in alleAktiv)
                 {
-                    if (bezahltMonate.Contains(m.Id)) continue;
+                    if (bezahltMitgliedIds.Contains(m.Id)) continue;
                     double.TryParse(m.VPreis?.Replace(",", "."),
                         System.Globalization.NumberStyles.Any,
                         System.Globalization.CultureInfo.InvariantCulture, out double p);

@@ -7,7 +7,6 @@
  * whatever they had collected, possibly an empty result. The member and article readers let
  * database errors reach the caller.
  */
-using System.Data.Common;
 using Microsoft.Data.Sqlite;
 
 namespace SifuOrga;
@@ -242,12 +241,12 @@ public static partial class DatenbankService
 
         // An die Lernplattform melden - aber NUR echte Änderungen.
         // Beim Neuanlegen (m.Id == 0) wird ebenfalls gemeldet.
-        bool statusGeaendert = m.Id == 0
+        bool meldungNoetig = m.Id == 0
             || (alterStatus ?? "") != (m.Status ?? "")
             || (alterGrad   ?? "") != (m.Grad   ?? "")
             || (alteMail    ?? "") != (m.Email  ?? "")
             || (alterPreis  ?? "") != (m.VPreis ?? "");
-        if (statusGeaendert)
+        if (meldungNoetig)
             LernplattformSyncService.ZugangUndGradMelden(m);
 
         // Only a new member saved without a barcode takes this path; it returns here unless an
@@ -277,7 +276,7 @@ public static partial class DatenbankService
         // New members that brought their own barcode end here and get the inserted row's Id.
         if (m.Id == 0)
         {
-            var lcmd = (DbCommand)c.CreateCommand();
+            var lcmd = c.CreateCommand();
             lcmd.CommandText = "SELECT last_insert_rowid()";
             return Convert.ToInt32(lcmd.ExecuteScalar());
         }
@@ -473,7 +472,7 @@ public static partial class DatenbankService
     {
         var k = new List<string>();
         using var c = new SqliteConnection($"Data Source={DbPfad}"); c.Open();
-        var cmd = (System.Data.Common.DbCommand)c.CreateCommand();
+        var cmd = c.CreateCommand();
         // Rows with a NULL category are also left out, because NULL != '' does not evaluate to
         // true in SQL.
         cmd.CommandText = "SELECT DISTINCT Kategorie FROM Artikel WHERE Kategorie != '' ORDER BY Kategorie";

@@ -96,22 +96,22 @@ namespace SifuOrga
             var jetzt = DateTime.Now;
             // Quotes get an extra A between year and month, giving "yyyyAMM" instead of "yyyyMM",
             // so quote and invoice numbers in the same month count separately.
-            string pfad = typ == "Angebot" ? $"{jetzt:yyyy}A{jetzt:MM}" : $"{jetzt:yyyy}{jetzt:MM}";
+            string praefix = typ == "Angebot" ? $"{jetzt:yyyy}A{jetzt:MM}" : $"{jetzt:yyyy}{jetzt:MM}";
             // Höchste vorhandene Nr für diesen Monat holen
             var cmd = c.CreateCommand();
             // The highest number is found by descending text order. This matches numeric order
             // because every suffix is written with the same four digits.
             cmd.CommandText = "SELECT RechnungsNr FROM Rechnungen WHERE RechnungsNr LIKE $p ORDER BY RechnungsNr DESC LIMIT 1";
-            cmd.Parameters.AddWithValue("$p", pfad + "%");
+            cmd.Parameters.AddWithValue("$p", praefix + "%");
             var letzte = cmd.ExecuteScalar() as string;
             int naechste = 1;
             // The part after the prefix is parsed as the counter. If the prefix is followed by
             // 0007, n is 7 and the result is the prefix followed by 0008. With no matching row, or
             // a suffix that is not a number, the count starts at 1.
-            if (letzte != null && letzte.Length > pfad.Length && int.TryParse(letzte.Substring(pfad.Length), out int n))
+            if (letzte != null && letzte.Length > praefix.Length && int.TryParse(letzte.Substring(praefix.Length), out int n))
                 naechste = n + 1;
             // "D4" pads the counter with zeros to four digits, so 1 becomes 0001.
-            return pfad + naechste.ToString("D4");
+            return praefix + naechste.ToString("D4");
         }
 
         /// <summary>

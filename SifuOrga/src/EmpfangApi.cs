@@ -92,7 +92,7 @@ namespace SifuOrga
             double.TryParse(p.Anmeldegebuehr.Replace(",","."),
                 System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out double aGeb);
-            double umme = preis + aGeb;
+            double summe = preis + aGeb;
 
             string vertragnehmer = istKind
                 ? (m.ErzVorname + " " + m.ErzNachname).Trim()
@@ -103,20 +103,20 @@ namespace SifuOrga
             string fotoNein= foto ? "☐" : "☑";
 
             // Tarife aus DB
-            var alleAktiv  = DatenbankService.TarifeLaden();
-            var kindTarife = alleAktiv.FindAll(t =>  IstKindTarifTyp(t.Typ) && t.Aktiv);
-            var erwTarife  = alleAktiv.FindAll(t => !IstKindTarifTyp(t.Typ) && t.Aktiv);
+            var alleTarife  = DatenbankService.TarifeLaden();
+            var kindTarife = alleTarife.FindAll(t =>  IstKindTarifTyp(t.Typ) && t.Aktiv);
+            var erwTarife  = alleTarife.FindAll(t => !IstKindTarifTyp(t.Typ) && t.Aktiv);
 
             // Tarif-Zeilen
             string kindT = ""; foreach (var t in kindTarife) {
-                bool ex = istKind && t.Laufzeit == m.VLaufzeit &&
+                bool gewaehlt = istKind && t.Laufzeit == m.VLaufzeit &&
                           Math.Abs(t.Preis - preis) < 0.01;
-                kindT += $"<div class='tarif-row'>{(ex?"☑":"☐")} {t.Laufzeit} Monate, {t.Preis:F2} €/mtl.</div>";
+                kindT += $"<div class='tarif-row'>{(gewaehlt?"☑":"☐")} {t.Laufzeit} Monate, {t.Preis:F2} €/mtl.</div>";
             }
             string erwT = ""; foreach (var t in erwTarife) {
-                bool ex = !istKind && t.Laufzeit == m.VLaufzeit &&
+                bool gewaehlt = !istKind && t.Laufzeit == m.VLaufzeit &&
                           Math.Abs(t.Preis - preis) < 0.01;
-                erwT += $"<div class='tarif-row'>{(ex?"☑":"☐")} {t.Laufzeit} Monate, {t.Preis:F2} €/mtl.</div>";
+                erwT += $"<div class='tarif-row'>{(gewaehlt?"☑":"☐")} {t.Laufzeit} Monate, {t.Preis:F2} €/mtl.</div>";
             }
 
             // AGB
@@ -202,7 +202,7 @@ namespace SifuOrga
 </div>
 <div class='aufnahme-row'>
   <div class='aufnahme-left'><strong>Aufnahmegebühr (einmalig): {p.Anmeldegebuehr} €</strong><br>inkl. Vereins-T-Shirt<br><br>T-Shirt Größe: <strong>{Enc(m.Tshirt)}</strong></div>
-  <div class='aufnahme-right'><strong>Bankverbindung:</strong><br>Kontoinhaber: {p.Inhaber}<br>IBAN: {p.Iban} · BIC: {p.Bic}<br>Bank: {p.Bank}<br>Verwendungszweck: {p.Verwendungszweck}<br><strong style='color:#8b0000'>Erste Überweisung: {umme:F2} €</strong> (1. Monatsbeitrag + Aufnahmegebühr)</div>
+  <div class='aufnahme-right'><strong>Bankverbindung:</strong><br>Kontoinhaber: {p.Inhaber}<br>IBAN: {p.Iban} · BIC: {p.Bic}<br>Bank: {p.Bank}<br>Verwendungszweck: {p.Verwendungszweck}<br><strong style='color:#8b0000'>Erste Überweisung: {summe:F2} €</strong> (1. Monatsbeitrag + Aufnahmegebühr)</div>
 </div>
 <div class='beitrag-box'>
   <div><strong>MONATLICHER BEITRAG:</strong><br><span style='font-size:7pt;color:#555'>Laufzeit: {Enc(m.VLaufzeit)} Monate · Ende: {ende} · Danach monatlich kündbar (4 Wochen Frist)</span></div>

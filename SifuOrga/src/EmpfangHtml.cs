@@ -528,7 +528,7 @@ function naechsterSchritt(n) {
     if (!validiereSchritt(aktSchritt)) return;
   }
   zeigeSchritt(n);
-  if (n === 2) rendereTargetarife();
+  if (n === 2) rendereTarife();
 }
 
 function validiereSchritt(n) {
@@ -664,7 +664,7 @@ function typGeaendert() {
   document.getElementById('erzCard').style.display = istKind ? 'block' : 'none';
   tshirtListeAktualisieren(document.getElementById('rTyp').value);
   if (selectedTarif && istKindTyp(selectedTarif.typ) !== istKindTyp(document.getElementById('rTyp').value)) selectedTarif = null;
-  rendereTargetarife();
+  rendereTarife();
 }
 
 // ── T-SHIRT GROESSEN (Kind: 116-158, Erwachsen: XS-XXL) ────────────────────
@@ -702,19 +702,19 @@ function tarifeLaden() {
   .then(function(d) {
     if (d.ok) {
       alleTarife = d.tarife || [];
-      rendereTargetarife();
+      rendereTarife();
     } else {
       tarifeLadeFehler = d.fehler || 'Server hat "ok: false" zurueckgegeben.';
-      rendereTargetarife();
+      rendereTarife();
     }
   })
   .catch(function(e) {
     tarifeLadeFehler = 'Verbindungsfehler: ' + e.message;
-    rendereTargetarife();
+    rendereTarife();
   });
 }
 
-function rendereTargetarife() {
+function rendereTarife() {
   var typEl = document.getElementById('rTyp');
   var grid  = document.getElementById('tarifGrid');
   if (!typEl || !grid) return;
@@ -749,7 +749,7 @@ function rendereTargetarife() {
       '<div class="tarif-info">' + t.laufzeit + ' Monate Laufzeit</div>';
     div.onclick = function() {
       selectedTarif = t;
-      rendereTargetarife();
+      rendereTarife();
     };
     grid.appendChild(div);
   });

@@ -164,7 +164,7 @@ public class FortschrittDienst : IFortschrittDienst {
         var (typ, nummer, _) = TypNummerErmitteln(grad, mitgliedTyp);
         int mindestEinheiten = MindestAnwesenheitFuer(typ, nummer);
         // Jeder der 4 Bereiche deckt ein Viertel der Anwesenheitsanforderung ab.
-        double bereichsMindestPkt = mindestEinheiten / 4.0;
+        double bereichsMindestTage = mindestEinheiten / 4.0;
 
         using var con = new SqliteConnection("Data Source=" + DatenbankService.DbPfad);
         con.Open();
@@ -189,8 +189,8 @@ public class FortschrittDienst : IFortschrittDienst {
             } catch { }
             punkteGesamt += punkte;
 
-            int bereichProzent = bereichsMindestPkt > 0
-                ? Math.Min(100, (int)Math.Round(punkte / (bereichsMindestPkt * 10) * 100))
+            int bereichProzent = bereichsMindestTage > 0
+                ? Math.Min(100, (int)Math.Round(punkte / (bereichsMindestTage * 10) * 100))
                 : 0;
             gesamt.Bloecke.Add(new FortschrittBlockWert { Name = bn, Prozent = bereichProzent });
         }

@@ -79,18 +79,18 @@ public static class FotoKomprimierungsService {
                     continue;
                 }
 
-                int ziel_breite = origBreite;
-                int ziel_hoehe = origHoehe;
+                int zielBreite = origBreite;
+                int zielHoehe = origHoehe;
                 // Scales the longer side to MaxSeite and the other side in proportion, to at least
                 // 1 px. Example: 3000×4000 gives a width of round(3000 × 480 / 4000) = 360 and a
                 // height of 480.
-                if (ziel_breite > MaxSeite || ziel_hoehe > MaxSeite) {
-                    if (ziel_breite >= ziel_hoehe) {
-                        ziel_hoehe = Math.Max(1, (int)Math.Round(ziel_hoehe * (MaxSeite / (double)ziel_breite)));
-                        ziel_breite = MaxSeite;
+                if (zielBreite > MaxSeite || zielHoehe > MaxSeite) {
+                    if (zielBreite >= zielHoehe) {
+                        zielHoehe = Math.Max(1, (int)Math.Round(zielHoehe * (MaxSeite / (double)zielBreite)));
+                        zielBreite = MaxSeite;
                     } else {
-                        ziel_breite = Math.Max(1, (int)Math.Round(ziel_breite * (MaxSeite / (double)ziel_hoehe)));
-                        ziel_hoehe = MaxSeite;
+                        zielBreite = Math.Max(1, (int)Math.Round(zielBreite * (MaxSeite / (double)zielHoehe)));
+                        zielHoehe = MaxSeite;
                     }
                 }
 
@@ -98,7 +98,7 @@ public static class FotoKomprimierungsService {
                 // The file is opened again because the first bitmap is already disposed, so the
                 // orientation has to be applied to this instance as well.
                 using (var original = new Bitmap(pfad))
-                using (var verkleinert = new Bitmap(ziel_breite, ziel_hoehe)) {
+                using (var verkleinert = new Bitmap(zielBreite, zielHoehe)) {
                     // EXIF-Orientation vor Resize übernehmen, damit Größe/Ausrichtung stimmen
                     ExifAusrichtungKorrigieren(original);
 
@@ -106,7 +106,7 @@ public static class FotoKomprimierungsService {
                         g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                         g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                        g.DrawImage(original, 0, 0, ziel_breite, ziel_hoehe);
+                        g.DrawImage(original, 0, 0, zielBreite, zielHoehe);
                     }
 
                     var jpegEncoder = ImageCodecInfo.GetImageDecoders()

@@ -82,14 +82,14 @@ public partial class GradTypKorrigierenWindow : Window
             uebersprungen > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
 
         // Mitglied neu laden, damit Typ/Grad-Anzeige aktualisiert wird
-        var auswertung = DatenbankService.MitgliederLaden("", "Alle", "Alle")
+        var neuGeladen = DatenbankService.MitgliederLaden("", "Alle", "Alle")
             .Find(x => x.Id == _mitglied.Id);
-        // auswertung is loaded with status "Alle" so that an inactive member is still found, and
+        // neuGeladen is loaded with status "Alle" so that an inactive member is still found, and
         // its fields are copied into the caller's own Mitglied instance.
-        if (auswertung != null)
+        if (neuGeladen != null)
         {
-            _mitglied.Typ = auswertung.Typ;
-            _mitglied.Grad = auswertung.Grad;
+            _mitglied.Typ = neuGeladen.Typ;
+            _mitglied.Grad = neuGeladen.Grad;
         }
 
         _graduierungen = DatenbankService.GraduierungenLaden(_mitglied.Id);

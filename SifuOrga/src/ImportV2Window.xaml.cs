@@ -582,11 +582,11 @@ namespace SifuOrga
                 try
                 {
                     // Base64 dekodieren
-                    string dataUrl = fotoB64;
+                    string base64Daten = fotoB64;
                     // A data URL is cut at its first comma, so "<prefix>,<data>" decodes only
                     // "<data>"; plain Base64 without a comma is decoded as it is.
                     int komma = fotoB64.IndexOf(',');
-                    if (komma >= 0) dataUrl = fotoB64.Substring(komma + 1);
+                    if (komma >= 0) base64Daten = fotoB64.Substring(komma + 1);
 
                     // File name from id, last name and first name, with spaces, slashes and
                     // backslashes turned into underscores: id 12, last name "Ab Cd", first name
@@ -596,7 +596,7 @@ namespace SifuOrga
                     string zielDatei = System.IO.Path.Combine(fotosOrdner, dateiname);
                     // Invalid Base64 throws a FormatException, which the catch below counts as one
                     // error for this member.
-                    byte[] daten = Convert.FromBase64String(dataUrl);
+                    byte[] daten = Convert.FromBase64String(base64Daten);
                     System.IO.File.WriteAllBytes(zielDatei, daten);
 
                     using var upd = ziel.CreateCommand();
@@ -954,9 +954,9 @@ namespace SifuOrga
         /// formatted per field, because spreadsheets store phone numbers, postal codes and serial
         /// dates as numbers.
         /// </summary>
-        private string Zelle(ExcelWorksheet ws, int row, string spalte)
+        private string Zelle(ExcelWorksheet ws, int row, string feld)
         {
-            int idx = SpalteIndex(ws, spalte);
+            int idx = SpalteIndex(ws, feld);
             if (idx <= 0) return "";
             var cell = ws.Cells[row, idx];
             // Exceldatum erkennen und richtig konvertieren
@@ -966,15 +966,15 @@ namespace SifuOrga
             if (val is double dbl)
             {
                 // Exceldatum-Seriennummer
-                if (spalte == "MITGLIED-GEBURTSTAG" || spalte == "VERTRAGSBEGINN" || spalte == "BEITRAG")
+                if (feld == "MITGLIED-GEBURTSTAG" || feld == "VERTRAGSBEGINN" || feld == "BEITRAG")
                     return cell.Text.Trim();
                 // Telefon/PLZ: ganze Zahl
                 string s = dbl.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
-                if (spalte == "MITGLIED-TELEFON" || spalte == "MITGLIED-HANDY")
+                if (feld == "MITGLIED-TELEFON" || feld == "MITGLIED-HANDY")
                     return s.Length >= 9 && !s.StartsWith("0") ? "0" + s : s;
                 // Covers both MITGLIED-PLZ and EB PLZ: 1234 is padded to "01234", and values of
                 // five or more digits are unchanged.
-                if (spalte.EndsWith("PLZ")) return s.PadLeft(5, '0');
+                if (feld.EndsWith("PLZ")) return s.PadLeft(5, '0');
                 return s;
             }
             // Text and other non-numeric cells return their displayed text, trimmed.
@@ -1058,7 +1058,7 @@ namespace SifuOrga
                 using var conn = new SqliteConnection($"Data Source={DatenbankService.DbPfad}");
                 conn.Open();
 
-                int importiert = 0, uebersprungen = 0, fehler = 0, ohneDatenzeile = 0;
+                int importiert = 0, uebersprungen = 0, fehler = 0, ohneNamen = 0;
 
                 for (int row = _matoolKopfzeile + 1; row <= rows; row++)
                 {
@@ -1067,7 +1067,7 @@ namespace SifuOrga
                     // Rows missing either name are skipped and counted separately, so blank rows
                     // at the end of a sheet show up in this count.
                     if (string.IsNullOrWhiteSpace(vn) || string.IsNullOrWhiteSpace(nn))
-                    { uebersprungen++; ohneDatenzeile++; continue; }
+                    { uebersprungen++; ohneNamen++; continue; }
 
                     // The birth date is normalized before the duplicate check, so the text form
                     // and the serial form of the same date compare as the same stored value.
@@ -1130,8 +1130,8 @@ namespace SifuOrga
                 }
                 LogMatool("");
                 // The skipped count splits into rows without names and duplicates: uebersprungen
-                // minus ohneDatenzeile is the number of duplicates.
-                LogMatool($"=== Fertig: {importiert} importiert, {uebersprungen} uebersprungen (davon {ohneDatenzeile} ohne Vor-/Nachnamen, {uebersprungen - ohneDatenzeile} bereits vorhanden), {fehler} Fehler ===");
+                // minus ohneNamen is the number of duplicates.
+                LogMatool($"=== Fertig: {importiert} importiert, {uebersprungen} uebersprungen (davon {ohneNamen} ohne Vor-/Nachnamen, {uebersprungen - ohneNamen} bereits vorhanden), {fehler} Fehler ===");
                 MessageBox.Show($"Matool-Import abgeschlossen!\n{importiert} importiert, {uebersprungen} uebersprungen, {fehler} Fehler",
                     "Erfolg", MessageBoxButton.OK, MessageBoxImage.Information);
             }

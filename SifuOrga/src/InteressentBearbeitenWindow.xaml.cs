@@ -170,11 +170,11 @@ namespace SifuOrga
                 Margin          = new Thickness(0, 0, 0, 12)
             };
 
-            var sp = new Grid();
-            sp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            sp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            sp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            sp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var raster = new Grid();
+            raster.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            raster.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            raster.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            raster.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
             // Zeile 0: Nummer + Löschen
             var row0 = new Grid();
@@ -325,11 +325,11 @@ namespace SifuOrga
             Grid.SetRow(labelRow, 2);
 
             // Zeile 3: Status + Notiz
-            var row2 = new Grid();
-            row2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
-            row2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
-            row2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            row2.Margin = new Thickness(0, 8, 0, 0);
+            var row3 = new Grid();
+            row3.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
+            row3.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
+            row3.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row3.Margin = new Thickness(0, 8, 0, 0);
 
             var cmbStatus = new ComboBox { Height = 34, FontSize = 12 };
             foreach (var s in new[] { "geplant", "erschienen", "abgesagt" })
@@ -357,16 +357,16 @@ namespace SifuOrga
             txtNotiz.TextChanged += (s, e) => _probetrainings[idx].Notiz = txtNotiz.Text;
             Grid.SetColumn(txtNotiz, 2);
 
-            row2.Children.Add(cmbStatus);
-            row2.Children.Add(txtNotiz);
-            Grid.SetRow(row2, 3);
+            row3.Children.Add(cmbStatus);
+            row3.Children.Add(txtNotiz);
+            Grid.SetRow(row3, 3);
 
             // Children are placed by their Grid.Row values, not by the order they are added here.
-            sp.Children.Add(row0);
-            sp.Children.Add(labelRow);
-            sp.Children.Add(row1);
-            sp.Children.Add(row2);
-            border.Child = sp;
+            raster.Children.Add(row0);
+            raster.Children.Add(labelRow);
+            raster.Children.Add(row1);
+            raster.Children.Add(row3);
+            border.Child = raster;
             return border;
         }
 

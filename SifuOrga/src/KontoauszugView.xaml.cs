@@ -336,9 +336,9 @@ public partial class KontoauszugView : UserControl
             // Takes the first two-digit group followed by a dot and four digits. In a period of
             // the form "dd.MM.yyyy – dd.MM.yyyy", the day is skipped because only two digits
             // follow its dot, so the match is the start date's month and the result is "yyyy-MM".
-            var endDatum = Regex.Match(zeitraum, @"(\d{2})\.(\d{4})");
-            if (endDatum.Success)
-                buchungsMonat = $"{endDatum.Groups[2].Value}-{endDatum.Groups[1].Value}";
+            var startMonat = Regex.Match(zeitraum, @"(\d{2})\.(\d{4})");
+            if (startMonat.Success)
+                buchungsMonat = $"{startMonat.Groups[2].Value}-{startMonat.Groups[1].Value}";
         }
         // Fallback: Monat aus erstem Transaktionsdatum
         if (string.IsNullOrEmpty(buchungsMonat) && trans.Count > 0)
@@ -1033,8 +1033,8 @@ public partial class KontoauszugView : UserControl
 
         // Beitragszahlungen der betroffenen Mitglieder neu aufbauen:
         // alte Überweisungsbuchungen löschen, Monate neu anlegen
-        var betroffeneMiglieder = korrigiert.Select(t => t.mitgliedId).Distinct().ToList();
-        foreach (var mid in betroffeneMiglieder)
+        var betroffeneMitglieder = korrigiert.Select(t => t.mitgliedId).Distinct().ToList();
+        foreach (var mid in betroffeneMitglieder)
         {
             // Alle Überweisungs-Beitragszahlungen dieses Mitglieds löschen
             var delCmd = con.CreateCommand();
@@ -1075,7 +1075,7 @@ public partial class KontoauszugView : UserControl
             }
         }
 
-        MessageBox.Show($"✓ {korrigiert.Count} Transaktion(en) korrigiert, betroffene Mitglieder: {betroffeneMiglieder.Count}.\n\nBeitragscontrolling und Offene Posten zeigen jetzt die korrekten Monate.",
+        MessageBox.Show($"✓ {korrigiert.Count} Transaktion(en) korrigiert, betroffene Mitglieder: {betroffeneMitglieder.Count}.\n\nBeitragscontrolling und Offene Posten zeigen jetzt die korrekten Monate.",
             "Reparatur abgeschlossen", MessageBoxButton.OK, MessageBoxImage.Information);
         TransaktionenLaden();
     }
