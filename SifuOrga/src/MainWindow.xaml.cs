@@ -420,7 +420,7 @@ namespace SifuOrga
 
         private void RolleAnwenden()
         {
-            // Ab V22: App hat eigenen Login-Screen. Rolle kommt aus App.AktuelleRolle.
+            // App hat eigenen Login-Screen. Rolle kommt aus App.AktuelleRolle.
             var rolle = App.AktuelleRolle;
 
             // Client-Modus wird nur im Empfang verwendet, NICHT im Trainerbereich

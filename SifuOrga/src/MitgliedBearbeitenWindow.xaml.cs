@@ -317,8 +317,7 @@ namespace SifuOrga
                 {
                     // A connection is opened on every recalculation, so the fee reflects the
                     // current school profile.
-                    Microsoft.Data.Sqlite.SqliteConnection agConn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + DatenbankService.DbPfad);
-                    using (var agConnection = agConn)
+                    using (var agConnection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + DatenbankService.DbPfad))
                     {
                         agConnection.Open();
                         var agCmd = agConnection.CreateCommand();

@@ -64,10 +64,10 @@ public class PruefungstagDienst : IPruefungstagDienst
                 bool istKG = gradTyp == "KG";
                 // The label is number, dot, type: number 3 with type "KG" gives "3.KG" and sets
                 // istKG to true.
-                string grad2 = $"{gradNummer}.{gradTyp}";
+                string gradBezeichnung = $"{gradNummer}.{gradTyp}";
                 UrkundenService.UrkundeErgaenzen(
                     mitgliedId, mitglied.Vorname, mitglied.Nachname,
-                    istKG, grad2, datum, pruefer);
+                    istKG, gradBezeichnung, datum, pruefer);
             }
         }
         catch { }

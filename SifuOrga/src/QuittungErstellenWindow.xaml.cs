@@ -81,8 +81,8 @@ public partial class QuittungErstellenWindow : Window
         c.Open();
         var cmd = c.CreateCommand();
         cmd.CommandText = "SELECT MAX(COUNT(*), IFNULL(MAX(CAST(substr(Nummer, instr(Nummer, '-') + 1) AS INTEGER)), 0)) FROM Quittungen";
-        var count = (long)cmd.ExecuteScalar()!;
-        return $"Q{DateTime.Now.Year}-{(count + 1):D4}";
+        var hoechsteNummer = (long)cmd.ExecuteScalar()!;
+        return $"Q{DateTime.Now.Year}-{(hoechsteNummer + 1):D4}";
     }
 
     private void BtnSpeichern_Click(object sender, RoutedEventArgs e)

@@ -267,9 +267,9 @@ namespace SifuOrga
                 btnArtikel.Click += (_, _) =>
                 {
                     var dlg = new ArtikelAuswahlDialog { Owner = this };
-                    if (dlg.ShowDialog() == true && dlg.GewaehlerArtikel != null)
+                    if (dlg.ShowDialog() == true && dlg.GewaehlterArtikel != null)
                     {
-                        var art = dlg.GewaehlerArtikel;
+                        var art = dlg.GewaehlterArtikel;
                         _positionen[idx].Bezeichnung  = art.Bezeichnung;
                         _positionen[idx].Einzelpreis  = art.Preis;
                         _positionen[idx].MwstProzent  = art.MwstProzent;
@@ -407,13 +407,13 @@ namespace SifuOrga
             TxtBrutto.Text = brutto.ToString("F2").Replace(".", ",") + " €";
 
             // Berechnete Brutto-Textblocks in den Zeilen aktualisieren
-            var brutto_tbs = PnlPositionen.Children.OfType<WpfGrid>()
+            var bruttoZellen = PnlPositionen.Children.OfType<WpfGrid>()
                 .Select(g => g.Children.OfType<TextBlock>().LastOrDefault()).ToList();
             // Rows and items are paired by position. The double bound keeps the loop in range if
             // the two counts ever differ.
-            for (int i = 0; i < brutto_tbs.Count && i < _positionen.Count; i++)
-                if (brutto_tbs[i] != null)
-                    brutto_tbs[i].Text = _positionen[i].BruttoGesamt.ToString("F2").Replace(".", ",") + " €";
+            for (int i = 0; i < bruttoZellen.Count && i < _positionen.Count; i++)
+                if (bruttoZellen[i] != null)
+                    bruttoZellen[i].Text = _positionen[i].BruttoGesamt.ToString("F2").Replace(".", ",") + " €";
         }
 
         // ── Events ────────────────────────────────────────────────────────

@@ -219,9 +219,9 @@ namespace SifuOrga
             var dlg = new StatusAuswahlDialog(optionen, item.Zahlungsstatus) { Owner = Window.GetWindow(this) };
             // The status is written only when the dialog is confirmed and a choice was made; the
             // row's current status is passed in as the preselection.
-            if (dlg.ShowDialog() == true && dlg.GewaehlerStatus != null)
+            if (dlg.ShowDialog() == true && dlg.GewaehlterStatus != null)
             {
-                DatenbankService.RechnungStatusSetzen(item.Id, dlg.GewaehlerStatus);
+                DatenbankService.RechnungStatusSetzen(item.Id, dlg.GewaehlterStatus);
                 Liste_Laden();
             }
         }

@@ -6,7 +6,7 @@ namespace SifuOrga;
 
 public class StatusAuswahlDialog : Window
 {
-    public string? GewaehlerStatus { get; private set; }
+    public string? GewaehlterStatus { get; private set; }
     private ListBox _lst = new();
 
     // Anzeige-Texte für jeden Status-String
@@ -47,7 +47,7 @@ public class StatusAuswahlDialog : Window
                 BorderThickness = new Thickness(1),
                 Cursor  = System.Windows.Input.Cursors.Hand,
             };
-            btn.Click += (_, _) => { GewaehlerStatus = btn.Tag?.ToString(); DialogResult = true; Close(); };
+            btn.Click += (_, _) => { GewaehlterStatus = btn.Tag?.ToString(); DialogResult = true; Close(); };
             panel.Children.Add(btn);
         }
 

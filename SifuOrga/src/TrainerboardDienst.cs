@@ -325,12 +325,12 @@ public class TrainerboardDienst : ITrainerboardDienst
                 UNIQUE(EinheitId,MitgliedId,BlockId))";
         table.ExecuteNonQuery();
 
-        var hasBlock = con.CreateCommand();
-        hasBlock.CommandText =
+        var schemaCmd = con.CreateCommand();
+        schemaCmd.CommandText =
             "SELECT sql FROM sqlite_master WHERE type='table' AND name='VtEinheitBewertungen'";
         // sqlite_master holds the table's CREATE statement. A table just created above always
         // contains BlockId, so only an older table without that column reaches the migration.
-        string schema = hasBlock.ExecuteScalar() as string ?? "";
+        string schema = schemaCmd.ExecuteScalar() as string ?? "";
         if (!schema.Contains("BlockId"))
         {
             // The rename, recreate, copy and drop run in one transaction, so a failure cannot

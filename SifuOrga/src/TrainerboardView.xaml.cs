@@ -852,8 +852,6 @@ namespace SifuOrga
                 grid.Children.Add(txtStack);
                 row.Child = grid;
 
-                // Local copies of this row's objects for the toggle closure to capture.
-                var vuRef = vu; var rowRef = row; var chkRef = chk;
                 var txtRef = (System.Windows.Controls.TextBlock)txtStack.Children[0];
                 // Declared first and assigned afterwards so the lambda can refer to itself when it
                 // detaches and re-attaches.
@@ -863,14 +861,14 @@ namespace SifuOrga
                 // state straight back. Finally the background, title weight and count are updated.
                 toggle = (_, _) =>
                 {
-                    vuRef.Gewaehlt = !vuRef.Gewaehlt;
-                    chkRef.Checked -= toggle; chkRef.Unchecked -= toggle;
-                    chkRef.IsChecked = vuRef.Gewaehlt;
-                    chkRef.Checked += toggle; chkRef.Unchecked += toggle;
-                    rowRef.Background = vuRef.Gewaehlt
+                    vu.Gewaehlt = !vu.Gewaehlt;
+                    chk.Checked -= toggle; chk.Unchecked -= toggle;
+                    chk.IsChecked = vu.Gewaehlt;
+                    chk.Checked += toggle; chk.Unchecked += toggle;
+                    row.Background = vu.Gewaehlt
                         ? (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(farbe.Insert(1, "15"))
                         : System.Windows.Media.Brushes.White;
-                    txtRef.FontWeight = vuRef.Gewaehlt ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
+                    txtRef.FontWeight = vu.Gewaehlt ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
                     AktualisiereVorgabeAnzahl();
                 };
                 chk.Checked += toggle;

@@ -96,9 +96,8 @@ namespace SifuOrga
             // only reported to the user so it never blocks the printout.
             try
             {
-                string datumNorm = DpUrkundeDatum.SelectedDate?.ToString("yyyy-MM-dd") ?? DateTime.Today.ToString("yyyy-MM-dd");
                 UrkundenService.UrkundeErgaenzen(_mitglied.Id, _mitglied.Vorname, _mitglied.Nachname,
-                    istKG, grad, datumNorm, pruefer);
+                    istKG, grad, datum, pruefer);
             }
             catch (Exception ex)
             {

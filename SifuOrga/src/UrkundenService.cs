@@ -478,7 +478,7 @@ public static class UrkundenService
         var (gradNum, suf) = NormGrad(grad, istKind);
 
         // For example, grade "3.SG" is printed as "3. Schülergrad".
-        var kampfkunstKurz = gradNum + ". " + SufFullName(suf);
+        var gradText = gradNum + ". " + SufFullName(suf);
         // The table suffix depends only on istKind, not on the member's own suffix.
         var suffix         = istKind ? "KG" : "SG";
 
@@ -514,7 +514,7 @@ public static class UrkundenService
 
         // Hat-den-Text + Grad
         if (layout.GradAn)
-            sb.Append($"<div class='f-hatgrad'><span class='f-hat'>{System.Net.WebUtility.HtmlEncode(layout.HatDenText)}</span><span class='f-grad'>{System.Net.WebUtility.HtmlEncode(kampfkunstKurz)}</span></div>\n");
+            sb.Append($"<div class='f-hatgrad'><span class='f-hat'>{System.Net.WebUtility.HtmlEncode(layout.HatDenText)}</span><span class='f-grad'>{System.Net.WebUtility.HtmlEncode(gradText)}</span></div>\n");
 
         // Bestanden-Zeile
         if (layout.BestAn && best.Length > 0)

@@ -66,11 +66,11 @@ namespace SifuOrga
                 if (TxtAbschlussquote != null) TxtAbschlussquote.Text = anfragen > 0 ? $"{quote:F0} %" : "–";
                 if (TxtMitgliedGeworden != null) TxtMitgliedGeworden.Text = mitglieder.ToString();
 
-                var lastDate = imZeitraum
+                var erstellDaten = imZeitraum
                     .Where(i => DateTime.TryParse(i.ErstelltAm, out _))
                     .Select(i => DateTime.Parse(i.ErstelltAm))
                     .ToList();
-                DateTime? letzte = lastDate.Count > 0 ? lastDate.Max() : null;
+                DateTime? letzte = erstellDaten.Count > 0 ? erstellDaten.Max() : null;
                 if (TxtLetzteAnfrage != null) TxtLetzteAnfrage.Text = letzte?.ToString("dd.MM.yyyy") ?? "–";
 
                 // --- Wochen-Trend: letzte 10 KWs, immer alle 10 Balken zeichnen (auch 0) ---
