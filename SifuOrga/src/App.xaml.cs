@@ -239,9 +239,9 @@ public partial class App : System.Windows.Application
     {
         try
         {
-            // An empty first tuple item of the school profile counts as not configured; a load
+            // An empty school name in the profile counts as not configured; a load
             // failure also returns true, so the wizard opens rather than being skipped.
-            return string.IsNullOrEmpty(DatenbankService.SchulprofilLaden().Item1);
+            return string.IsNullOrEmpty(DatenbankService.SchulprofilLaden().Schulname);
         }
         catch 
         { 

@@ -27,11 +27,11 @@ namespace SifuOrga
         /// </summary>
         private List<BeitragZeile> _alleZeilen = new List<BeitragZeile>();
         /// <summary>
-        /// Item2 of the tuple is used as the month (1 to 12) and Item1 as the year, so the view
-        /// starts on the same month that AktuellerBeitragsMonat reports.
+        /// The view starts on the same month (1 to 12) and year that AktuellerBeitragsMonat
+        /// reports.
         /// </summary>
-        private int _monat = DatenbankService.AktuellerBeitragsMonat().Item2;
-        private int _jahr = DatenbankService.AktuellerBeitragsMonat().Item1;
+        private int _monat = DatenbankService.AktuellerBeitragsMonat().monat;
+        private int _jahr = DatenbankService.AktuellerBeitragsMonat().jahr;
         /// <summary>
         /// Compared against the Content text of the filter combo items, so it must keep the exact
         /// spellings "Alle", "Offen" and "Bezahlt".

@@ -570,22 +570,21 @@ namespace SifuOrga
             var betrag = zeile.Beitrag * anzahlBerechnung;
             var adressat = AdressatHelper.ErmittleAdressat(mitglied);
             var profil = DatenbankService.SchulprofilLaden();
-            var rest = profil.Rest;
 
             static string Waehrung(double v) => $"{v:F2} EUR".Replace(".", ",");
             var offenText = anzahlBerechnung == 1 ? "1 Monatsbeitrag" : $"{anzahlBerechnung} Monatsbeiträge";
             var monatsHinweis = string.IsNullOrEmpty(offenVonMonat)
                 ? "" : $" (seit {offenVonMonat})";
-            // The bank section is added only when rest.Item6, printed as the IBAN, is non-empty;
-            // the BIC line is added only when rest.Item7 is set.
-            var bankblock = string.IsNullOrEmpty(rest.Item6) ? "" :
-                $"\r\n\r\nBankverbindung:\r\n{rest.Item5}\r\nIBAN: {rest.Item6}" +
-                (string.IsNullOrEmpty(rest.Item7) ? "" : $"\r\nBIC: {rest.Item7}");
+            // The bank section is added only when the IBAN is non-empty; the BIC line is added
+            // only when the BIC is set.
+            var bankblock = string.IsNullOrEmpty(profil.IBAN) ? "" :
+                $"\r\n\r\nBankverbindung:\r\n{profil.Bank}\r\nIBAN: {profil.IBAN}" +
+                (string.IsNullOrEmpty(profil.BIC) ? "" : $"\r\nBIC: {profil.BIC}");
             var gesamtBetrag = Waehrung(betrag);
             var beitragText = Waehrung(zeile.Beitrag);
 
             // The draft addresses the person found by AdressatHelper, names the member, and signs
-            // with profil.Item1; profil.Item6 is given as the contact for questions.
+            // with the school name; its phone number is given as the contact for questions.
             var inhalt =
                 $"{adressat.Anrede} {adressat.Nachname},\r\n\r\n" +
                 $"bei der Überprüfung unserer Beitragskonten ist uns aufgefallen, dass für {mitglied.Vorname} {mitglied.Nachname} aktuell {offenText}{monatsHinweis} offen ist.\r\n\r\n" +
@@ -593,7 +592,7 @@ namespace SifuOrga
                 bankblock +
                 $"\r\n\r\nWir bitten um Ausgleich des offenen Betrags innerhalb der nächsten 7 Tage.\r\n\r\n" +
                 $"Falls sich diese Erinnerung mit Ihrer Zahlung überschnitten hat, betrachten Sie sie bitte als gegenstandslos.\r\n\r\n" +
-                $"Bei Rückfragen erreichen Sie uns unter {profil.Item6}.\r\n\r\nMit freundlichen Grüßen\r\n{profil.Item1}";
+                $"Bei Rückfragen erreichen Sie uns unter {profil.Telefon}.\r\n\r\nMit freundlichen Grüßen\r\n{profil.Schulname}";
 
             const string BetreffZahlungserinnerung = "Zahlungserinnerung";
 

@@ -47,10 +47,10 @@ public partial class GraduierungView : UserControl
         // Null or empty grade shows the fallback text instead of a blank.
         TxtAktuellerGrad.Text = string.IsNullOrEmpty(_mitglied.Grad) ? "Kein Grad" : _mitglied.Grad;
         
-        // Only Item3 is displayed; Item1 and Item2 are what BtnNaechstePruefung_Click passes to
-        // the entry dialog.
+        // Only kuerzel is displayed; gradTyp and gradNummer are what BtnNaechstePruefung_Click
+        // passes to the entry dialog.
         var naechster = DatenbankService.NaechstenGradErmitteln(_mitglied.Id);
-        TxtNaechsterGrad.Text = naechster.Item3;
+        TxtNaechsterGrad.Text = naechster.kuerzel;
 
         // Tabelle
         DgGraduierungen.ItemsSource = _graduierungen;
@@ -110,7 +110,7 @@ public partial class GraduierungView : UserControl
         var naechster = DatenbankService.NaechstenGradErmitteln(_mitglied.Id);
         // Asks again instead of reusing the header value, so the dialog starts from the current
         // stored state.
-        var dlg = new PruefungEintragenWindow(_mitglied, _konfiguration, naechster.Item1, naechster.Item2);
+        var dlg = new PruefungEintragenWindow(_mitglied, _konfiguration, naechster.gradTyp, naechster.gradNummer);
         if (dlg.ShowDialog() == true)
         {
             // Mitglied neu laden (Grad wurde evtl aktualisiert)

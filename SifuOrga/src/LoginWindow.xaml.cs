@@ -23,9 +23,9 @@ namespace SifuOrga
             try
             {
                 var profil = DatenbankService.SchulprofilLaden();
-                var Name = profil.Item1;
-                var Untertitel = profil.Item2;
-                var logoPfad = profil.Item9;
+                var Name = profil.Schulname;
+                var Untertitel = profil.Inhaber;
+                var logoPfad = profil.Logo;
                 if (!string.IsNullOrEmpty(Name)) TxtSchulname.Text = Name;
                 if (!string.IsNullOrEmpty(Untertitel)) TxtSchulUntertitel.Text = Untertitel;
                 if (!string.IsNullOrEmpty(logoPfad) && System.IO.File.Exists(logoPfad))

@@ -638,15 +638,15 @@ public partial class SchulprofilView : UserControl
         try
         {
             var profil = DatenbankService.SchulprofilLaden();
-            // Builds "Item3 – Item4 Item5" and strips spaces and dashes at both ends so missing
-            // parts leave no dangling separator. For example, Item3 "A" with the others empty
+            // Builds "Strasse – PLZ Ort" and strips spaces and dashes at both ends so missing
+            // parts leave no dangling separator. For example, Strasse "A" with the others empty
             // gives "A –  ", which trims to "A"; all three empty give "".
-            string schulAdresse = $"{profil.Item3} – {profil.Item4} {profil.Item5}".Trim(' ', '–').Trim();
+            string schulAdresse = $"{profil.Strasse} – {profil.PLZ} {profil.Ort}".Trim(' ', '–').Trim();
             string bsp = istKind ? "Mia Mustermann" : "Max Mustermann";
             string bspGrad = istKind ? "3.KG" : "5.SG";
             var layout = LayoutAusFeldern(istKind);
             string html = UrkundenService.EinzelUrkundeHtml(bsp, bspGrad, DateTime.Today.ToString("yyyy-MM-dd"),
-                TxtInhaber.Text.Trim(), istKind, profil.Item5, schulAdresse, layout);
+                TxtInhaber.Text.Trim(), istKind, profil.Ort, schulAdresse, layout);
             // Ticks make each file name unique, so a preview that is still open is not
             // overwritten. The file stays in the temp folder, and shell execute opens it with the
             // default handler for .html.

@@ -629,13 +629,13 @@ public static class UrkundenService
         TabelleSicherstellen();
         try
         {
-            // Item5 of the school profile serves as the place on the signature line and also ends
-            // the address line.
+            // The school's Ort serves as the place on the signature line and also ends the address
+            // line.
             var p = DatenbankService.SchulprofilLaden();
-            var schulOrt    = p.Item5;
-            // Trimming spaces and dashes removes the separator when parts are empty. If Item3 is
+            var schulOrt    = p.Ort;
+            // Trimming spaces and dashes removes the separator when parts are empty. If Strasse is
             // empty, the leading " – " is cut off; if everything is empty, the result is "".
-            var schulAdresse= $"{p.Item3} – {p.Item4} {p.Item5}".Trim(' ','–').Trim();
+            var schulAdresse= $"{p.Strasse} – {p.PLZ} {p.Ort}".Trim(' ','–').Trim();
             // If one of the names is empty, the trim removes the extra space.
             var name        = (vorname + " " + nachname).Trim();
 
