@@ -164,7 +164,7 @@ public class FortschrittDienst : IFortschrittDienst {
         var (typ, nummer, _) = TypNummerErmitteln(grad, mitgliedTyp);
         int mindestEinheiten = MindestAnwesenheitFuer(typ, nummer);
         // Jeder der 4 Bereiche deckt ein Viertel der Anwesenheitsanforderung ab.
-        double bereichsMindestTage = mindestEinheiten / 4.0;
+        double bereichsMindestTage = mindestEinheiten / (double)RelevanteBloecke.Length;
 
         using var con = new SqliteConnection("Data Source=" + DatenbankService.DbPfad);
         con.Open();
