@@ -61,12 +61,7 @@ namespace SifuOrga
             }
         }
 
-        private static string HashPasswort(string passwort)
-        {
-            using var sha = System.Security.Cryptography.SHA256.Create();
-            var hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(passwort));
-            return Convert.ToHexString(hash).ToLower();
-        }
+        private static string HashPasswort(string passwort) => PasswortHash.Erzeugen(passwort);
 
         private void TogglePasswort(ref bool sichtbar, PasswordBox box, TextBox klar, Button btn)
         {
@@ -319,7 +314,7 @@ namespace SifuOrga
             var checkCmd = conn.CreateCommand();
             checkCmd.CommandText = "SELECT Id FROM Benutzer WHERE Username=$u AND PasswordHash=$h";
             checkCmd.Parameters.AddWithValue("$u", App.AktuellerBenutzer);
-            checkCmd.Parameters.AddWithValue("$h", HashPasswort(altPw));
+            checkCmd.Parameters.AddWithValue("$h", PasswortHash.Vergleichswert(conn, App.AktuellerBenutzer, altPw));
             var id = checkCmd.ExecuteScalar();
 
             if (id == null)

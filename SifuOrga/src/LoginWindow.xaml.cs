@@ -66,13 +66,6 @@ namespace SifuOrga
         private string AktuellesPasswort =>
             _passwortSichtbar ? TxtPasswortKlar.Text : TxtPasswort.Password;
 
-        private string HashPasswort(string passwort)
-        {
-            using var sha = System.Security.Cryptography.SHA256.Create();
-            var bytes = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(passwort));
-            return Convert.ToHexString(bytes).ToLower();
-        }
-
         private void BtnAnmelden_Click(object sender, RoutedEventArgs e)
         {
             string benutzerInput = TxtBenutzername.Text.Trim().ToLower();
@@ -97,7 +90,7 @@ namespace SifuOrga
                 var cmd = conn.CreateCommand();
                 cmd.CommandText = "SELECT Username, Rolle FROM Benutzer WHERE Username=$u AND PasswordHash=$h AND Aktiv=1";
                 cmd.Parameters.AddWithValue("$u", benutzerInput);
-                cmd.Parameters.AddWithValue("$h", HashPasswort(passwortInput));
+                cmd.Parameters.AddWithValue("$h", PasswortHash.Vergleichswert(conn, benutzerInput, passwortInput));
                 using var rd = cmd.ExecuteReader();
                 if (rd.Read())
                 {

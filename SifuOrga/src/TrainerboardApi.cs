@@ -28,7 +28,6 @@ namespace SifuOrga
                 var p = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(body);
                 string u = p?.GetValueOrDefault("username") ?? "";
                 string pw = p?.GetValueOrDefault("password") ?? "";
-                string hash = HashPasswort(pw);
                 bool gueltig = false;
                 try
                 {
@@ -37,7 +36,7 @@ namespace SifuOrga
                     var cmd = con.CreateCommand();
                     cmd.CommandText = "SELECT COUNT(*) FROM Benutzer WHERE Username=$u AND PasswordHash=$h AND Aktiv=1";
                     cmd.Parameters.AddWithValue("$u", u.ToLower());
-                    cmd.Parameters.AddWithValue("$h", hash);
+                    cmd.Parameters.AddWithValue("$h", SifuOrga.PasswortHash.Vergleichswert(con, u.ToLower(), pw));
                     gueltig = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
                 }
                 catch (Exception ex)
@@ -222,7 +221,6 @@ namespace SifuOrga
         public static bool DirektAnmelden(string benutzername, string passwort, out string token)
         {
             token = "";
-            string hash = HashPasswort(passwort);
             bool gueltig;
             using (var con = new SqliteConnection($"Data Source={SifuOrga.DatenbankService.DbPfad}"))
             {
@@ -230,20 +228,13 @@ namespace SifuOrga
                 var cmd = con.CreateCommand();
                 cmd.CommandText = "SELECT COUNT(*) FROM Benutzer WHERE Username=$u AND PasswordHash=$h AND Aktiv=1";
                 cmd.Parameters.AddWithValue("$u", benutzername.ToLower());
-                cmd.Parameters.AddWithValue("$h", hash);
+                cmd.Parameters.AddWithValue("$h", SifuOrga.PasswortHash.Vergleichswert(con, benutzername.ToLower(), passwort));
                 gueltig = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
             }
             if (!gueltig) return false;
             token = Guid.NewGuid().ToString("N");
             lock (_sessions) _sessions[token] = (benutzername, DateTime.Now.AddHours(8));
             return true;
-        }
-
-        private static string HashPasswort(string passwort)
-        {
-            using var sha = System.Security.Cryptography.SHA256.Create();
-            var bytes = System.Text.Encoding.UTF8.GetBytes(passwort);
-            return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLower();
         }
     }
 }

@@ -623,104 +623,99 @@ public static class UrkundenService
                                         bool istKind, string gradBezeichnung,
                                         string datumIso, string pruefer)
     {
-        // The whole body swallows every exception, so the caller gets no signal of failure. The
-        // file is written before the database row is inserted, so a failure between the two steps
-        // leaves a page in the file without a row.
+        // Every exception reaches the caller. The file is written before the database row is
+        // inserted, so a failure between the two steps leaves a page in the file without a row.
         TabelleSicherstellen();
-        try
+        // The school's Ort serves as the place on the signature line and also ends the address
+        // line.
+        var p = DatenbankService.SchulprofilLaden();
+        var schulOrt    = p.Ort;
+        // Trimming spaces and dashes removes the separator when parts are empty. If Strasse is
+        // empty, the leading " – " is cut off; if everything is empty, the result is "".
+        var schulAdresse= $"{p.Strasse} – {p.PLZ} {p.Ort}".Trim(' ','–').Trim();
+        // If one of the names is empty, the trim removes the extra space.
+        var name        = (vorname + " " + nachname).Trim();
+
+        // This overload loads the current layout again for this page.
+        var einzelSeite = SeiteErstellen(name, gradBezeichnung, datumIso, pruefer, istKind, schulOrt, schulAdresse);
+
+        // Tages-Ordner anlegen
+        Directory.CreateDirectory(TagesOrdner(datumIso));
+        var pfad = DateiPfad(datumIso, istKind);
+
+        // A new file gets the full document with the stylesheet, a toolbar whose count starts
+        // at "1 Urkunde", and this first page.
+        if (!File.Exists(pfad))
         {
-            // The school's Ort serves as the place on the signature line and also ends the address
-            // line.
-            var p = DatenbankService.SchulprofilLaden();
-            var schulOrt    = p.Ort;
-            // Trimming spaces and dashes removes the separator when parts are empty. If Strasse is
-            // empty, the leading " – " is cut off; if everything is empty, the result is "".
-            var schulAdresse= $"{p.Strasse} – {p.PLZ} {p.Ort}".Trim(' ','–').Trim();
-            // If one of the names is empty, the trim removes the extra space.
-            var name        = (vorname + " " + nachname).Trim();
-
-            // This overload loads the current layout again for this page.
-            var einzelSeite = SeiteErstellen(name, gradBezeichnung, datumIso, pruefer, istKind, schulOrt, schulAdresse);
-
-            // Tages-Ordner anlegen
-            Directory.CreateDirectory(TagesOrdner(datumIso));
-            var pfad = DateiPfad(datumIso, istKind);
-
-            // A new file gets the full document with the stylesheet, a toolbar whose count starts
-            // at "1 Urkunde", and this first page.
-            if (!File.Exists(pfad))
+            // Neue Datei: vollständige HTML-Struktur mit dieser Seite
+            var bgS   = HintergrundStilLaden(istKind);
+            // The stylesheet is frozen into the file when it is created. A later layout change
+            // alters the positions in new pages only through the markup, not through this
+            // file's CSS.
+            var css   = SeitenCss(UrkundenLayout.Laden(istKind)).Replace(CSS_BG_MARKER, bgS);
+            var titel = istKind ? "Kinder-Urkunden" : "Erwachsenen-Urkunden";
+            var html  =
+                $"<!DOCTYPE html><html lang='de'><head><meta charset='UTF-8'>" +
+                $"<title>{titel} – {datumIso}</title>" +
+                FONT_LINK +
+                $"<style>{css}\n" +
+                $".toolbar{{position:fixed;top:6mm;right:6mm;z-index:100;display:flex;gap:8px;align-items:center;font-family:Arial,sans-serif}}\n" +
+                $".toolbar span{{background:rgba(0,0,0,.6);color:#fff;padding:6px 10px;border-radius:4px;font-size:9pt}}\n" +
+                $".toolbar button{{background:#8b0000;color:#fff;border:none;padding:8px 20px;font-size:10pt;cursor:pointer;border-radius:3px;font-weight:bold}}\n" +
+                $"@media print{{.toolbar{{display:none}}}}</style></head><body>\n" +
+                $"<div class='toolbar'><span id='anzahl'>1 Urkunde</span><button onclick='window.print()'>&#128424; Alle drucken</button></div>\n" +
+                $"{einzelSeite}\n" +
+                $"</body></html>";
+            File.WriteAllText(pfad, html, Encoding.UTF8);
+        }
+        else
+        {
+            // Vorhandene Datei: neue Seite direkt vor </body> einfügen
+            var content = File.ReadAllText(pfad, Encoding.UTF8);
+            // The last closing body tag, matched without regard to case, marks where the new
+            // page is inserted.
+            var closeBody = content.LastIndexOf("</body>", StringComparison.OrdinalIgnoreCase);
+            if (closeBody >= 0)
             {
-                // Neue Datei: vollständige HTML-Struktur mit dieser Seite
-                var bgS   = HintergrundStilLaden(istKind);
-                // The stylesheet is frozen into the file when it is created. A later layout change
-                // alters the positions in new pages only through the markup, not through this
-                // file's CSS.
-                var css   = SeitenCss(UrkundenLayout.Laden(istKind)).Replace(CSS_BG_MARKER, bgS);
-                var titel = istKind ? "Kinder-Urkunden" : "Erwachsenen-Urkunden";
-                var html  =
-                    $"<!DOCTYPE html><html lang='de'><head><meta charset='UTF-8'>" +
-                    $"<title>{titel} – {datumIso}</title>" +
-                    FONT_LINK +
-                    $"<style>{css}\n" +
-                    $".toolbar{{position:fixed;top:6mm;right:6mm;z-index:100;display:flex;gap:8px;align-items:center;font-family:Arial,sans-serif}}\n" +
-                    $".toolbar span{{background:rgba(0,0,0,.6);color:#fff;padding:6px 10px;border-radius:4px;font-size:9pt}}\n" +
-                    $".toolbar button{{background:#8b0000;color:#fff;border:none;padding:8px 20px;font-size:10pt;cursor:pointer;border-radius:3px;font-weight:bold}}\n" +
-                    $"@media print{{.toolbar{{display:none}}}}</style></head><body>\n" +
-                    $"<div class='toolbar'><span id='anzahl'>1 Urkunde</span><button onclick='window.print()'>&#128424; Alle drucken</button></div>\n" +
-                    $"{einzelSeite}\n" +
-                    $"</body></html>";
-                File.WriteAllText(pfad, html, Encoding.UTF8);
+                // The page is placed just before </body>, after all earlier pages.
+                content = content.Substring(0, closeBody) + einzelSeite + "\n" + content.Substring(closeBody);
+
+                // Anzahl im Toolbar aktualisieren
+                int count = System.Text.RegularExpressions.Regex.Matches(content, "class='page'").Count;
+                // The count covers every class='page' in the file, including the new page. For
+                // example, two existing pages plus this one give "3 Urkunden". The lazy
+                // pattern stops at the first closing span.
+                content = System.Text.RegularExpressions.Regex.Replace(
+                    content,
+                    @"<span id='anzahl'>.*?</span>",
+                    $"<span id='anzahl'>{count} Urkunde{(count == 1 ? "" : "n")}</span>");
+
+                File.WriteAllText(pfad, content, Encoding.UTF8);
             }
             else
             {
-                // Vorhandene Datei: neue Seite direkt vor </body> einfügen
-                var content = File.ReadAllText(pfad, Encoding.UTF8);
-                // The last closing body tag, matched without regard to case, marks where the new
-                // page is inserted.
-                var closeBody = content.LastIndexOf("</body>", StringComparison.OrdinalIgnoreCase);
-                if (closeBody >= 0)
-                {
-                    // The page is placed just before </body>, after all earlier pages.
-                    content = content.Substring(0, closeBody) + einzelSeite + "\n" + content.Substring(closeBody);
-
-                    // Anzahl im Toolbar aktualisieren
-                    int count = System.Text.RegularExpressions.Regex.Matches(content, "class='page'").Count;
-                    // The count covers every class='page' in the file, including the new page. For
-                    // example, two existing pages plus this one give "3 Urkunden". The lazy
-                    // pattern stops at the first closing span.
-                    content = System.Text.RegularExpressions.Regex.Replace(
-                        content,
-                        @"<span id='anzahl'>.*?</span>",
-                        $"<span id='anzahl'>{count} Urkunde{(count == 1 ? "" : "n")}</span>");
-
-                    File.WriteAllText(pfad, content, Encoding.UTF8);
-                }
-                else
-                {
-                    // Without a </body> tag the page is simply appended to the end of the file.
-                    File.AppendAllText(pfad, einzelSeite, Encoding.UTF8);
-                }
+                // Without a </body> tag the page is simply appended to the end of the file.
+                File.AppendAllText(pfad, einzelSeite, Encoding.UTF8);
             }
-
-            // In Datenbank-Eintrag schreiben
-            using var conn = new SqliteConnection("Data Source=" + DatenbankService.DbPfad);
-            conn.Open();
-            var cmd = conn.CreateCommand();
-            cmd.CommandText = """
-                INSERT INTO SammelmappenEintrag
-                    (Datum, Typ, MitgliedId, MitgliedName, GradBezeichnung, Pruefer)
-                    VALUES ($d, $t, $mid, $mn, $g, $p)
-                """;
-            cmd.Parameters.AddWithValue("$d",   datumIso);
-            // These exact values are matched by the CASE expressions in SammelmappenListeLaden.
-            cmd.Parameters.AddWithValue("$t",   istKind ? "Kind" : "Erwachsen");
-            cmd.Parameters.AddWithValue("$mid", mitgliedId);
-            cmd.Parameters.AddWithValue("$mn",  name);
-            cmd.Parameters.AddWithValue("$g",   gradBezeichnung);
-            cmd.Parameters.AddWithValue("$p",   pruefer);
-            cmd.ExecuteNonQuery();
         }
-        catch { }
+
+        // In Datenbank-Eintrag schreiben
+        using var conn = new SqliteConnection("Data Source=" + DatenbankService.DbPfad);
+        conn.Open();
+        var cmd = conn.CreateCommand();
+        cmd.CommandText = """
+            INSERT INTO SammelmappenEintrag
+                (Datum, Typ, MitgliedId, MitgliedName, GradBezeichnung, Pruefer)
+                VALUES ($d, $t, $mid, $mn, $g, $p)
+            """;
+        cmd.Parameters.AddWithValue("$d",   datumIso);
+        // These exact values are matched by the CASE expressions in SammelmappenListeLaden.
+        cmd.Parameters.AddWithValue("$t",   istKind ? "Kind" : "Erwachsen");
+        cmd.Parameters.AddWithValue("$mid", mitgliedId);
+        cmd.Parameters.AddWithValue("$mn",  name);
+        cmd.Parameters.AddWithValue("$g",   gradBezeichnung);
+        cmd.Parameters.AddWithValue("$p",   pruefer);
+        cmd.ExecuteNonQuery();
     }
 
     /// <summary>

@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Bunit;
 using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using SifuOrga.BlazorUI;
 using Xunit;
@@ -143,6 +144,18 @@ public class WebTests : BunitContext
         string tok = (await Json(HttpMethod.Post, "/api/login", new { username = "admin", password = "admin123" })).GetProperty("token").GetString()!;
         Assert.True((await Json(HttpMethod.Get, "/api/kurse", token: tok)).GetProperty("ok").GetBoolean());
         Assert.True((await Json(HttpMethod.Get, "/api/schulprofil", token: tok)).GetProperty("ok").GetBoolean());
+
+        // A user whose password the settings view stored salted logs in by the same route.
+        using (var con = new SqliteConnection($"Data Source={DatenbankService.DbPfad}"))
+        {
+            con.Open();
+            var cmd = con.CreateCommand();
+            cmd.CommandText = "INSERT OR REPLACE INTO Benutzer (Username, PasswordHash, Rolle) VALUES ('salzig', $h, 'Trainer')";
+            cmd.Parameters.AddWithValue("$h", PasswortHash.Erzeugen("geheim1"));
+            cmd.ExecuteNonQuery();
+        }
+        Assert.True((await Json(HttpMethod.Post, "/api/login", new { username = "Salzig", password = "geheim1" })).GetProperty("ok").GetBoolean());
+        Assert.False((await Json(HttpMethod.Post, "/api/login", new { username = "salzig", password = "geheim2" })).GetProperty("ok").GetBoolean());
 
         Assert.Contains("_framework/blazor.web.js", await http.GetStringAsync("/empfang"));
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/_framework/blazor.web.js")).StatusCode);
